@@ -1,0 +1,12 @@
+using System;
+
+
+
+namespace APIConnector { 
+    public class ChoicesFromAttribute : Attribute
+    {
+        public ChoicesFromAttribute(string v)
+        {
+        }
+    }
+}

@@ -1,0 +1,21 @@
+using System;
+
+namespace APIConnector
+{
+    [Serializable]
+    public class WheelOfFortune
+    {
+        public DateTime nextAvailableDate;
+        public int item;
+
+        public static bool isAvailable
+        {
+            get { return UserProfile.instance.wheelOfFortune.nextAvailableDate < ApiConnector.CurrentUtc; }
+        }
+
+        public static string GetRemainingTimeString()
+        {
+            return (UserProfile.instance.wheelOfFortune.nextAvailableDate - ApiConnector.CurrentUtc).ToFormattedString("HH:mm:ss");
+        }
+    }
+}

@@ -1,0 +1,48 @@
+using System.Collections;
+using System.Collections.Generic;
+using UnityEngine;
+
+public class Bloomer : MonoBehaviour {
+    [ContextMenu("1")]
+    public void test(){
+        bloom();
+    }
+
+    public void bloom(GameObject parent = null, float time = 1f, bool destroyAfter = false){
+        if (parent == null){
+            parent = this.gameObject.transform.parent.gameObject;
+        }
+
+        this.gameObject.SetActive(true);
+        StartCoroutine(bloomEffect(parent.transform as RectTransform, time, destroyAfter));
+    }
+
+    IEnumerator bloomEffect(RectTransform parent, float time, bool destroyAfter){
+        RectTransform rt = transform as RectTransform;
+        Vector2 sz = rt.anchoredPosition;
+        sz.x = parent.rect.xMax;
+        rt.anchoredPosition = sz;
+
+        float startX = sz.x;
+
+        yield return StartCoroutine(Utils.DoOverTime(time, delegate (float t)
+        {
+            sz.x = Mathf.Lerp(startX, -startX, t);
+            rt.anchoredPosition = sz;
+        }, delegate
+        {
+            sz.x = -startX;
+            rt.anchoredPosition = sz;
+            if(destroyAfter){
+                Destroy(this.gameObject);
+            }
+            else{
+                this.gameObject.SetActive(false);
+            }
+        }));
+    }
+
+    void OnDisable(){
+        Destroy(this.gameObject);
+    }
+}

@@ -1,0 +1,7 @@
+namespace GCS.Protocol
+{
+    public class ForceLogoutMsg : ReliableMsg
+    {
+        new public int __type = (int)MsgType.ForceLogoutMsg;
+    }
+}

@@ -1,0 +1,8 @@
+namespace GCS.Protocol
+{
+    public class LogoutMsg : BaseMsg
+    {
+        new public int __type = (int)MsgType.LogoutMsg;
+    }
+
+}

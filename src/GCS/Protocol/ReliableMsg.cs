@@ -1,0 +1,12 @@
+namespace GCS.Protocol
+{
+    public class ReliableMsg : BaseMsg
+    {
+        new public int __type = (int)MsgType.ReliableMsg;
+
+        public ReliableMsg()
+        {
+        }
+    }
+
+}

@@ -1,0 +1,8 @@
+namespace GCS.Protocol
+{
+    public class RoomCheckMsg : ReliableMsg
+    {
+        new public int __type = (int)MsgType.RoomCheckMsg;
+        public string roomId;
+    }
+}

@@ -1,0 +1,26 @@
+using UnityEngine;
+
+public class LiningScaler : MonoBehaviour
+{
+    public Vector2 MinPos;
+
+    public Vector2 MaxPos;
+
+    public float MinScale;
+
+    public float MaxScale;
+
+    public float MinRatio = 0.5625f;
+
+    public float MaxRatio = 0.75f;
+
+    private void Start()
+    {
+        float num = (float)Screen.width / (float)Screen.height;
+        float t = Mathf.InverseLerp(MaxRatio, MinRatio, num);
+        base.transform.localPosition = Vector2.Lerp(MinPos, MaxPos, t);
+        Vector3 localScale = base.transform.localScale;
+        localScale.x = (localScale.y = Mathf.Lerp(MinScale, MaxScale, t));
+        base.transform.localScale = localScale;
+    }
+}

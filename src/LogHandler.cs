@@ -1,0 +1,6 @@
+using UnityEngine;
+
+public class LogHandler : MonoBehaviour
+{
+    public float scrollBarWidth = 20;
+}

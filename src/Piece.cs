@@ -1,0 +1,152 @@
+using System.Collections;
+using System.Collections.Generic;
+using UnityEngine;
+
+public class Piece : MonoBehaviour
+{
+    [Header("References")]
+    public Collider2D touchCollider;
+
+    public GameObject Highlight;
+
+    public Transform baseParent;
+
+    public PieceStyler styler;
+
+    public int TeamIndex;
+
+    public int PieceIndex;
+
+    public SpriteRenderer hitJuiceImage;
+
+    private SpriteRenderer[] sprens;
+
+    private const string piece_over_layer = "PieceOver";
+
+    private const string piece_layer = "Piece";
+
+    private void setSortingLayer(string layer)
+    {
+        if (sprens == null)
+        {
+            sprens = GetComponentsInChildren<SpriteRenderer>(true);
+        }
+        SpriteRenderer[] array = sprens;
+        foreach (SpriteRenderer spriteRenderer in array)
+        {
+            spriteRenderer.sortingLayerName = layer;
+        }
+    }
+
+    public void Init(int teamIndex, int pieceIndex)
+    {
+        baseParent = base.transform.parent;
+        TeamIndex = teamIndex;
+        PieceIndex = pieceIndex;
+        styler.setStyle(TeamIndex);
+        TeamColorSetter componentInChildren = GetComponentInChildren<TeamColorSetter>(true);
+        if (componentInChildren != null)
+        {
+            componentInChildren.teamIndex = teamIndex;
+            componentInChildren.UpdateColor();
+        }
+    }
+
+    public void SetTouchable(bool state)
+    {
+        touchCollider.enabled = state;
+        Highlight.SetActive(state);
+        if (state)
+        {
+            StartCoroutine(GameController.Instance.jollyEffect(styler.sigilSP.gameObject, 0.02f, null, 3));
+            StartCoroutine(GameController.Instance.jollyEffect(styler.shapeSP.gameObject, 0.02f, null, 3));
+            StartCoroutine(GameController.Instance.jollyEffect(styler.gemSP.gameObject, 0.02f, null, 3));
+        }
+    }
+
+    public IEnumerator Move(List<GameLogic.Cell> path, Piece hit)
+    {
+        if (!base.gameObject.activeInHierarchy)
+        {
+            yield return null;
+        }
+        setSortingLayer("PieceOver");
+        if (path != null)
+        {
+            if (path.Count == 0)
+            {
+                yield break;
+            }
+            GameController.Instance.highlightCell(base.transform.position, TeamIndex);
+            foreach (GameLogic.Cell cell in path)
+            {
+                Vector2 cell2 = GameController.Instance.cellManager.GetCellPosition(TeamIndex, cell);
+                yield return StartCoroutine(moveToCell(cell2));
+                GameController.Instance.highlightCell(cell2, TeamIndex);
+            }
+            if (hit != null)
+            {
+                AudioManager.PlayHit();
+                hit.hitJuice();
+                GameController.Instance.shakeBoard();
+                yield return StartCoroutine(hit.MoveToBase());
+            }
+            setSortingLayer("Piece");
+        }
+    }
+
+    public void hitJuice()
+    {
+        hitJuiceImage.gameObject.SetActive(true);
+        hitJuiceImage.transform.position = base.transform.position;
+        hitJuiceImage.transform.SetParent(null, true);
+        Color colorA = Color.white;
+        colorA.a = 0f;
+        Color colorB = Color.white;
+        colorB.a = 1f;
+        hitJuiceImage.color = colorA;
+        StartCoroutine(Utils.DoOverTime(0.4f, delegate (float t)
+        {
+            hitJuiceImage.color = Color.Lerp(colorA, colorB, t);
+        }, delegate
+        {
+            hitJuiceImage.color = colorB;
+        }));
+        StartCoroutine(Utils.DoOverTime(0.4f, delegate (float t)
+        {
+            hitJuiceImage.color = Color.Lerp(colorB, colorA, t);
+        }, delegate
+        {
+            hitJuiceImage.color = colorA;
+            hitJuiceImage.gameObject.SetActive(false);
+        }));
+    }
+
+    private IEnumerator moveToCell(Vector2 pos)
+    {
+        if (base.transform.parent != null)
+        {
+            base.transform.SetParent(null, true);
+        }
+        yield return StartCoroutine(Utils.MoveItem(base.transform, pos, 0.3f, null, true));
+        AudioManager.PlayPieceMove();
+    }
+
+    public IEnumerator MoveToBase()
+    {
+        setSortingLayer("PieceOver");
+        Vector3 position = GameController.Instance.cellManager.teamPoints[TeamIndex].BasePoints[PieceIndex].position;
+        yield return StartCoroutine(Utils.MoveItem(base.transform, position, 0.3f, null, false));
+        setSortingLayer("Piece");
+        AudioManager.PlayPieceMove();
+        if (base.transform.parent == null)
+        {
+            base.transform.SetParent(baseParent, true);
+        }
+    }
+
+    public void OnPieceTouched()
+    {
+        GameController.Instance.PieceTouched(this);
+    }
+}

@@ -1,0 +1,15 @@
+using UnityEngine;
+using UnityEngine.UI;
+using EvvodexUnity;
+using APIConnector;
+using UnityEngine.Events;
+using UnityEngine.EventSystems;
+using DG.Tweening;
+using GCS.Common.View;
+
+public class ReferenceHelper : MonoBehaviour
+{
+    public Button[] buttons;
+    public Text[] texts;
+    public Image[] images;
+}
