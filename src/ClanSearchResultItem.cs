@@ -2,8 +2,6 @@ using System.Collections.Generic;
 using UnityEngine;
 using UnityEngine.UI;
 using APIConnector;
-using Doozy.Engine;
-using Doozy.Engine.Utils;
 
 public class ClanSearchResultItem : MonoBehaviour
 {

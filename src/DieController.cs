@@ -179,7 +179,7 @@ public class DieController : MonoBehaviour
         }
     }
 
-    public void showCaseRoll(bool status)
+    public void showCaseRoll(bool status = true)
     {
         rotating = status; waitingOnDice = status; randomRotation = new Vector3(6, 14, 4);
 

@@ -1,12 +1,9 @@
 using UnityEngine;
 using UnityEngine.UI;
 using System.Collections;
-using GoogleMobileAds.Api;
 using System;
 #if UNITY_ANDROID
-using GoogleMobileAds;
 #endif
-using EvvodexUnity.Events;
 
 public class FreeCoinMenu : MonoBehaviour {
 

@@ -4,9 +4,9 @@ using System.Collections.Generic;
 using System.Linq;
 using APIConnector;
 using DG.Tweening;
-using GameAnalyticsSDK;
 using DradaFen;
 using Legacy;
+using Config = Legacy.Config;
 using Newtonsoft.Json;
 using NextGcsCore.Common;
 using EvvodexUnity;
@@ -16,7 +16,6 @@ using UnityEngine;
 using UnityEngine.EventSystems;
 using UnityEngine.SceneManagement;
 using UnityEngine.UI;
-using Utils = APIConnector.Utils;
 
 public class GameController : MonoBehaviour
 {

@@ -3,12 +3,10 @@ using UnityEngine;
 using UnityEngine.UI;
 using System.Collections.Generic;
 
-using Extensions.ApiExtension;
 using NDradaFen;
 
 using APIConnector;
 using EvvodexUnity;
-using EvvodexUnity.Extensions;
 using EvvodexUnity.Models;
 using EvvodexUnity.Utils;
 using UnityEngine.Events;

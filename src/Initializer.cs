@@ -9,7 +9,7 @@ using APIConnector;
 using UnityEngine.Events;
 using EvvodexUnity;
 using System.Threading.Tasks;
-using EvvodexUnity.Internal.PrivelixGameCenter;
+using static EvvodexUnity.Internal.PrivelixGameCenter;
 using EvvodexUnity.Models;
 using NDradaFen;
 using GCS.Common;
@@ -185,7 +185,7 @@ public class Initializer : MonoBehaviour
 		    				Application.OpenURL("http://game-updates.example/download");
 		    			}, false)
 		    		);
-            	} else if(res == ApiConnector.InitializeStatus.Success)
+            	} else if(res == ApiConnector.InitializeStatus.Ready)
 				{	
 					AudioManager.Init();
 

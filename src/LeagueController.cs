@@ -2,8 +2,6 @@ using System;
 using System.Collections;
 using System.Collections.Generic;
 using APIConnector;
-using Flurry;
-using GestureSpace;
 using NDradaFen;
 using EvvodexUnity.Models;
 using UnityEngine;

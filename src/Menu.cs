@@ -10,7 +10,6 @@
  * actions that open links, reload scenes, call APIs or claim prizes.
  */
 using GCS.Common;
-using GCS.Common.Json;
 using Newtonsoft.Json;
 using Newtonsoft.Json.Linq;
 using EvvodexUnity;
@@ -20,7 +19,6 @@ using System.Collections.Generic;
 using UnityEngine;
 using UnityEngine.SceneManagement;
 using UnityEngine.UI;
-using static APIConnector.UserWheelOfFortune.WheelOfFortune;
 
 public class Menu : MonoBehaviour
 {

@@ -1,6 +1,5 @@
 using System.Collections;
 using System.Collections.Generic;
-using GameAnalyticsSDK;
 using UnityEngine;
 using UnityEngine.Events;
 using UnityEngine.SceneManagement;
@@ -92,7 +91,7 @@ public class OverlayCanvas : MonoBehaviour
         }
     }
 
-    public void showMessage(string message, bool showLoadingSprite)
+    public void showMessage(string message, bool showLoadingSprite = false)
     {
         if (dialogueCoroutine != null)
         {

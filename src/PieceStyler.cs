@@ -93,7 +93,7 @@ public class PieceStyler : MonoBehaviour
         }
     }
 
-    public void setStyle(int teamIndex, int shapeId, int sigilId, int gemId, bool isCpu = false)
+    public void setStyle(int teamIndex, int shapeId = 0, int sigilId = 0, int gemId = 0, bool isCpu = false)
     {
         setSprite(shapeSP, shape, ResourceManager.LoadShape(shapeId));
         setSprite(sigilSP, sigil, isCpu ? CpuIcon : ResourceManager.LoadSigil(sigilId));

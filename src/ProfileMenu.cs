@@ -4,13 +4,11 @@ using System;
 using DG.Tweening;
 using System.Collections;
 using EvvodexUnity.Models;
-using EvvodexUnity.Internal.PrivelixGameCenter;
+using static EvvodexUnity.Internal.PrivelixGameCenter;
 using APIConnector;
-using ChargeBoost;
 using EvvodexUnity;
 using GCS.Common;
-using GCS.Common.View;
-using Clan;
+using static Clan;
 using UnityEngine.Events;
 
 public class ProfileMenu : MonoBehaviour
@@ -168,7 +166,7 @@ public class ProfileMenu : MonoBehaviour
 
     public void LinkTelegram()
     {
-        Dialog.Open(new[]
+        Dialog.Open(new DialogElement[]
         {
             Dialog.GetTextElement(Localize.Get("To link your account, when the bot page in Telegram app is opened, tap the Start button.")),
             Dialog.GetButtonElement(Localize.Get("Cancel")),
@@ -234,7 +232,7 @@ public class ProfileMenu : MonoBehaviour
     {
         if (!ApiConnector.IsEmailValid(emailInput.text))
         {
-            Dialog.Open(new[]
+            Dialog.Open(new DialogElement[]
             {
                 Dialog.GetTextElement(Localize.Get("Email is not entered correctly")),
                 Dialog.GetButtonElement(Localize.Get("OK"))

@@ -5,7 +5,6 @@ using APIConnector;
 using UnityEngine.Events;
 using UnityEngine.EventSystems;
 using DG.Tweening;
-using GCS.Common.View;
 
 public class ReferenceHelper : MonoBehaviour
 {

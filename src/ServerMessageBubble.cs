@@ -3,7 +3,7 @@ using UnityEngine.UI;
 using EnhancedUI.EnhancedScroller;
 using System.Collections.Generic;
 using System.Linq;
-using Clan;
+using static Clan;
 
 public class ServerMessageBubble : EnhancedScrollerCellView
 {

@@ -42,15 +42,15 @@ public class SettingsMenu : MonoBehaviour
 
     public void initLangFlag()
     {
-        languageFlag.sprite = Localize.CurrentLanguage == Localize.Language.En ? englishFlag : persianFlag;
-        languageText.text = Localize.CurrentLanguage == Localize.Language.En ? "English" : "فارسی";
+        languageFlag.sprite = Localize.CurrentLanguage == Localize.Language.english ? englishFlag : persianFlag;
+        languageText.text = Localize.CurrentLanguage == Localize.Language.english ? "English" : "فارسی";
     }
 
 
     public void toggleLanguage()
     {
         changeLang = !changeLang;
-        Localize.CurrentLanguage = Localize.CurrentLanguage == Localize.Language.En ? Localize.Language.Fa : Localize.Language.En;
+        Localize.CurrentLanguage = Localize.CurrentLanguage == Localize.Language.english ? Localize.Language.persian : Localize.Language.english;
         liveTranslationAttempt();
         init();
     }

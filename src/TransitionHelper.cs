@@ -1,6 +1,5 @@
 using System.Collections.Generic;
 using UnityEngine;
-using Utility;
 
 public class TransitionHelper : MonoBehaviour
 {
@@ -12,7 +11,7 @@ public class TransitionHelper : MonoBehaviour
 
     List<Vector2> tmp = new List<Vector2>();
 
-    public void transit(bool status, GameObject disableMenu = null, System.Action action = null)
+    public void transit(bool status = false, GameObject disableMenu = null, System.Action action = null)
     {
         if (!status) // transit closing
         {

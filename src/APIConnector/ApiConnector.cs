@@ -1,7 +1,5 @@
 using Newtonsoft.Json.Linq;
-using EvvodexUnity.Internal.Authentication.LegacyMigration;
-using EvvodexUnity.Internal.Configs;
-using EvvodexUnity.Internal.PrivelixGameCenter;
+using static EvvodexUnity.Internal.PrivelixGameCenter;
 using EvvodexUnity.Models;
 using System;
 using System.Collections;

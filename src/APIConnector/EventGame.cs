@@ -3,7 +3,6 @@ using System.Collections.Generic;
 using APIConnector;
 using GCS.Common;
 using Newtonsoft.Json.Linq;
-using EvvodexUnity.Utils.Database;
 
 namespace APIConnector
 {

@@ -3,7 +3,6 @@ using System.Collections.Generic;
 using System.Linq;
 using Newtonsoft.Json;
 using EvvodexUnity.Models;
-using EvvodexUnity.Utils.Database;
 
 namespace APIConnector
 {
@@ -198,23 +197,23 @@ namespace APIConnector
         public CLeagueData league;
     }
 
-    public class MatchId0
+    public enum MatchId
     {
-        public const int matchMaking0 = 0;
-        public const int matchMaking1 = 1;
-        public const int matchMaking2 = 2;
-        public const int matchMakingVIP = 3;
+        matchMaking0 = 0,
+        matchMaking1 = 1,
+        matchMaking2 = 2,
+        matchMakingVIP = 3,
 
-        public const int friendly = 100;
+        friendly = 100,
         
-        public const int coOp = 101;
+        coOp = 101,
 
-        public const int matcher_2_2 = 500;
-        public const int matcher_48_64 = 501;
+        matcher_2_2 = 500,
+        matcher_48_64 = 501,
 
-        public const int offline = -1;
+        offline = -1,
 
-        public const int scoreEvent = 1010;
+        scoreEvent = 1010,
     }
 
     public class Match : BaseEntity
@@ -555,7 +554,7 @@ namespace APIConnector
             return "[BasicUserProfile]: " + JsonConvert.SerializeObject(this, Formatting.Indented);
         }
 
-        public GamePlayUserProfile GetGamePlayClone(int teamIndex)
+        public GamePlayUserProfile GetGamePlayClone(int teamIndex = 0)
         {
             var result = JsonConvert.DeserializeObject<GamePlayUserProfile>(JsonConvert.SerializeObject(this));
             result.teamIndex = teamIndex;

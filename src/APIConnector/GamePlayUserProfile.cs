@@ -25,7 +25,7 @@ namespace APIConnector
             return (teamIndex + 2) % 4;
         }
 
-        public static GamePlayUserProfile CreateFromProfile(BasicUserProfile profile, int teamIndex, bool isCpu, bool isLocalTeam)
+        public static GamePlayUserProfile CreateFromProfile(BasicUserProfile profile, int teamIndex, bool isCpu = false, bool isLocalTeam = false)
         {
             // Serializing and then deserializing creates a new object, so the caller's profile is
             // left unchanged.

@@ -3,7 +3,7 @@ using System;
 namespace APIConnector
 {
     [Serializable]
-    public class WheelOfFortune
+    public class UserWheelOfFortune
     {
         public DateTime nextAvailableDate;
         public int item;

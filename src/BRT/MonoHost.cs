@@ -4,6 +4,11 @@ namespace BRT
 {
     public class MonoHost : MonoBehaviour
     {
+        public static MonoHost GetNew(string name)
+        {
+            return new GameObject(name).AddComponent<MonoHost>();
+        }
+
         public void Init()
         {
             DontDestroyOnLoad(gameObject);

@@ -7,7 +7,7 @@ using UnityEngine.Events;
 
 namespace DradaFen
 {
-    public class RALVORIAMatchInvitation : MatchInvitation
+    public class GCSMatchInvitation : MatchInvitation
     {
         public enum FinishStatus
         {
@@ -18,9 +18,9 @@ namespace DradaFen
 
         Coroutine expirationRoutine = null;
 
-        public static RALVORIAMatchInvitation CreateFromBase(MatchInvitation baseInvitation)
+        public static GCSMatchInvitation CreateFromBase(MatchInvitation baseInvitation)
         {
-            return new RALVORIAMatchInvitation()
+            return new GCSMatchInvitation()
             {
                 sender = baseInvitation.sender,
                 participants = baseInvitation.participants,
@@ -123,22 +123,22 @@ namespace DradaFen
 
         public override void Cancel(Action<ApiException, bool> onResult)
         {
-            ((NDradaFen)ApiConnector.Instance).CancelMatchInvitation(invitationId, onResult);
+            ((EVVODEXApiConnector)ApiConnector.Instance).CancelMatchInvitation(invitationId, onResult);
         }
 
         public override void Accept(Action<ApiException, bool> onResult)
         {
-            ((NDradaFen)ApiConnector.Instance).RespondMatchInvitation(invitationId, true, onResult);
+            ((EVVODEXApiConnector)ApiConnector.Instance).RespondMatchInvitation(invitationId, true, onResult);
         }
 
         public override void Reject(Action<ApiException, bool> onResult)
         {
-            ((NDradaFen)ApiConnector.Instance).RespondMatchInvitation(invitationId, false, onResult);
+            ((EVVODEXApiConnector)ApiConnector.Instance).RespondMatchInvitation(invitationId, false, onResult);
         }
 
         public override void EarlyStart(Action<ApiException, bool> onResult)
         {
-            ((NDradaFen)ApiConnector.Instance).FinalizeMatchInvitation(invitationId, onResult);
+            ((EVVODEXApiConnector)ApiConnector.Instance).FinalizeMatchInvitation(invitationId, onResult);
         }
     }
 }

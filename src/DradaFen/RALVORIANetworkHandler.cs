@@ -11,7 +11,7 @@ using UnityEngine.Events;
 
 namespace DradaFen
 {
-    public class RALVORIANetworkHandler : NetworkHandler
+    public class GCSNetworkHandler : NetworkHandler
     {
         public RoomClient Client;
 

@@ -6,7 +6,6 @@
  */
 using UnityEngine;
 using System;
-using AOT;
 using Newtonsoft.Json;
 
 

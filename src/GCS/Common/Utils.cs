@@ -6,6 +6,7 @@ using System.Text;
 using System.Text.RegularExpressions;
 using System.Threading.Tasks;
 using GCS.Common;
+using BRT;
 using Newtonsoft.Json;
 using UnityEngine;
 using UnityEngine.Networking;

@@ -1,0 +1,12 @@
+namespace APIConnector
+{
+    public enum PiecePartType
+    {
+        Shape,
+        Sigil,
+        Gem,
+        ClanShape,
+        ClanSigil,
+        ClanGem
+    }
+}

@@ -1,0 +1,9 @@
+namespace APIConnector
+{
+    public enum ProPrizeState
+    {
+        NotPro,
+        Ready,
+        Claimed
+    }
+}

@@ -1,0 +1,19 @@
+public enum ColorPallete
+{
+    BGColor,
+    UIText,
+    UITextDark,
+    UITextDisable,
+    team0,
+    team1,
+    team2,
+    team3,
+    disabledPiece,
+    notificationText,
+    team0light,
+    team1light,
+    team2light,
+    team3light,
+    frameYellow,
+    frameWhite
+}

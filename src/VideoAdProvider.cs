@@ -1,0 +1,8 @@
+public enum VideoAdProvider
+{
+    Tapsell,
+    UnityAds,
+    AdColony,
+    Tapligh,
+    Test
+}
