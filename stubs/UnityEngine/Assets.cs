@@ -48,13 +48,10 @@ namespace UnityEngine
         public virtual int height { get => m_Height; set => m_Height = value; }
     }
 
-    public enum TextureFormat { Alpha8 = 1, RGB24 = 3, RGBA32 = 4, ARGB32 = 5 }
-
     public class Texture2D : Texture
     {
         public Texture2D() : this(1, 1) { }
         public Texture2D(int width, int height) { m_Width = width; m_Height = height; }
-        public Texture2D(int width, int height, TextureFormat format, bool mipChain) : this(width, height) { }
 
         // No decoding: only the size is read from a PNG or JPEG header.
         public bool LoadImage(byte[] data)
@@ -84,7 +81,6 @@ namespace UnityEngine
             }
             return false;
         }
-        public void Apply() { }
     }
 
     public class Sprite : Object
@@ -103,27 +99,11 @@ namespace UnityEngine
             new Sprite { m_Texture = texture, m_Rect = rect, m_Pivot = new Vector2(pivot.x * rect.width, pivot.y * rect.height), name = texture != null ? texture.name : "" };
     }
 
-    public class Shader : Object
-    {
-        public static Shader Find(string name) => new Shader { name = name };
-    }
-
     public class Material : Object
     {
-        [SerializeField] Shader m_Shader;
         [SerializeField] Color m_Color = Color.white;
         [NonSerialized] readonly Dictionary<string, float> floats = new Dictionary<string, float>();
 
-        public Material() { }
-        public Material(Shader shader) { m_Shader = shader; }
-        public Material(Material source)
-        {
-            m_Shader = source.m_Shader;
-            m_Color = source.m_Color;
-            foreach (var p in source.floats) floats[p.Key] = p.Value;
-            name = source.name;
-        }
-        public Shader shader { get => m_Shader; set => m_Shader = value; }
         public Color color { get => m_Color; set => m_Color = value; }
         public void SetFloat(string property, float value) => floats[property] = value;
         public float GetFloat(string property) => floats.TryGetValue(property, out var v) ? v : 0f;
@@ -137,7 +117,6 @@ namespace UnityEngine
         public float length => 0f;
         public int samples => 0;
         public int frequency => 44100;
-        public int channels => 2;
     }
 
     [Serializable]

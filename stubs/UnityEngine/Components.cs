@@ -8,14 +8,13 @@ namespace UnityEngine
     {
         [SerializeField] float m_OrthographicSize = 5f;
         [SerializeField] bool m_Orthographic = true;
-        [SerializeField] Color m_BackgroundColor = Color.black;
 
         public static Camera main
         {
             get
             {
                 Camera first = null;
-                foreach (Camera c in Engine.FindObjects(typeof(Camera), false))
+                foreach (Camera c in Engine.FindObjects(typeof(Camera)))
                 {
                     if (!c.enabled) continue;
                     if (c.CompareTag("MainCamera")) return c;
@@ -26,7 +25,6 @@ namespace UnityEngine
         }
         public float orthographicSize { get => m_OrthographicSize; set => m_OrthographicSize = value; }
         public bool orthographic { get => m_Orthographic; set => m_Orthographic = value; }
-        public Color backgroundColor { get => m_BackgroundColor; set => m_BackgroundColor = value; }
         public float aspect => (float)Screen.width / Screen.height;
 
         // An orthographic projection centred on the camera: the screen's height spans twice the orthographic size.
@@ -49,17 +47,11 @@ namespace UnityEngine
     {
         [SerializeField] RenderMode m_RenderMode;
         [SerializeField] int m_SortingOrder;
-        [SerializeField] bool m_OverrideSorting;
-        [SerializeField] Camera m_Camera;
         [SerializeField] string m_SortingLayerName = "Default";
 
         public RenderMode renderMode { get => m_RenderMode; set => m_RenderMode = value; }
         public int sortingOrder { get => m_SortingOrder; set => m_SortingOrder = value; }
-        public bool overrideSorting { get => m_OverrideSorting; set => m_OverrideSorting = value; }
-        public Camera worldCamera { get => m_Camera; set => m_Camera = value; }
         public string sortingLayerName { get => m_SortingLayerName; set => m_SortingLayerName = value; }
-        public float scaleFactor => 1f;
-        public bool isRootCanvas => transform.parent == null || transform.parent.GetComponentInParent<Canvas>() == null;
     }
 
     public sealed class CanvasGroup : Behaviour
@@ -67,12 +59,10 @@ namespace UnityEngine
         [SerializeField] float m_Alpha = 1f;
         [SerializeField] bool m_Interactable = true;
         [SerializeField] bool m_BlocksRaycasts = true;
-        [SerializeField] bool m_IgnoreParentGroups;
 
         public float alpha { get => m_Alpha; set => m_Alpha = Mathf.Clamp01(value); }
         public bool interactable { get => m_Interactable; set => m_Interactable = value; }
         public bool blocksRaycasts { get => m_BlocksRaycasts; set => m_BlocksRaycasts = value; }
-        public bool ignoreParentGroups { get => m_IgnoreParentGroups; set => m_IgnoreParentGroups = value; }
     }
 
     public class Renderer : Component
@@ -88,22 +78,17 @@ namespace UnityEngine
             get => m_Material ?? (m_Material = new Material { name = "Default Material" });
             set => m_Material = value;
         }
-        public Material sharedMaterial { get => material; set => m_Material = value; }
         public string sortingLayerName { get => m_SortingLayerName; set => m_SortingLayerName = value; }
         public int sortingOrder { get => m_SortingOrder; set => m_SortingOrder = value; }
-        public bool isVisible => m_Enabled && gameObject.activeInHierarchy;
     }
 
     public sealed class SpriteRenderer : Renderer
     {
         [SerializeField] Sprite m_Sprite;
         [SerializeField] Color m_Color = Color.white;
-        [SerializeField] bool m_FlipX, m_FlipY;
 
         public Sprite sprite { get => m_Sprite; set => m_Sprite = value; }
         public Color color { get => m_Color; set => m_Color = value; }
-        public bool flipX { get => m_FlipX; set => m_FlipX = value; }
-        public bool flipY { get => m_FlipY; set => m_FlipY = value; }
     }
 
     public sealed class MeshRenderer : Renderer { }
@@ -127,11 +112,10 @@ namespace UnityEngine
         [SerializeField] ParticleSystemSimulationSpace m_SimulationSpace;
         [SerializeField] MinMaxCurve m_Rate = new MinMaxCurve(10f);
         [SerializeField] bool m_EmissionEnabled = true;
-        [SerializeField] bool m_PlayOnAwake = true;
         [SerializeField] float m_Duration = 5f;
         [SerializeField] bool m_Loop = true;
         [SerializeField] Color m_StartColor = Color.white;
-        [NonSerialized] bool playing, paused;
+        [NonSerialized] bool playing;
         [NonSerialized] int emitted;
 
         [Serializable]
@@ -154,7 +138,6 @@ namespace UnityEngine
             readonly ParticleSystem ps;
             internal MainModule(ParticleSystem ps) { this.ps = ps; }
             public ParticleSystemSimulationSpace simulationSpace { get => ps.m_SimulationSpace; set => ps.m_SimulationSpace = value; }
-            public bool playOnAwake { get => ps.m_PlayOnAwake; set => ps.m_PlayOnAwake = value; }
             public float duration { get => ps.m_Duration; set => ps.m_Duration = value; }
             public bool loop { get => ps.m_Loop; set => ps.m_Loop = value; }
             public Color startColor { get => ps.m_StartColor; set => ps.m_StartColor = value; }
@@ -166,30 +149,24 @@ namespace UnityEngine
             internal EmissionModule(ParticleSystem ps) { this.ps = ps; }
             public bool enabled { get => ps.m_EmissionEnabled; set => ps.m_EmissionEnabled = value; }
             public MinMaxCurve rate { get => ps.m_Rate; set => ps.m_Rate = value; }
-            public MinMaxCurve rateOverTime { get => ps.m_Rate; set => ps.m_Rate = value; }
         }
 
         public MainModule main => new MainModule(this);
         public EmissionModule emission => new EmissionModule(this);
-        public bool isPlaying => playing && !paused;
-        public bool isPaused => paused;
-        public bool isStopped => !playing;
-        public int particleCount => emitted;
+        public bool isPlaying => playing;
 
         public void Play() => Play(true);
         public void Play(bool withChildren)
         {
-            playing = true; paused = false;
+            playing = true;
             if (withChildren) foreach (var c in Children()) c.Play(false);
         }
         public void Stop() => Stop(true);
         public void Stop(bool withChildren)
         {
-            playing = false; paused = false;
+            playing = false;
             if (withChildren) foreach (var c in Children()) c.Stop(false);
         }
-        public void Pause() { if (playing) paused = true; }
-        public void Clear() => emitted = 0;
         public void Emit(int count) => emitted += count;
 
         IEnumerable<ParticleSystem> Children()
@@ -236,7 +213,7 @@ namespace UnityEngine
     {
         [SerializeField] AudioClip m_Clip;
         [SerializeField] float m_Volume = 1f, m_Pitch = 1f;
-        [SerializeField] bool m_Mute, m_Loop, m_PlayOnAwake = true;
+        [SerializeField] bool m_Mute, m_Loop;
         [NonSerialized] bool playing;
         [NonSerialized] float m_Time;
 
@@ -247,7 +224,6 @@ namespace UnityEngine
         public float pitch { get => m_Pitch; set => m_Pitch = value; }
         public bool mute { get => m_Mute; set => m_Mute = value; }
         public bool loop { get => m_Loop; set => m_Loop = value; }
-        public bool playOnAwake { get => m_PlayOnAwake; set => m_PlayOnAwake = value; }
         public bool isPlaying => playing && enabled && gameObject.activeInHierarchy;
         public void Play() => playing = m_Clip != null;
         public void Stop() => playing = false;
@@ -256,13 +232,7 @@ namespace UnityEngine
         public void PlayOneShot(AudioClip clip, float volumeScale) { }
     }
 
-    public class Collider2D : Behaviour
-    {
-        [SerializeField] bool m_IsTrigger;
-        [SerializeField] Vector2 m_Offset;
-        public bool isTrigger { get => m_IsTrigger; set => m_IsTrigger = value; }
-        public Vector2 offset { get => m_Offset; set => m_Offset = value; }
-    }
+    public class Collider2D : Behaviour { }
 
     public sealed class BoxCollider2D : Collider2D
     {

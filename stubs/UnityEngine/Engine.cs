@@ -101,7 +101,7 @@ namespace UnityEngine
             foreach (var g in DontDestroyScene.roots.ToArray()) yield return g;
         }
 
-        internal static IEnumerable<Object> FindObjects(Type type, bool firstOnly)
+        internal static IEnumerable<Object> FindObjects(Type type)
         {
             foreach (var root in AllRoots())
                 foreach (var c in root.EnumerateComponentsInChildren(typeof(Component), false))
@@ -223,14 +223,6 @@ namespace UnityEngine
             return null;
         }
 
-        internal static bool CallMessage(MonoBehaviour mb, string name, object arg)
-        {
-            var m = FindMethod(mb.GetType(), name, arg);
-            if (m == null) return false;
-            Call(mb, m, arg);
-            return true;
-        }
-
         // ---- destruction ----
 
         internal static void ScheduleDestroy(Object obj, float delay)
@@ -256,7 +248,7 @@ namespace UnityEngine
                 case Component c:
                     if (c is MonoBehaviour mb) DestroyBehaviour(mb);
                     c.destroyed = true;
-                    c.gameObject.components.Remove(c);
+                    c.gameObject.components.RemoveAll(x => ReferenceEquals(x, c));
                     break;
                 default:
                     obj.destroyed = true;
@@ -354,7 +346,7 @@ namespace UnityEngine
                     if (co.stack.Count == 0) co.finished = true;
                     continue;
                 }
-                if (!co.Wait(top.Current)) return;
+                if (co.Wait(top.Current)) return;
             }
         }
 
@@ -386,6 +378,7 @@ namespace UnityEngine
             else
             {
                 double now = clock.Elapsed.TotalSeconds;
+                if (frameCount == 1) lastFrameSeconds = now - 1.0 / 60;
                 unscaledDeltaTime = (float)Math.Min(now - lastFrameSeconds, 0.3333);
                 lastFrameSeconds = now;
                 realtime = (float)now;

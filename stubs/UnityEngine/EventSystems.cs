@@ -35,18 +35,12 @@ namespace UnityEngine.EventSystems
     {
         public BaseEventData(EventSystem eventSystem) { currentInputModule = eventSystem; }
         internal EventSystem currentInputModule { get; }
-        public GameObject selectedObject { get; set; }
     }
 
     public class PointerEventData : BaseEventData
     {
-        public enum InputButton { Left, Right, Middle }
         public PointerEventData(EventSystem eventSystem) : base(eventSystem) { }
         public Vector2 position { get; set; }
         public Vector2 delta { get; set; }
-        public Vector2 pressPosition { get; set; }
-        public int pointerId { get; set; }
-        public int clickCount { get; set; }
-        public InputButton button { get; set; }
     }
 }

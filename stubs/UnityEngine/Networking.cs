@@ -41,23 +41,17 @@ namespace UnityEngine.Networking
     {
         public enum Result { InProgress, Success, ConnectionError, ProtocolError, DataProcessingError }
 
-        public const string kHttpVerbGET = "GET", kHttpVerbPOST = "POST", kHttpVerbPUT = "PUT", kHttpVerbDELETE = "DELETE", kHttpVerbHEAD = "HEAD";
         static readonly HttpClient client = new HttpClient(new SocketsHttpHandler { UseCookies = false }) { Timeout = Timeout.InfiniteTimeSpan };
 
         readonly Dictionary<string, string> headers = new Dictionary<string, string>();
         UnityWebRequestAsyncOperation operation;
         Task<(long code, byte[] body, string error, Result result)> task;
 
-        public UnityWebRequest() { }
         public UnityWebRequest(string url) { this.url = url; }
         public UnityWebRequest(string url, string method) { this.url = url; this.method = method; }
-        public UnityWebRequest(string url, string method, DownloadHandler downloadHandler, UploadHandler uploadHandler)
-        {
-            this.url = url; this.method = method; this.downloadHandler = downloadHandler; this.uploadHandler = uploadHandler;
-        }
 
         public string url { get; set; }
-        public string method { get; set; } = kHttpVerbGET;
+        public string method { get; set; } = "GET";
         public int timeout { get; set; }
         public DownloadHandler downloadHandler { get; set; }
         public UploadHandler uploadHandler { get; set; }
@@ -67,11 +61,8 @@ namespace UnityEngine.Networking
         public bool isDone { get; private set; }
         public bool isNetworkError => result == Result.ConnectionError;
         public bool isHttpError => result == Result.ProtocolError;
-        public bool disposeDownloadHandlerOnDispose { get; set; } = true;
-        public bool disposeUploadHandlerOnDispose { get; set; } = true;
 
         public void SetRequestHeader(string name, string value) => headers[name] = value;
-        public string GetRequestHeader(string name) => headers.TryGetValue(name, out var v) ? v : null;
 
         public UnityWebRequestAsyncOperation SendWebRequest()
         {
@@ -145,9 +136,6 @@ namespace UnityEngine.Networking
             operation.Complete();
         }
 
-        public static string EscapeURL(string s) => Uri.EscapeDataString(s ?? "").Replace("%20", "+");
-
-        public void Abort() { }
         public void Dispose() { }
     }
 }
@@ -169,19 +157,9 @@ namespace UnityEngine
 
         public override bool keepWaiting => !request.isDone;
         public bool isDone => request.isDone;
-        public string url => request.url;
         public string error => request.isDone ? request.error : null;
         public byte[] bytes => request.downloadHandler.data ?? new byte[0];
         public string text => request.downloadHandler.text ?? "";
-        public Texture2D texture
-        {
-            get
-            {
-                var t = new Texture2D(2, 2);
-                LoadImageIntoTexture(t);
-                return t;
-            }
-        }
         public void LoadImageIntoTexture(Texture2D texture) => texture.LoadImage(bytes);
         public void Dispose() => request.Dispose();
     }

@@ -4,15 +4,12 @@ using System.Collections.Generic;
 
 namespace UnityEngine
 {
-    public enum HideFlags { None = 0, HideInHierarchy = 1, HideInInspector = 2, DontSaveInEditor = 4, NotEditable = 8, DontSaveInBuild = 16, DontUnloadUnusedAsset = 32, DontSave = 52, HideAndDontSave = 61 }
-
     public class Object
     {
         static int nextId;
         [NonSerialized] internal readonly int instanceId = System.Threading.Interlocked.Increment(ref nextId);
         [NonSerialized] internal bool destroyed;
         [NonSerialized] string m_Name = "";
-        [NonSerialized] public HideFlags hideFlags;
 
         public virtual string name
         {
@@ -45,16 +42,16 @@ namespace UnityEngine
         public static T FindObjectOfType<T>() where T : Object => (T)FindObjectOfType(typeof(T));
         public static Object FindObjectOfType(Type type)
         {
-            foreach (var o in Engine.FindObjects(type, true)) return o;
+            foreach (var o in Engine.FindObjects(type)) return o;
             return null;
         }
         public static T[] FindObjectsOfType<T>() where T : Object
         {
             var list = new List<T>();
-            foreach (var o in Engine.FindObjects(typeof(T), false)) list.Add((T)o);
+            foreach (var o in Engine.FindObjects(typeof(T))) list.Add((T)o);
             return list.ToArray();
         }
-        public static Object[] FindObjectsOfType(Type type) => new List<Object>(Engine.FindObjects(type, false)).ToArray();
+        public static Object[] FindObjectsOfType(Type type) => new List<Object>(Engine.FindObjects(type)).ToArray();
 
         public static Object Instantiate(Object original) => Cloner.Instantiate(original, null, false, null, null);
         public static Object Instantiate(Object original, Transform parent) => Cloner.Instantiate(original, parent, false, null, null);

@@ -192,7 +192,6 @@ namespace UnityEngine
 
         static string Text(object message) => message?.ToString() ?? "Null";
 
-        public static bool isDebugBuild => false;
         public static void Log(object message) => Write(LogType.Log, Text(message));
         public static void Log(object message, Object context) => Write(LogType.Log, Text(message));
         public static void LogFormat(string format, params object[] args) => Write(LogType.Log, string.Format(format, args));

@@ -314,6 +314,7 @@ namespace UnityEngine
                 }
                 if (Serial.IsList(type)) return value ?? Activator.CreateInstance(type);
                 if (typeof(Events.UnityEventBase).IsAssignableFrom(type)) return value ?? Serial.New(type);
+                if (type == typeof(AnimationCurve)) return value ?? AnimationCurve.Linear(0f, 0f, 1f, 1f);
                 if (Serial.IsPlainSerializable(type) && nest < 5)
                 {
                     value = value ?? Serial.New(type);

@@ -60,8 +60,8 @@ namespace UnityEngine
 
         internal void Detach()
         {
-            if (m_Parent != null) m_Parent.children.Remove(this);
-            else gameObject.scene?.roots.Remove(gameObject);
+            if (m_Parent != null) m_Parent.children.RemoveAll(t => ReferenceEquals(t, this));
+            else gameObject.scene?.roots.RemoveAll(g => ReferenceEquals(g, gameObject));
             m_Parent = null;
         }
 
@@ -202,11 +202,6 @@ namespace UnityEngine
             get => (Vector2)m_LocalPosition - AnchorReference;
             set { var r = AnchorReference; m_LocalPosition = new Vector3(value.x + r.x, value.y + r.y, m_LocalPosition.z); }
         }
-        public Vector3 anchoredPosition3D
-        {
-            get { Vector2 a = anchoredPosition; return new Vector3(a.x, a.y, m_LocalPosition.z); }
-            set { anchoredPosition = value; m_LocalPosition.z = value.z; }
-        }
         public Vector2 anchorMin { get => m_AnchorMin; set => Keep(() => m_AnchorMin = value); }
         public Vector2 anchorMax { get => m_AnchorMax; set => Keep(() => m_AnchorMax = value); }
         public Vector2 pivot { get => m_Pivot; set => Keep(() => m_Pivot = value); }
@@ -251,7 +246,7 @@ namespace UnityEngine
             sizeDelta = sd;
         }
 
-        public void GetLocalCorners(Vector3[] corners)
+        void GetLocalCorners(Vector3[] corners)
         {
             Rect r = rect;
             corners[0] = new Vector3(r.xMin, r.yMin);

@@ -128,9 +128,9 @@ namespace UnityEngine.UI
         [SerializeField] Material m_Material;
         [SerializeField] bool m_RaycastTarget = true;
 
-        public static Material defaultGraphicMaterial => s_DefaultMaterial ?? (s_DefaultMaterial = new Material { name = "Default UI Material" });
+        static Material DefaultGraphicMaterial => s_DefaultMaterial ?? (s_DefaultMaterial = new Material { name = "Default UI Material" });
         public virtual Color color { get => m_Color; set => m_Color = value; }
-        public virtual Material defaultMaterial => defaultGraphicMaterial;
+        public virtual Material defaultMaterial => DefaultGraphicMaterial;
         public virtual Material material { get => m_Material != null ? m_Material : defaultMaterial; set => m_Material = value; }
         public virtual bool raycastTarget { get => m_RaycastTarget; set => m_RaycastTarget = value; }
         public RectTransform rectTransform => (RectTransform)transform;
@@ -143,41 +143,27 @@ namespace UnityEngine.UI
             if (!useAlpha) targetColor.a = m_Color.a;
             color = targetColor;
         }
-        public virtual void SetAllDirty() { }
-        public virtual void SetVerticesDirty() { }
-        public virtual void SetLayoutDirty() { }
-        public virtual void SetMaterialDirty() { }
     }
 
     public abstract class MaskableGraphic : Graphic
     {
-        [SerializeField] bool m_Maskable = true;
-        public bool maskable { get => m_Maskable; set => m_Maskable = value; }
     }
 
     public class Image : MaskableGraphic, ILayoutElement
     {
         public enum Type { Simple, Sliced, Tiled, Filled }
-        public enum FillMethod { Horizontal, Vertical, Radial90, Radial180, Radial360 }
 
         [SerializeField] Sprite m_Sprite;
         [NonSerialized] Sprite m_OverrideSprite;
         [SerializeField] Type m_Type;
-        [SerializeField] FillMethod m_FillMethod = FillMethod.Radial360;
         [SerializeField] float m_FillAmount = 1f;
-        [SerializeField] bool m_FillClockwise = true;
-        [SerializeField] int m_FillOrigin;
         [SerializeField] bool m_PreserveAspect;
 
         public Sprite sprite { get => m_Sprite; set => m_Sprite = value; }
         public Sprite overrideSprite { get => m_OverrideSprite != null ? m_OverrideSprite : m_Sprite; set => m_OverrideSprite = value; }
         public Type type { get => m_Type; set => m_Type = value; }
-        public FillMethod fillMethod { get => m_FillMethod; set => m_FillMethod = value; }
         public float fillAmount { get => m_FillAmount; set => m_FillAmount = Mathf.Clamp01(value); }
-        public bool fillClockwise { get => m_FillClockwise; set => m_FillClockwise = value; }
-        public int fillOrigin { get => m_FillOrigin; set => m_FillOrigin = value; }
         public bool preserveAspect { get => m_PreserveAspect; set => m_PreserveAspect = value; }
-        public Texture mainTexture => overrideSprite != null ? overrideSprite.texture : null;
         public void SetNativeSize()
         {
             if (overrideSprite != null) rectTransform.sizeDelta = overrideSprite.rect.size;
@@ -207,7 +193,6 @@ namespace UnityEngine.UI
         [SerializeField] int m_MinSize = 10, m_MaxSize = 40;
         [SerializeField] HorizontalWrapMode m_HorizontalOverflow;
         [SerializeField] VerticalWrapMode m_VerticalOverflow;
-        [NonSerialized] TextGenerator m_Generator;
 
         public virtual string text
         {
@@ -217,8 +202,6 @@ namespace UnityEngine.UI
                 value = value ?? "";
                 if (m_Text == value) return;
                 m_Text = value;
-                SetVerticesDirty();
-                SetLayoutDirty();
             }
         }
         public Font font { get => m_Font; set => m_Font = value; }
@@ -232,7 +215,6 @@ namespace UnityEngine.UI
         public int resizeTextMaxSize { get => m_MaxSize; set => m_MaxSize = value; }
         public HorizontalWrapMode horizontalOverflow { get => m_HorizontalOverflow; set => m_HorizontalOverflow = value; }
         public VerticalWrapMode verticalOverflow { get => m_VerticalOverflow; set => m_VerticalOverflow = value; }
-        public TextGenerator cachedTextGenerator => m_Generator ?? (m_Generator = new TextGenerator());
 
         public TextGenerationSettings GetGenerationSettings(Vector2 extents) => new TextGenerationSettings
         {
@@ -252,14 +234,6 @@ namespace UnityEngine.UI
         public virtual int layoutPriority => 0;
         public virtual void CalculateLayoutInputHorizontal() { }
         public virtual void CalculateLayoutInputVertical() { }
-    }
-
-    public class RawImage : MaskableGraphic
-    {
-        [SerializeField] Texture m_Texture;
-        [SerializeField] Rect m_UVRect = new Rect(0f, 0f, 1f, 1f);
-        public Texture texture { get => m_Texture; set => m_Texture = value; }
-        public Rect uvRect { get => m_UVRect; set => m_UVRect = value; }
     }
 
     public class Selectable : UIBehaviour
@@ -284,7 +258,6 @@ namespace UnityEngine.UI
                 var g = t.GetComponent<CanvasGroup>();
                 if (g == null || !g.enabled) continue;
                 if (!g.interactable) return false;
-                if (g.ignoreParentGroups) break;
             }
             return true;
         }
@@ -305,21 +278,13 @@ namespace UnityEngine.UI
         public ButtonClickedEvent onClick { get => m_OnClick; set => m_OnClick = value; }
     }
 
-    public class ToggleGroup : UIBehaviour
-    {
-        [SerializeField] bool m_AllowSwitchOff;
-        public bool allowSwitchOff { get => m_AllowSwitchOff; set => m_AllowSwitchOff = value; }
-    }
-
     public class Toggle : Selectable
     {
         [Serializable] public class ToggleEvent : UnityEvent<bool> { }
 
         [SerializeField] bool m_IsOn;
-        [SerializeField] ToggleGroup m_Group;
         public ToggleEvent onValueChanged = new ToggleEvent();
 
-        public ToggleGroup group { get => m_Group; set => m_Group = value; }
         public bool isOn
         {
             get => m_IsOn;
@@ -327,20 +292,15 @@ namespace UnityEngine.UI
             {
                 if (m_IsOn == value) return;
                 m_IsOn = value;
-                if (value && m_Group != null)
-                    foreach (var other in m_Group.transform.root.GetComponentsInChildren<Toggle>(true))
-                        if (other != this && other.m_Group == m_Group && other.m_IsOn) other.isOn = false;
                 onValueChanged.Invoke(value);
             }
         }
-        public void SetIsOnWithoutNotify(bool value) => m_IsOn = value;
     }
 
     public class InputField : Selectable
     {
         public enum ContentType { Standard, Autocorrected, IntegerNumber, DecimalNumber, Alphanumeric, Name, EmailAddress, Password, Pin, Custom }
         public enum LineType { SingleLine, MultiLineSubmit, MultiLineNewline }
-        public enum InputType { Standard, AutoCorrect, Password }
         [Serializable] public class SubmitEvent : UnityEvent<string> { }
         [Serializable] public class OnChangeEvent : UnityEvent<string> { }
 
@@ -351,11 +311,9 @@ namespace UnityEngine.UI
         [SerializeField] TouchScreenKeyboardType m_KeyboardType;
         [SerializeField] Text m_TextComponent;
         [SerializeField] Graphic m_Placeholder;
-        [SerializeField] bool m_ReadOnly;
         [SerializeField] SubmitEvent m_OnEndEdit = new SubmitEvent();
         [SerializeField] SubmitEvent m_OnSubmit = new SubmitEvent();
         [SerializeField] OnChangeEvent m_OnValueChanged = new OnChangeEvent();
-        [NonSerialized] bool focused;
 
         public string text
         {
@@ -371,30 +329,20 @@ namespace UnityEngine.UI
                 m_OnValueChanged.Invoke(value);
             }
         }
-        public void SetTextWithoutNotify(string value) => m_Text = value ?? "";
         public int characterLimit { get => m_CharacterLimit; set { m_CharacterLimit = Math.Max(0, value); text = m_Text; } }
         public ContentType contentType { get => m_ContentType; set => m_ContentType = value; }
         public LineType lineType { get => m_LineType; set => m_LineType = value; }
         public TouchScreenKeyboardType keyboardType { get => m_KeyboardType; set => m_KeyboardType = value; }
         public Text textComponent { get => m_TextComponent; set => m_TextComponent = value; }
         public Graphic placeholder { get => m_Placeholder; set => m_Placeholder = value; }
-        public bool readOnly { get => m_ReadOnly; set => m_ReadOnly = value; }
-        public bool multiLine => m_LineType != LineType.SingleLine;
-        public bool isFocused => focused;
         public SubmitEvent onEndEdit { get => m_OnEndEdit; set => m_OnEndEdit = value; }
         public SubmitEvent onSubmit { get => m_OnSubmit; set => m_OnSubmit = value; }
         public OnChangeEvent onValueChanged { get => m_OnValueChanged; set => m_OnValueChanged = value; }
 
-        public void ActivateInputField() => focused = true;
-        public void DeactivateInputField() => focused = false;
-        public override void Select() { base.Select(); focused = true; }
-
         // The user typed the whole text and pressed Done.
         internal void Type(string value)
         {
-            focused = true;
             text = value;
-            focused = false;
             m_OnSubmit.Invoke(m_Text);
             m_OnEndEdit.Invoke(m_Text);
         }
@@ -402,23 +350,13 @@ namespace UnityEngine.UI
 
     public class ScrollRect : UIBehaviour
     {
-        public enum MovementType { Unrestricted, Elastic, Clamped }
         [Serializable] public class ScrollRectEvent : UnityEvent<Vector2> { }
 
         [SerializeField] RectTransform m_Content;
-        [SerializeField] RectTransform m_Viewport;
-        [SerializeField] bool m_Horizontal = true, m_Vertical = true;
-        [SerializeField] MovementType m_MovementType = MovementType.Elastic;
         [SerializeField] Vector2 m_NormalizedPosition = new Vector2(0f, 1f);
         [SerializeField] ScrollRectEvent m_OnValueChanged = new ScrollRectEvent();
-        [NonSerialized] Vector2 m_Velocity;
 
         public RectTransform content { get => m_Content; set => m_Content = value; }
-        public RectTransform viewport { get => m_Viewport; set => m_Viewport = value; }
-        public bool horizontal { get => m_Horizontal; set => m_Horizontal = value; }
-        public bool vertical { get => m_Vertical; set => m_Vertical = value; }
-        public MovementType movementType { get => m_MovementType; set => m_MovementType = value; }
-        public Vector2 velocity { get => m_Velocity; set => m_Velocity = value; }
         public ScrollRectEvent onValueChanged { get => m_OnValueChanged; set => m_OnValueChanged = value; }
         public Vector2 normalizedPosition
         {
@@ -432,7 +370,6 @@ namespace UnityEngine.UI
         }
         public float horizontalNormalizedPosition { get => m_NormalizedPosition.x; set => normalizedPosition = new Vector2(value, m_NormalizedPosition.y); }
         public float verticalNormalizedPosition { get => m_NormalizedPosition.y; set => normalizedPosition = new Vector2(m_NormalizedPosition.x, value); }
-        public void StopMovement() => m_Velocity = Vector2.zero;
     }
 
     public class LayoutElement : UIBehaviour, ILayoutElement
@@ -453,29 +390,18 @@ namespace UnityEngine.UI
         public virtual void CalculateLayoutInputVertical() { }
     }
 
-    public class Mask : UIBehaviour
-    {
-        [SerializeField] bool m_ShowMaskGraphic = true;
-        public bool showMaskGraphic { get => m_ShowMaskGraphic; set => m_ShowMaskGraphic = value; }
-    }
+    public class Mask : UIBehaviour { }
 
     public abstract class BaseMeshEffect : UIBehaviour { }
 
     public class Shadow : BaseMeshEffect
     {
         [SerializeField] Color m_EffectColor = new Color(0f, 0f, 0f, 0.5f);
-        [SerializeField] Vector2 m_EffectDistance = new Vector2(1f, -1f);
-        [SerializeField] bool m_UseGraphicAlpha = true;
         public Color effectColor { get => m_EffectColor; set => m_EffectColor = value; }
-        public Vector2 effectDistance { get => m_EffectDistance; set => m_EffectDistance = value; }
-        public bool useGraphicAlpha { get => m_UseGraphicAlpha; set => m_UseGraphicAlpha = value; }
     }
-
-    public class Outline : Shadow { }
 
     public static class LayoutRebuilder
     {
         public static void ForceRebuildLayoutImmediate(RectTransform layoutRoot) { }
-        public static void MarkLayoutForRebuild(RectTransform rect) { }
     }
 }

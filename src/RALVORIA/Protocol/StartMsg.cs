@@ -1,5 +1,5 @@
 using Newtonsoft.Json;
-namespace RALVORIA.Protocol
+namespace GCS.Protocol
 {
 	public class StartMsg : BaseMsg
 	{
