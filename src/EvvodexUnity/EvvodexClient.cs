@@ -114,11 +114,13 @@ namespace EvvodexUnity
                 (string)error?["message"] ?? ApiException.UnknownError.Message);
         }
 
+        /// <summary>
+        /// Stops the push socket; the next InitializeAsync sets the client up again
+        /// </summary>
         public void Dispose()
         {
             EventPush?.Dispose();
-            if (instance == this)
-                instance = null;
+            initializeTask = null;
         }
     }
 }

@@ -107,6 +107,7 @@ namespace UnityEngine
     public enum ParticleSystemSimulationSpace { Local, World, Custom }
     public enum ParticleSystemCurveMode { Constant, Curve, TwoCurves, TwoConstants }
 
+    [RequireComponent(typeof(ParticleSystemRenderer))]
     public sealed class ParticleSystem : Component
     {
         [SerializeField] ParticleSystemSimulationSpace m_SimulationSpace;

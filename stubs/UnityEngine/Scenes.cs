@@ -280,7 +280,7 @@ namespace UnityEngine
 
             static string PathOf(GameObject go) => go.transform.parent == null ? go.name : PathOf(go.transform.parent.gameObject) + "/" + go.name;
 
-            void FillFields(object target, GameObject owner, int depth, int nest)
+            void FillFields(object target, GameObject owner, int depth, int nest, string prefix = "")
             {
                 foreach (var f in Serial.Fields(target.GetType()))
                 {
@@ -288,7 +288,7 @@ namespace UnityEngine
                     bool template = f.Name.EndsWith("Prefab", StringComparison.OrdinalIgnoreCase) || templates.Contains((target, f.Name));
                     int? length = lengths.TryGetValue((target, f.Name), out var n) ? n : (int?)null;
                     var value = f.GetValue(target);
-                    var filled = Fill(value, f.FieldType, f.Name, owner, template, length, depth, nest);
+                    var filled = Fill(value, f.FieldType, prefix + f.Name, owner, template, length, depth, nest);
                     if (!ReferenceEquals(value, filled) || f.FieldType.IsValueType) f.SetValue(target, filled);
                 }
             }
@@ -318,7 +318,7 @@ namespace UnityEngine
                 if (Serial.IsPlainSerializable(type) && nest < 5)
                 {
                     value = value ?? Serial.New(type);
-                    FillFields(value, owner, depth, nest + 1);
+                    FillFields(value, owner, depth, nest + 1, name + ".");
                 }
                 return value;
             }
