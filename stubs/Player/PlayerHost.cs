@@ -65,6 +65,7 @@ namespace Player
         /// <summary>Runs one command line and returns what it prints (lines joined by '\n', no trailing newline).</summary>
         public string Execute(string commandLine)
         {
+            Host.MakeCurrent();
             string line = (commandLine ?? "").Trim();
             if (line.Length == 0) return "";
             int sp = IndexOfSpace(line);

@@ -362,13 +362,19 @@ namespace UnityEngine
 
         // ---- the frame ----
 
+        /// <summary>
+        /// Makes the calling thread this engine's main thread, with its SynchronizationContext
+        /// (several engines, each in its own load context, may take turns on one thread)
+        /// </summary>
+        internal static void MakeCurrent()
+        {
+            MainThread = Thread.CurrentThread;
+            SynchronizationContext.SetSynchronizationContext(Context);
+        }
+
         internal static void Frame()
         {
-            if (Thread.CurrentThread != MainThread)
-            {
-                MainThread = Thread.CurrentThread;
-                SynchronizationContext.SetSynchronizationContext(Context);
-            }
+            MakeCurrent();
             frameCount++;
             if (fixedStep > 0f)
             {

@@ -36,6 +36,7 @@ namespace UnityEngine.StandIn
         }
 
         public static void Frame() => Engine.Frame();
+        public static void MakeCurrent() => Engine.MakeCurrent();
         public static void RunFrames(int n)
         {
             for (int i = 0; i < n; i++) Engine.Frame();

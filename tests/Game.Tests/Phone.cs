@@ -56,7 +56,25 @@ public sealed class Phone : IDisposable
 
     public string Screen() => Do("show");
 
-    public bool WaitFor(string text, float seconds = 60) => host.WaitForText(text, seconds);
+    /// <summary>
+    /// Runs frames until a text on the screen contains the text, for at most that many seconds
+    /// of real time, so that answers of the server have time to come
+    /// </summary>
+    public bool WaitFor(string text, float seconds = 30) => Until(() => ((System.Collections.IEnumerable)host.Texts()).Cast<string>().Any(x => x.Contains(text)), seconds);
+
+    public bool Until(Func<bool> condition, float seconds = 30)
+    {
+        var clock = System.Diagnostics.Stopwatch.StartNew();
+        while (clock.Elapsed.TotalSeconds < seconds)
+        {
+            Type("UnityEngine.StandIn.Host").GetMethod("MakeCurrent").Invoke(null, null);
+            if (condition())
+                return true;
+            Frame();
+            System.Threading.Thread.Sleep(1);
+        }
+        return false;
+    }
 
     public void Wait(float seconds) => Do("wait " + seconds.ToString(System.Globalization.CultureInfo.InvariantCulture));
 
@@ -103,4 +121,16 @@ public sealed class Phone : IDisposable
             Do("quit");
         context.Unload();
     }
+}
+
+/// <summary>
+/// The server stand-in with a fresh state, on the ports of the game's configuration
+/// </summary>
+public sealed class TestServer : IDisposable
+{
+    public readonly Microsoft.AspNetCore.Builder.WebApplication App = Server.ServerApp.Start();
+
+    public Server.ServerState State => (Server.ServerState)App.Services.GetService(typeof(Server.ServerState));
+
+    public void Dispose() => App.StopAsync().GetAwaiter().GetResult();
 }
