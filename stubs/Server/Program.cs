@@ -68,7 +68,8 @@ namespace Server
 
         static string ProjectRoot()
         {
-            foreach (var start in new[] { AppContext.BaseDirectory, Directory.GetCurrentDirectory() })
+            var starts = new[] { Environment.GetEnvironmentVariable("PLAYER_PROJECT_ROOT"), AppContext.BaseDirectory, Directory.GetCurrentDirectory() };
+            foreach (var start in starts.Where(x => !string.IsNullOrEmpty(x)))
                 for (var dir = new DirectoryInfo(start); dir != null; dir = dir.Parent)
                     if (File.Exists(Path.Combine(dir.FullName, "src", "Resources", "EvvodexConfig.json")))
                         return dir.FullName;

@@ -7,15 +7,6 @@ using Xunit;
 // buttons through `call`, the die's and the pieces' touches through GameController.
 public class OfflineGameTests
 {
-    static Phone Offline(string dataDir = null)
-    {
-        var phone = new Phone(dataDir);
-        Assert.True(phone.WaitFor("V 1.0.0"));
-        phone.Do("call Initializer.GoOfflineOnly");
-        Assert.True(phone.WaitFor("Player2"));
-        return phone;
-    }
-
     static dynamic Logic(Phone phone) => phone.Get("GameController", "_instance", "gameLogic");
 
     /// <summary>
@@ -64,7 +55,7 @@ public class OfflineGameTests
     [Fact]
     public void TheOfflineButtonOpensOnlyTheOfflinePageWhoseBackReloads()
     {
-        using var phone = Offline();
+        using var phone = Phone.Offline();
         var screen = phone.Screen();
         Assert.Contains("Menu/Offline/Back [button]", screen);
         Assert.DoesNotContain("Menu/Main", screen);
@@ -77,7 +68,7 @@ public class OfflineGameTests
     [Fact]
     public void AGameAgainstTheComputerIsPlayedToItsWinnerAndBackToTheMenu()
     {
-        using var phone = Offline();
+        using var phone = Phone.Offline();
         phone.Do("call Menu.playOffline 2 true");
         Assert.True(phone.WaitFor("Bot 1"));
 
@@ -94,7 +85,7 @@ public class OfflineGameTests
     [Fact]
     public void ThreePlayersSitAtTheFirstThreeSeats()
     {
-        using var phone = Offline();
+        using var phone = Phone.Offline();
         phone.Do("call Menu.playOffline 3 true");
         Assert.True(phone.WaitFor("Bot 2"));
         var screen = phone.Screen();
@@ -106,7 +97,7 @@ public class OfflineGameTests
     [Fact]
     public void OnOnePhoneEveryPlayerWaitsForTheTouchAndTheGameEnds()
     {
-        using var phone = Offline();
+        using var phone = Phone.Offline();
         phone.Do("call Menu.playOffline 2 false");
         Assert.True(phone.WaitFor("Roll"));
 
@@ -122,7 +113,7 @@ public class OfflineGameTests
     [Fact]
     public void TheComputerPlaysItsTurnByItself()
     {
-        using var phone = Offline();
+        using var phone = Phone.Offline();
         phone.Do("call Menu.playOffline 2 true");
         Assert.True(phone.WaitFor("Roll"));
 
@@ -137,7 +128,7 @@ public class OfflineGameTests
     [Fact]
     public void LeavingAGameGoesBackBeforeTheEnd()
     {
-        using var phone = Offline();
+        using var phone = Phone.Offline();
         phone.Do("call Menu.playOffline 4 true");
         Assert.True(phone.WaitFor("Roll"));
 
@@ -148,7 +139,7 @@ public class OfflineGameTests
     [Fact]
     public void InGameTipsTurnOffAndStayOff()
     {
-        using var phone = Offline();
+        using var phone = Phone.Offline();
         phone.Do("call Menu.playOffline 2 false");
         Assert.True(phone.WaitFor("Roll"));
 

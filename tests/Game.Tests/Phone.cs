@@ -46,6 +46,18 @@ public sealed class Phone : IDisposable
     /// <summary>
     /// Runs a command of the Player; a command the Player could not carry out fails the test
     /// </summary>
+    /// <summary>
+    /// A new phone on its offline page: the start screen's offline button, without the server
+    /// </summary>
+    public static Phone Offline()
+    {
+        var phone = new Phone();
+        Assert.True(phone.WaitFor("V 1.0.0"));
+        phone.Do("call Initializer.GoOfflineOnly");
+        Assert.True(phone.WaitFor("Player2"));
+        return phone;
+    }
+
     public string Do(string command)
     {
         string output = host.Execute(command);

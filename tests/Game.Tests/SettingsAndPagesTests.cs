@@ -5,20 +5,11 @@ using Xunit;
 // offline page as a player without the server reaches them.
 public class SettingsAndPagesTests
 {
-    static Phone Offline(string dataDir = null)
-    {
-        var phone = new Phone(dataDir);
-        Assert.True(phone.WaitFor("V 1.0.0"));
-        phone.Do("call Initializer.GoOfflineOnly");
-        Assert.True(phone.WaitFor("Player2"));
-        return phone;
-    }
-
     [Fact]
     public void SettingsAreKeptAcrossARestart()
     {
         string dataDir;
-        using (var phone = Offline())
+        using (var phone = Phone.Offline())
         {
             dataDir = phone.DataDir;
             phone.Do("call Menu.pushMenu Menu/Settings");
@@ -55,7 +46,7 @@ public class SettingsAndPagesTests
     [Fact]
     public void ClosingTheSettingsUndoesTheLanguage()
     {
-        using var phone = Offline();
+        using var phone = Phone.Offline();
         phone.Do("call Menu.pushMenu Menu/Settings");
         phone.Do("call SettingsMenu.toggleLanguage");
         phone.Do("call SettingsMenu.close");
@@ -65,7 +56,7 @@ public class SettingsAndPagesTests
     [Fact]
     public void TheTutorialPagesGoForwardAndBack()
     {
-        using var phone = Offline();
+        using var phone = Phone.Offline();
         phone.Do("call Menu.showTutorial");
         var screen = phone.Screen();
         Assert.Contains("Menu/Tutorial/PrevButton [button disabled]", screen);
@@ -88,7 +79,7 @@ public class SettingsAndPagesTests
     [Fact]
     public void TheAboutLinksAndTheSupportMailOpenTheirUrls()
     {
-        using var phone = Offline();
+        using var phone = Phone.Offline();
         phone.Do("call Menu.pushMenu Menu/About");
         phone.Do("call About.website");
         Assert.Equal("http://examplestudio.example", phone.OpenedUrl);
