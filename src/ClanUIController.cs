@@ -1143,8 +1143,8 @@ public class ClanUIController : MonoBehaviour
 	    }
 
 	    // The next ticket is due clanGenTicket minutes after last_ticket. If that time has passed,
-	    // a claim is sent and the bar is rebuilt whatever the result. Otherwise a countdown
-	    // starts.
+	    // a claim is sent and the bar is rebuilt whatever the result (a refused claim counts the
+	    // next ticket from now). Otherwise a countdown starts.
 	    if (APIConnector.UserProfile.instance.tickets < APIConnector.Catalog.instance.maxclanTicket) {
 		    var NextTicketDateTime = APIConnector.UserProfile.instance.last_ticket.AddMinutes(
 			    APIConnector.Catalog.instance.clanTicketGenInMinutes
@@ -1158,6 +1158,7 @@ public class ClanUIController : MonoBehaviour
 					    SetTicketBar();
 				    } else {
 					    Debug.Log("Error claiming tickets" + exception?.Message);
+					    APIConnector.UserProfile.instance.last_ticket = EvvodexClient.Utc;
 					    SetTicketBar();
 				    }
 			    });
@@ -1694,8 +1695,8 @@ public class ClanUIController : MonoBehaviour
             var size = rectTransform.sizeDelta;
             rectTransform.sizeDelta = new Vector2(size.x, 100);
             Containers[i].SetActive(false);
-            Tabs[i].GetComponentInChildren<ColorSetter>().color = ColorPallete.UITextDisable;
-            Tabs[i].GetComponentInChildren<ColorSetter>().Refresh();
+            Tabs[i].GetComponentInChildren<ColorSetter>(true).color = ColorPallete.UITextDisable;
+            Tabs[i].GetComponentInChildren<ColorSetter>(true).Refresh();
         }
 
         Tabs[tabIndex].color = Color.white;

@@ -1,9 +1,9 @@
 /*
  * A shop tile for one piece decoration (a shape, sigil or gem, in normal or clan form) with a
  * price. It shows a price tag until the item is owned, loads its sprite on demand and unloads it
- * when disabled. Buying goes through a yes/no dialog: BuyItem awaits the server purchase, animates
- * the coin counter down, deducts and saves the coins locally only in that animation's final
- * action, and then calls buyDone.
+ * when disabled. Buying goes through a yes/no dialog: BuyItem awaits the server purchase, which
+ * deducts the coins locally (a clan item's only in the counter animation's final action), animates
+ * the coin counter down, and then calls buyDone.
  */
 using APIConnector;
 using System.Threading.Tasks;
@@ -51,13 +51,11 @@ public class CustomizeItem : MonoBehaviour {
 
     async Task UnlockedSetter() {
         if (!isClanItem) {
-            // Refreshes the tile before the server call. The coin deduction below happens only
-            // when the counter animation finishes.
+            // Refreshes the tile before the server call, which deducts the coins.
             Unlocked = true;
             Menu.Instance.shopManager.assignIfApplicable();
             await ApiConnector.Instance.BuyPiecePart(itemType, itemId);
-            Menu.Instance.shopManager.currency.AnimateChange(UserProfile.instance.coins, UserProfile.instance.coins - price, () => {
-                UserProfile.instance.coins -= price;
+            Menu.Instance.shopManager.currency.AnimateChange(UserProfile.instance.coins + price, UserProfile.instance.coins, () => {
                 UserProfile.instance.Save();
             });
             updateUI();

@@ -124,7 +124,8 @@ public class ScoreGameController : MonoBehaviour
         Localize.Get(reason + "{0} ", amount);
 
 
-        ScoreHistory[team][reason]++;
+        ScoreHistory[team].TryGetValue(reason, out var count);
+        ScoreHistory[team][reason] = count + 1;
 
         if (Scores.Max() <= Scores[team] + amount)
             SetCrown(team);

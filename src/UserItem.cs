@@ -185,6 +185,7 @@ public class UserItem : MonoBehaviour
     }
     public void openInfoDialog()
     {
+        Instantiate(infoDialogPrefab, Menu.Instance.transform, false).GetComponent<InfoDialog>().SetInfoDialog(this);
     }
 
     public void switchToEditMode(bool editMode)

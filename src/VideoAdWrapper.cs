@@ -16,11 +16,15 @@ public static class VideoAdWrapper
 
     public static void Init()
     {
-        if (handlers != null && handlers.All(x => x.Value != null))
+        var providers = Catalog.instance.videoAdProviders.Distinct().ToList();
+        if (handlers != null && handlers.All(x => x.Value != null) && handlers.Select(x => x.Key).SequenceEqual(providers))
             return;
 
+        if (handlers != null)
+            foreach (var old in handlers.Where(x => x.Value != null))
+                UnityEngine.Object.Destroy(old.Value.gameObject);
         handlers = new List<KeyValuePair<VideoAdProvider, BaseVideoAdHandler>>();
-        foreach (var provider in Catalog.instance.videoAdProviders.Distinct())
+        foreach (var provider in providers)
         {
             var handler = create(provider);
             handler.Init();

@@ -215,6 +215,19 @@ namespace APIConnector
             Destroy(gameObject);
         }
 
+        /// <summary>
+        /// Follows the latency of the room's socket; listeners of Ping hear each change
+        /// </summary>
+        protected virtual void Update()
+        {
+            var client = (this as DradaFen.GCSNetworkHandler)?.Client;
+            if (client != null && client.LatencyMs != latencyMs)
+            {
+                latencyMs = client.LatencyMs;
+                invokeListener(GameEvent.Ping, BaseEventParams.Empty);
+            }
+        }
+
         protected virtual void OnDestroy()
         {
             if (instance == this)

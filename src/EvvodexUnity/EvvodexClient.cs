@@ -32,6 +32,11 @@ namespace EvvodexUnity
         public Notices Notices { get; private set; }
         public PrivelixGameCenter gameCenter;
 
+        /// <summary>
+        /// The login is how a token is got, so it is sent without one
+        /// </summary>
+        private const string loginEndpoint = "/core/auth/login";
+
         private readonly HttpClient httpClient = new HttpClient();
         private Task initializeTask;
 
@@ -71,7 +76,7 @@ namespace EvvodexUnity
         private async Task<T> callApi<T>(HttpMethod method, string endpoint, object body, bool retry)
         {
             var url = Config.Instance.GetApiUrl().TrimEnd('/') + "/" + endpoint.TrimStart('/');
-            var token = await Authentication.GetTokenAsync();
+            var token = endpoint == loginEndpoint ? null : await Authentication.GetTokenAsync();
             var bodyStr = body == null ? null : JsonConvert.SerializeObject(body);
 
             HttpResponseMessage response;

@@ -1216,6 +1216,22 @@ namespace NDradaFen
             return remoteSettings[key] ?? defaultValue;
         }
 
+        public override async void CheckForcedServerMessage (Action<ApiException> onResult)
+        {
+            try
+            {
+                var popups = await Client.Notices.GetPopUpsAsync ();
+                ForcedServerMessage = popups.Select (x => x.GetMessage (Localize.CurrentLanguage.ToString ()))
+                    .FirstOrDefault (x => !string.IsNullOrEmpty (x));
+                onResult (null);
+            }
+            catch (ApiException e)
+            {
+                ForcedServerMessage = null;
+                onResult (e);
+            }
+        }
+
         public override void OnMenuLoaded ()
         {
             base.OnMenuLoaded ();

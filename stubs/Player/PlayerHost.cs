@@ -16,7 +16,7 @@ namespace Player
 {
     /// <summary>
     /// One running game and its console commands: show, click PATH, type PATH TEXT, type keyboard TEXT,
-    /// call TYPE.METHOD [ARG…], key NAME, pause, resume, wait SECONDS, quit.
+    /// call [PATH/]TYPE.METHOD [ARG…], key NAME, pause, resume, wait SECONDS, quit.
     /// A PATH is the '/'-separated object names from a root (the loaded scene's roots, then the DontDestroyOnLoad
     /// roots); the second and later siblings with the same name are "Name#2", "Name#3", ….
     /// Quoting: "..." (with \" \\ \n \t inside) may wrap a PATH or a TEXT. `click` takes the rest of the line as PATH;
@@ -177,13 +177,20 @@ namespace Player
             var tokens = Tokenize(rest);
             if (tokens.Count == 0) throw new CommandError("call needs TYPE.METHOD");
             string target = tokens[0].text;
+            // PATH/TYPE.METHOD: the component on that object (one item of a list) instead of the first active one
+            int slash = target.LastIndexOf('/');
+            string onPath = slash < 0 ? null : target.Substring(0, slash);
+            target = target.Substring(slash + 1);
             int dot = target.LastIndexOf('.');
             if (dot <= 0 || dot == target.Length - 1) throw new CommandError($"'{target}' is not TYPE.METHOD");
             var type = ResolveType(target.Substring(0, dot));
             string name = target.Substring(dot + 1);
             var args = tokens.Skip(1).ToList();
 
-            var component = typeof(Component).IsAssignableFrom(type) ? ActiveComponent(type) : null;
+            var component = !typeof(Component).IsAssignableFrom(type) ? null
+                : onPath == null ? ActiveComponent(type)
+                : (Find(onPath) ?? throw new CommandError($"no object at '{onPath}'")).GetComponent(type) is Component c && (!(c is Behaviour b) || b.isActiveAndEnabled) ? c
+                : throw new CommandError($"no active {type.Name} at '{onPath}'");
             var methods = type.GetMethods(BindingFlags.Public | BindingFlags.Instance | BindingFlags.Static)
                 .Where(m => m.Name == name && !m.IsGenericMethodDefinition).OrderBy(m => m.GetParameters().Length).ToList();
             if (methods.Count == 0) throw new CommandError($"{type.Name} has no public method {name}");

@@ -66,7 +66,7 @@ namespace Server
             return app;
         }
 
-        static string ProjectRoot()
+        internal static string ProjectRoot()
         {
             var starts = new[] { Environment.GetEnvironmentVariable("PLAYER_PROJECT_ROOT"), AppContext.BaseDirectory, Directory.GetCurrentDirectory() };
             foreach (var start in starts.Where(x => !string.IsNullOrEmpty(x)))

@@ -76,6 +76,7 @@ namespace Server
                 var account = Api.User(context);
                 var state = Api.State(context);
                 using var socket = await context.WebSockets.AcceptWebSocketAsync();
+                using var stopping = app.Lifetime.ApplicationStopping.Register(socket.Abort);
                 var connection = new PushConnection(socket);
                 lock (state.Lock)
                 {

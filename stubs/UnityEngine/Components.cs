@@ -260,19 +260,36 @@ namespace UnityEngine
     }
 
     // There is no Java VM here: calls reach nothing and answer defaults; Java objects come back as inert stand-ins.
+    // An object keeps what its setters and putExtra were given, so that starting an activity (the device's share
+    // sheet) prints the intent it was started with; a static string field answers its own name.
     public class AndroidJavaObject : IDisposable
     {
         readonly string className;
+        readonly List<string> settings = new List<string>();
+        internal static string lastStartedActivity;
         public AndroidJavaObject(string className, params object[] args) { this.className = className; }
-        public void Call(string methodName, params object[] args) { }
-        public T Call<T>(string methodName, params object[] args) => Default<T>(methodName);
+        public void Call(string methodName, params object[] args) => Record(methodName, args);
+        public T Call<T>(string methodName, params object[] args) { Record(methodName, args); return Default<T>(methodName); }
         public void CallStatic(string methodName, params object[] args) { }
         public T CallStatic<T>(string methodName, params object[] args) => Default<T>(methodName);
         public T Get<T>(string fieldName) => Default<T>(fieldName);
-        public T GetStatic<T>(string fieldName) => Default<T>(fieldName);
+        public T GetStatic<T>(string fieldName) => typeof(T) == typeof(string) ? (T)(object)fieldName : Default<T>(fieldName);
         public void Dispose() { }
-        public override string ToString() => className;
+        public override string ToString() => settings.Count == 0 ? className : className + " {" + string.Join(", ", settings) + "}";
         static T Default<T>(string member) => typeof(T) == typeof(AndroidJavaObject) ? (T)(object)new AndroidJavaObject(member) : default;
+
+        void Record(string methodName, object[] args)
+        {
+            if (methodName == "startActivity" && args.Length > 0)
+            {
+                lastStartedActivity = args[0]?.ToString();
+                Console.WriteLine("Android startActivity: " + lastStartedActivity);
+            }
+            else if (methodName == "putExtra" && args.Length == 2)
+                settings.Add(args[0] + ": " + args[1]);
+            else if (methodName.StartsWith("set") && args.Length == 1)
+                settings.Add(methodName.Substring(3).ToLowerInvariant() + ": " + args[0]);
+        }
     }
 
     public class AndroidJavaClass : AndroidJavaObject

@@ -85,6 +85,7 @@ namespace UnityEngine.StandIn
         public static bool QuitRequested => Application.quitRequested;
         public static bool Quitting => quitting;
         public static string LastOpenedUrl => Application.lastOpenedUrl;
+        public static string LastStartedActivity => AndroidJavaObject.lastStartedActivity;
 
         public static TouchScreenKeyboard OpenKeyboard => TouchScreenKeyboard.open;
         public static void SubmitKeyboard(string text)

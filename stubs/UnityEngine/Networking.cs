@@ -84,7 +84,10 @@ namespace UnityEngine.Networking
 
         HttpRequestMessage BuildMessage()
         {
-            var message = new HttpRequestMessage(new HttpMethod(method), url);
+            var uri = new Uri(url);
+            if (ProjectSettings.Hosts.TryGetValue(uri.Host, out var host))
+                uri = new Uri(uri.Scheme + "://" + host + uri.PathAndQuery);
+            var message = new HttpRequestMessage(new HttpMethod(method), uri);
             if (uploadHandler?.data != null)
             {
                 message.Content = new ByteArrayContent(uploadHandler.data);

@@ -14,6 +14,8 @@ namespace UnityEngine
         internal static string Identifier = "", Version = "", ProductName = "", CompanyName = "";
         internal static int ScreenWidth = 1080, ScreenHeight = 1920;
         internal static string[] Scenes = new string[0];
+        // Host names the device resolves elsewhere (name -> host[:port]), as a phone's hosts file would
+        internal static Dictionary<string, string> Hosts = new Dictionary<string, string>();
         internal static Assembly[] ScriptAssemblies = new Assembly[0];
 
         internal static void Load(string root, string dataDir, Assembly[] scripts)
@@ -31,6 +33,7 @@ namespace UnityEngine
             ScreenWidth = (int?)json["screenWidth"] ?? 1080;
             ScreenHeight = (int?)json["screenHeight"] ?? 1920;
             Scenes = (json["scenes"] as JArray)?.ToObject<string[]>() ?? new string[0];
+            Hosts = (json["hosts"] as JObject)?.ToObject<Dictionary<string, string>>() ?? new Dictionary<string, string>();
         }
     }
 

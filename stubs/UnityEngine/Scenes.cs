@@ -194,6 +194,12 @@ namespace UnityEngine
                             f.SetValue(c, RefValue(f.FieldType, p.Value, p.Key));
                             refs.Add((c, f.Name));
                         }
+                        foreach (var p in (JObject)spec["values"] ?? new JObject())
+                        {
+                            var (c, f) = Field(go, comps, p.Key);
+                            f.SetValue(c, p.Value.ToObject(f.FieldType));
+                            refs.Add((c, f.Name));
+                        }
                         foreach (var c in comps) queue.Enqueue((c, go, 0));
                     }
                     while (queue.Count > 0)

@@ -140,9 +140,11 @@ public sealed class Phone : IDisposable
 /// </summary>
 public sealed class TestServer : IDisposable
 {
-    public readonly Microsoft.AspNetCore.Builder.WebApplication App = Server.ServerApp.Start();
+    // started and stopped off the test thread, whose context is the last phone's main thread
+    public readonly Microsoft.AspNetCore.Builder.WebApplication App = System.Threading.Tasks.Task.Run(() => Server.ServerApp.Start()).GetAwaiter().GetResult();
 
     public Server.ServerState State => (Server.ServerState)App.Services.GetService(typeof(Server.ServerState));
 
-    public void Dispose() => App.StopAsync().GetAwaiter().GetResult();
+    // disposed too, so that its file watchers do not run out the system's inotify instances
+    public void Dispose() => System.Threading.Tasks.Task.Run(async () => { await App.StopAsync(); await App.DisposeAsync(); }).GetAwaiter().GetResult();
 }

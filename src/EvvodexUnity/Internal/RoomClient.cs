@@ -13,7 +13,8 @@ namespace EvvodexUnity.Internal
     /// A socket to a match room. Messages are framed as RoomMessage; reliable ones carry ids, are
     /// acknowledged by the other side and sent again after a reconnect until they are.
     /// The server closes the socket with AUTH-FAILED, ROOM-NOT-FOUND or JOIN-REJECTED when it
-    /// does not let the player in. Events are raised on the main thread.
+    /// does not let the player in. Events are raised on the main thread. A ping every two seconds
+    /// measures the latency.
     /// </summary>
     public class RoomClient : IDisposable
     {
@@ -31,6 +32,7 @@ namespace EvvodexUnity.Internal
         private WebSocketAdapter socket;
         private ulong lastSentId;
         private ulong lastReceivedId;
+        private DateTime pingSentAt;
 
         public RoomClient(EvvodexClient client, string address)
         {
@@ -39,6 +41,11 @@ namespace EvvodexUnity.Internal
         }
 
         public bool IsConnected => socket != null && socket.IsOpen;
+
+        /// <summary>
+        /// The round trip of the last answered ping, in ms
+        /// </summary>
+        public int LatencyMs { get; private set; }
 
         public void Init()
         {
@@ -80,6 +87,7 @@ namespace EvvodexUnity.Internal
                             lock (unacknowledged)
                                 foreach (var message in unacknowledged)
                                     socket.Send(message.Serialize());
+                            _ = pingLoop(socket);
                             reason = await socket.Process();
                         }
                     }
@@ -103,6 +111,16 @@ namespace EvvodexUnity.Internal
             }
         }
 
+        private async Task pingLoop(WebSocketAdapter current)
+        {
+            while (current.IsOpen && !cancel.IsCancellationRequested)
+            {
+                pingSentAt = DateTime.UtcNow;
+                current.Send(RoomMessage.PING + "0;" + lastReceivedId.ToString("X") + ";");
+                await Task.Delay(2000);
+            }
+        }
+
         private void handleMessage(string text)
         {
             var message = RoomMessage.Parse(text);
@@ -113,6 +131,9 @@ namespace EvvodexUnity.Internal
             {
                 case RoomMessage.PING:
                     socket?.Send(RoomMessage.PONG + "0;" + lastReceivedId.ToString("X") + ";");
+                    break;
+                case RoomMessage.PONG:
+                    LatencyMs = (int)(DateTime.UtcNow - pingSentAt).TotalMilliseconds;
                     break;
                 case RoomMessage.RELIABLE:
                     lock (unacknowledged)
