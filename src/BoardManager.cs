@@ -53,6 +53,7 @@ public class BoardManager : MonoBehaviour
                 piece.name = "Piece" + j + "-t" + i;
                 piece.transform.position = cellManager.teamPoints[i].BasePoints[j].position;
                 piece.Init(i, j);
+                piece.SetTouchable(false);
                 team.pieces[j] = piece;
             }
             team.clanBadge.gameObject.SetActive(false);

@@ -398,6 +398,12 @@ namespace Player
                 {
                     item.text = TextOf(text);
                 }
+                else if (go.GetComponent<Collider2D>() is Collider2D touch && touch.enabled && touch.transform.parent != null)
+                {
+                    // what a finger can touch on the board, e.g. a piece that may move: named by the collider's owner
+                    item.path = path.Substring(0, path.LastIndexOf('/'));
+                    item.kind = "touch";
+                }
                 else continue;
                 items.Add(item);
             }
