@@ -47,7 +47,7 @@ public class PersianText : Text
         }
         set
         {
-            value = Regex.Replace(value, @"\p{Cs}", "");
+            value = Regex.Replace(value ?? "", @"\p{Cs}", "");
             RawText = value ?? "";
 
             if (EnglishFont == null)

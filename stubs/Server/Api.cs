@@ -83,7 +83,7 @@ namespace Server
                 if (token != null && state.Tokens.TryGetValue(token, out var session) && session.ValidUntil > DateTime.UtcNow)
                     return state.Accounts[session.UserId];
             }
-            throw new ApiError(401, "unauthorized", "Please log in again");
+            throw new ApiError(401, "unauthorized", General.Say(context, "Please log in again"));
         }
 
         public static void Post(WebApplication app, string path, Func<HttpContext, Task<object>> handler) =>

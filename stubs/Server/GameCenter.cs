@@ -337,7 +337,7 @@ namespace Server
         {
             var account = Api.State(context).Find((string)body?["userId"]);
             if (account == null || account.LoginToken != (string)body["loginToken"])
-                throw new ApiError(401, "unauthorized", "Please log in again");
+                throw new ApiError(401, "unauthorized", General.Say(context, "Please log in again"));
             return account;
         }
 

@@ -10,7 +10,7 @@ public class ClanTests
 {
     /// <summary>
     /// A new phone on the main page, its player made a registered pro (the clan screen's checks)
-    /// with the coins given
+    /// with the coins given; with no name the player stays a guest who linked an e-mail
     /// </summary>
     static Phone Member(TestServer server, string name, long coins = 2000)
     {
@@ -21,11 +21,14 @@ public class ClanTests
         lock (server.State.Lock)
         {
             account.Profile.isPro = profile.isPro = true;
-            account.Profile.username = profile.username = name;
-            account.Profile.displayName = profile.displayName = name;
-            account.Profile.guest = profile.guest = false;
+            if (name != null)
+            {
+                account.Profile.username = profile.username = name;
+                account.Profile.displayName = profile.displayName = name;
+                account.Profile.guest = profile.guest = false;
+            }
             account.Profile.coins = profile.coins = coins;
-            account.Igc.email = profile.igcProfile.email = name + "@example.com";
+            account.Igc.email = profile.igcProfile.email = (name ?? account.UserId) + "@example.com";
         }
         return phone;
     }
@@ -291,6 +294,18 @@ public class ClanTests
         Assert.Equal(ClanOf(server, a).id.ToString(), (string)b.Get("APIConnector.UserProfile", "instance", "clan_id"));
         Assert.True(a.WaitFor("2/30"));
         Assert.Contains("bobby", a.Screen());
+    }
+
+    [Fact]
+    public void AClanWithAGuestMemberIsViewed()
+    {
+        using var server = new TestServer();
+        using var a = Member(server, null);
+        using var b = Member(server, "bobby");
+        CreateClan(a, "Alphas");
+        Open(b, "Alphas");
+        AskToJoin(b, "Alphas");
+        Assert.True(b.WaitFor("Menu/Clan/MyClan/Name"));
     }
 
     [Fact]
