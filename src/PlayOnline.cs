@@ -68,12 +68,7 @@ public class PlayOnline : MonoBehaviour
                 Destroy(item.gameObject);
             foreach (var friend in UserProfile.instance.friends)
             {
-                var userItem = Instantiate(friendPrefab, container, false);
-                userItem.name = friend.displayName;
-                userItem.displayName.text = friend.displayName ?? "";
-                userItem.info = friend;
-                userItem.playOnlineScript = this;
-                userItem.piece.setStyle(GamePlayUserProfile.CreateFromProfile(friend, 0));
+                var userItem = createUserItem(friend, container);
                 userItem.GetComponent<Button>()?.onClick.AddListener(userItem.selectForGame);
                 userItem.gameObject.SetActive(true);
                 allFriends.Add(userItem);
@@ -108,18 +103,24 @@ public class PlayOnline : MonoBehaviour
             var full = UserProfile.instance.friends.Count >= ApiConnector.FriendsLimit;
             foreach (var user in users)
             {
-                var userItem = Instantiate(friendPrefab, searchResults, false);
-                userItem.name = user.displayName;
-                userItem.displayName.text = user.displayName ?? "";
-                userItem.info = user;
-                userItem.playOnlineScript = this;
-                userItem.piece.setStyle(GamePlayUserProfile.CreateFromProfile(user, 0));
+                var userItem = createUserItem(user, searchResults);
                 userItem.tick.SetActive(UserProfile.instance.IsFriendsWith(user.userId));
                 userItem.addButton.SetActive(!userItem.tick.activeSelf);
                 userItem.addButton.GetComponent<Button>().interactable = !full;
                 userItem.gameObject.SetActive(true);
             }
         });
+    }
+
+    UserItem createUserItem(BasicUserProfile user, Transform parent)
+    {
+        var userItem = Instantiate(friendPrefab, parent, false);
+        userItem.name = user.displayName;
+        userItem.displayName.text = user.displayName ?? "";
+        userItem.info = user;
+        userItem.playOnlineScript = this;
+        userItem.piece.setStyle(GamePlayUserProfile.CreateFromProfile(user, 0));
+        return userItem;
     }
 
     public void toggleSearchBox(bool state)

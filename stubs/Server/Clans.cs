@@ -567,22 +567,7 @@ namespace Server
         /// <summary>
         /// What other players see of a player's profile
         /// </summary>
-        public static UserProfile Public(UserProfile profile) => new UserProfile
-        {
-            userId = profile.userId,
-            username = profile.username,
-            displayName = string.IsNullOrEmpty(profile.username) && profile.referralCode == null ? "guest" : profile.displayName,
-            guest = profile.guest,
-            referralCode = profile.referralCode,
-            wins = profile.wins,
-            loses = profile.loses,
-            shape = profile.shape,
-            sigil = profile.sigil,
-            gem = profile.gem,
-            die = profile.die,
-            clan_id = profile.clan_id,
-            isPro = profile.isPro
-        };
+        public static UserProfile Public(UserProfile profile) => Social.Basic(profile, new UserProfile { isPro = profile.isPro });
 
         /// <summary>
         /// The clan as the client is sent it: members with their profiles; the full view adds the

@@ -47,18 +47,23 @@ namespace Server
             }
         }
 
-        public async Task<string> Receive()
+        public Task<string> Receive() => ReceiveText(socket);
+
+        /// <summary>
+        /// The next text message of the socket, whole; null once it closes
+        /// </summary>
+        public static async Task<string> ReceiveText(WebSocket socket)
         {
-            var buffer = new byte[4096];
-            var text = new StringBuilder();
+            var buffer = new byte[8192];
+            using var message = new System.IO.MemoryStream();
             while (true)
             {
                 var result = await socket.ReceiveAsync(new ArraySegment<byte>(buffer), CancellationToken.None);
                 if (result.MessageType == WebSocketMessageType.Close)
                     return null;
-                text.Append(Encoding.UTF8.GetString(buffer, 0, result.Count));
+                message.Write(buffer, 0, result.Count);
                 if (result.EndOfMessage)
-                    return text.ToString();
+                    return Encoding.UTF8.GetString(message.GetBuffer(), 0, (int)message.Length);
             }
         }
     }

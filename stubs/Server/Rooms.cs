@@ -90,20 +90,7 @@ namespace Server
             Socket.Abort();
         }
 
-        public async Task<string> Receive()
-        {
-            var buffer = new byte[8192];
-            var text = new StringBuilder();
-            while (true)
-            {
-                var result = await Socket.ReceiveAsync(new ArraySegment<byte>(buffer), CancellationToken.None);
-                if (result.MessageType == WebSocketMessageType.Close)
-                    return null;
-                text.Append(Encoding.UTF8.GetString(buffer, 0, result.Count));
-                if (result.EndOfMessage)
-                    return text.ToString();
-            }
-        }
+        public Task<string> Receive() => PushConnection.ReceiveText(Socket);
     }
 
     /// <summary>

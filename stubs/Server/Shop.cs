@@ -2,8 +2,10 @@
 using System;
 using System.Collections.Generic;
 using System.Linq;
+using System.Threading.Tasks;
 using APIConnector;
 using Microsoft.AspNetCore.Builder;
+using Microsoft.AspNetCore.Http;
 using Newtonsoft.Json.Linq;
 
 namespace Server
@@ -84,9 +86,7 @@ namespace Server
             Api.Post(app, "/general/buyItem", async context =>
             {
                 var account = Api.User(context);
-                var body = await Api.Body<JObject>(context) ?? new JObject();
-                var type = body["type"].ToObject<BuyableItem.BuyableItemType>(Newtonsoft.Json.JsonSerializer.Create(Api.Settings));
-                var id = (int)body["id"];
+                var (type, id) = await Item(context);
                 var state = Api.State(context);
                 lock (state.Lock)
                 {
@@ -105,9 +105,7 @@ namespace Server
             Api.Post(app, "/general/equipItem", async context =>
             {
                 var account = Api.User(context);
-                var body = await Api.Body<JObject>(context) ?? new JObject();
-                var type = body["type"].ToObject<BuyableItem.BuyableItemType>(Newtonsoft.Json.JsonSerializer.Create(Api.Settings));
-                var id = (int)body["id"];
+                var (type, id) = await Item(context);
                 var state = Api.State(context);
                 lock (state.Lock)
                 {
@@ -368,6 +366,15 @@ namespace Server
         /// <summary>
         /// The player's list of owned items of the type
         /// </summary>
+        /// <summary>
+        /// The item a buy or equip request names
+        /// </summary>
+        static async Task<(BuyableItem.BuyableItemType type, int id)> Item(HttpContext context)
+        {
+            var body = await Api.Body<JObject>(context) ?? new JObject();
+            return (body["type"].ToObject<BuyableItem.BuyableItemType>(Newtonsoft.Json.JsonSerializer.Create(Api.Settings)), (int)body["id"]);
+        }
+
         public static List<int> Owned(UserProfile profile, BuyableItem.BuyableItemType type) => type switch
         {
             BuyableItem.BuyableItemType.Shape => profile.ownedShapes ??= new List<int>(),

@@ -358,21 +358,27 @@ namespace Server
         /// <summary>
         /// What other players see of a player
         /// </summary>
-        public static BasicUserProfile Basic(UserProfile profile) => new BasicUserProfile
+        public static BasicUserProfile Basic(UserProfile profile) => Basic(profile, new BasicUserProfile());
+
+        /// <summary>
+        /// Fills what other players see of the player into the profile given
+        /// </summary>
+        public static T Basic<T>(UserProfile profile, T to) where T : BasicUserProfile
         {
-            userId = profile.userId,
-            username = profile.username,
-            displayName = string.IsNullOrEmpty(profile.username) && profile.referralCode == null ? "guest" : profile.displayName,
-            guest = profile.guest,
-            referralCode = profile.referralCode,
-            wins = profile.wins,
-            loses = profile.loses,
-            shape = profile.shape,
-            sigil = profile.sigil,
-            gem = profile.gem,
-            die = profile.die,
-            clan_id = profile.clan_id,
-        };
+            to.userId = profile.userId;
+            to.username = profile.username;
+            to.displayName = string.IsNullOrEmpty(profile.username) && profile.referralCode == null ? "guest" : profile.displayName;
+            to.guest = profile.guest;
+            to.referralCode = profile.referralCode;
+            to.wins = profile.wins;
+            to.loses = profile.loses;
+            to.shape = profile.shape;
+            to.sigil = profile.sigil;
+            to.gem = profile.gem;
+            to.die = profile.die;
+            to.clan_id = profile.clan_id;
+            return to;
+        }
 
         static LeaderboardUserProfile Row(UserProfile profile, int rank, long score)
         {

@@ -303,9 +303,7 @@ public class ClanTests
         using var a = Member(server, null);
         using var b = Member(server, "bobby");
         CreateClan(a, "Alphas");
-        Open(b, "Alphas");
-        AskToJoin(b, "Alphas");
-        Assert.True(b.WaitFor("Menu/Clan/MyClan/Name"));
+        Join(b, "Alphas");
     }
 
     [Fact]
@@ -364,10 +362,7 @@ public class ClanTests
         using var a = Member(server, "alice");
         using var b = Member(server, "bobby");
         CreateClan(a, "Alphas");
-        Open(b, "Alphas");
-        AskToJoin(b, "Alphas");
-        Assert.True(b.WaitFor("Menu/Clan/MyClan/Name"));
-        b.Do("call ClanTutorial.EndTutorial");
+        Join(b, "Alphas");
         b.Do("call ClanUIController.initTab 4");
         a.Do("call ClanUIController.initTab 4");
         Assert.True(b.WaitFor("Online Users: 2/2"));
@@ -483,8 +478,6 @@ public class ClanTests
         Assert.Contains("Menu/Clan/Edit/Confirm [button] \"Buy with 200 coins\"", a.Screen());
         a.Do("call ClanUIController.ClanEditDone");
         Answer(a, "Clan Updated Successfully");
-        b.Type("UnityEngine.StandIn.Host").GetProperty("PrintLogs").SetValue(null, true);
-        if (!b.WaitFor("Sixes only", 5)) Console.WriteLine(b.Screen());
         Assert.True(b.WaitFor("Sixes only"));
         var clan = ClanOf(server, a);
         Assert.Equal(1, clan.badge_items[APIConnector.BuyableItem.BuyableItemType.ClanShape]);
