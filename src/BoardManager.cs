@@ -56,6 +56,7 @@ public class BoardManager : MonoBehaviour
                 piece.SetTouchable(false);
                 team.pieces[j] = piece;
             }
+            team.sign.SetTouchable(false);
             team.clanBadge.gameObject.SetActive(false);
             team.coOpFlag.gameObject.SetActive(false);
             team.chatBaloon.gameObject.SetActive(false);

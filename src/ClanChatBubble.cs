@@ -33,7 +33,7 @@ public class ClanChatBubble : EnhancedScrollerCellView
 
     string TimeStampToString(DateTime time)
     {
-        TimeSpan interval = DateTime.Now - time;
+        TimeSpan interval = EvvodexUnity.EvvodexClient.Utc - time;
         if(interval.TotalMinutes<2)
             return Localize.Get("Just now");
 

@@ -1150,7 +1150,7 @@ public class ClanUIController : MonoBehaviour
 			    APIConnector.Catalog.instance.clanTicketGenInMinutes
 			    
 		    );
-		    if (( NextTicketDateTime - DateTime.Now ).TotalSeconds <= 0) {
+		    if (( NextTicketDateTime - EvvodexClient.Utc ).TotalSeconds <= 0) {
 			    ClanManager.Instance.ClaimTicket((exception, b) => {
 				    if (exception == null & b) {
 					    Debug.Log("successfully claimed tickets");

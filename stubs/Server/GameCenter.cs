@@ -6,6 +6,7 @@
 using System;
 using System.Collections.Generic;
 using System.Linq;
+using System.Threading.Tasks;
 using Microsoft.AspNetCore.Builder;
 using Microsoft.AspNetCore.Http;
 using Newtonsoft.Json.Linq;
@@ -266,7 +267,8 @@ namespace Server
                     account.Igc.updatedAt = DateTime.UtcNow;
                     account.EmailCode = null;
                 }
-                General.PushIgcProfile(state, account);
+                // after the answer, so the phone's own update of the profile comes first
+                context.Response.OnCompleted(() => { General.PushIgcProfile(state, account); return Task.CompletedTask; });
                 return "OK";
             });
 

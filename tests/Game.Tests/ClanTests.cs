@@ -373,6 +373,7 @@ public class ClanTests
         Assert.True(b.WaitFor("hello team"));
         var bubble = Row(b, "Menu/Clan/Chat/Messages/Container", "hello team");
         Assert.Contains(bubble + "/Username: \"alice\"", b.Screen());
+        Assert.Contains(bubble + "/SentTime: \"Just now\"", b.Screen());
         Assert.True(a.WaitFor("hello team"));
         a.Wait(1);
         Assert.Contains("Menu/Clan/Chat/Send [button] \"Send\"", a.Screen());

@@ -104,6 +104,7 @@ public class OfflineGameTests
         // nobody touches the die: the turn stays
         phone.Wait(20);
         Assert.Contains("\"Roll\"", phone.Screen());
+        Assert.DoesNotContain("[touch]", phone.Screen());
         Assert.True((bool)Logic(phone).currentIsDieRoll);
 
         int captures = 0;

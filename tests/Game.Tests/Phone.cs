@@ -28,6 +28,13 @@ public sealed class Phone : IDisposable
         }
     }
 
+    // phones keep Iran's clock, the game's market, so a slip between the phone's local time and the server's UTC shows
+    static Phone()
+    {
+        Environment.SetEnvironmentVariable("TZ", "Asia/Tehran");
+        TimeZoneInfo.ClearCachedData();
+    }
+
     readonly Context context = new Context();
     readonly dynamic host;
     public readonly string DataDir;
