@@ -364,9 +364,6 @@ namespace Server
         }
 
         /// <summary>
-        /// The player's list of owned items of the type
-        /// </summary>
-        /// <summary>
         /// The item a buy or equip request names
         /// </summary>
         static async Task<(BuyableItem.BuyableItemType type, int id)> Item(HttpContext context)
@@ -375,6 +372,9 @@ namespace Server
             return (body["type"].ToObject<BuyableItem.BuyableItemType>(Newtonsoft.Json.JsonSerializer.Create(Api.Settings)), (int)body["id"]);
         }
 
+        /// <summary>
+        /// The player's list of owned items of the type
+        /// </summary>
         public static List<int> Owned(UserProfile profile, BuyableItem.BuyableItemType type) => type switch
         {
             BuyableItem.BuyableItemType.Shape => profile.ownedShapes ??= new List<int>(),
