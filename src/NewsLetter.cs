@@ -27,6 +27,8 @@ public class NewsLetter : MonoBehaviour
             if (error != null || this == null)
                 return;
             news = result;
+            if (isActiveAndEnabled)
+                OnEnable();
             show();
         });
     }
