@@ -794,6 +794,10 @@ namespace APIConnector
             if (selectedUsersList.Count > 0)
             {
                 selectedUsersList = purgeReportedUsers(selectedUsersList);
+                if (clanReport)
+                    reportedClanUsers = selectedUsersList;
+                else
+                    reportedGameUsers = selectedUsersList;
             }
 
             return selectedUsersList.ContainsKey(userId);

@@ -399,6 +399,16 @@ public class ClanTests
         Assert.Single(server.State.ChatReports);
         b.Do("call PlayerCard.close");
 
+        // days later the report is forgotten: she may be reported again, and the card then hides Report
+        var reported = (System.Collections.Generic.Dictionary<string, DateTime>)b.Get("APIConnector.UserProfile", "instance", "reportedClanUsers");
+        reported[reported.Keys.Single()] = DateTime.Now.AddDays(-3);
+        Card(b, "alice");
+        b.Do("call PlayerCard.Report");
+        Answer(b, "Do you really want to report this user ?", "Yes");
+        Assert.True(b.Until(() => !b.Screen().Contains("Menu/Clan/PlayerCard/Report"), 10));
+        Assert.Equal(2, server.State.ChatReports.Count);
+        b.Do("call PlayerCard.close");
+
         Card(a, "bobby");
         Assert.Contains("Menu/Clan/PlayerCard/Promote [button] \"Promote\"", a.Screen());
         a.Do("click Menu/Clan/PlayerCard/Promote");
