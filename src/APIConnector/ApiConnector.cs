@@ -411,6 +411,7 @@ namespace APIConnector
             if (!string.IsNullOrEmpty(www.error))
             {
                 var err = new ApiException(400, "Error", Localize.Get("Unexpected Error"));
+                Destroy(texture);
                 onResult(err, null);
             }
             else
@@ -419,6 +420,7 @@ namespace APIConnector
                 var sprite = Sprite.Create(texture, new Rect(0, 0, texture.width, texture.height), new Vector2(0.5f, 0.5f));
                 onResult(null, sprite);
             }
+            www.Dispose();
         }
 
         public virtual void GetInboxMessages(Action<ApiException, List<InboxMessage>> onResult)

@@ -83,9 +83,15 @@ namespace DradaFen
                     }));
                     break;
                 case FinishStatus.NotEnoughTeams:
+                    if (expirationRoutine != null)
+                        ApiConnector.Instance.StopCoroutine(expirationRoutine);
+
                     _invokeFailed("Impossible");
                     break;
                 case FinishStatus.ForceReject:
+                    if (expirationRoutine != null)
+                        ApiConnector.Instance.StopCoroutine(expirationRoutine);
+
                     _invokeFailed("FormedWithoutYou");
                     break;
             }
