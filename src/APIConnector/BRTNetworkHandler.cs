@@ -44,7 +44,7 @@ namespace APIConnector
                 }
                 else
                 {
-                    ApiConnector.wrapCallBack(onResult, true, Error.getDefault("unable-to-connect"));
+                    ApiConnector.wrapCallBack(onResult, false, Error.getDefault("unable-to-connect"));
                 }
             });
             client.SetListener(BRT.Client.ClientEventType.Connect, args =>

@@ -261,6 +261,7 @@ namespace BRT
                     yield return new WaitForSecondsRealtime(pingInterval);
                     pingReceived = false;
                     send(Commands.ping, string.Empty);
+                    var pingSocket = socket;
                     float t = Time.unscaledTime;
                     float dt = 0f;
                     while (!pingReceived && dt < pingTimeout)
@@ -274,7 +275,7 @@ namespace BRT
                         latencyMs = Mathf.CeilToInt(latencyMs * 0.75f + dt * 1000f * 0.25f);
                         callEvent(ClientEventType.LatencyUpdate, new ClientEventArgs());
                     }
-                    else
+                    else if (connected && socket == pingSocket)
                         ForceClose();
                 }
                 else
@@ -350,7 +351,9 @@ namespace BRT
             {
                 sendRaw("E");
                 socket.Dispose();
+                socket = null;
             }
+            connected = false;
 
             if (monoHost != null)
             {

@@ -48,7 +48,7 @@ namespace BacktoryAPIConnector
                     if(success) {
                         BacktoryApiConnector.wrapCallBack(onResult, true, null);
                     } else {
-                        BacktoryApiConnector.wrapCallBack(onResult, true, BacktoryError.getDefault("unable-to-connect"));
+                        BacktoryApiConnector.wrapCallBack(onResult, false, BacktoryError.getDefault("unable-to-connect"));
                     }
                 });
 

@@ -279,7 +279,7 @@ namespace GCS.Client
 		{
 			if (listeners.ContainsKey(type))
 			{
-				foreach (Action<ClientEventArgs> action in listeners[type])
+				foreach (Action<ClientEventArgs> action in new List<Action<ClientEventArgs>>(listeners[type]))
 				{
 					try
 					{

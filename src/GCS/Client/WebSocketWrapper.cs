@@ -53,7 +53,7 @@ namespace GCS.Client
                 if (cookie == null) continue;
 
                 socket.SetCookie(cookie);
-                Debug.LogFormat("Setting cookie: {0} -> {1}", cookie.Name, cookie.Value);
+                Debug.LogFormat("Setting cookie: {0}", cookie.Name);
             }
             socket.OnOpen += Socket_OnOpen;
             socket.OnClose += Socket_OnClose;

@@ -219,7 +219,7 @@ namespace GCS.PrivelixGameCenter
         public static void GetProfile(string userId, Action<Error, IgcProfile> onResult)
         {
             IgcProfile cachedProfile;
-            if ((cachedProfile = LocalCache.Get<IgcProfile>("igcProfile:" + userId)) == null)
+            if ((cachedProfile = LocalCache.Get<IgcProfile>("igcProfile:" + userId, null)) == null)
             {
                 Dictionary<string, object> body = new Dictionary<string, object>();
 
