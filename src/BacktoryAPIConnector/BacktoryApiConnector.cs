@@ -82,8 +82,10 @@ namespace BacktoryAPIConnector {
 		}
 
 		void stopRealtimeService(){
-			reconnection.Dispose();
-			reconnection = null;
+			if (reconnection != null) {
+				reconnection.Dispose();
+				reconnection = null;
+			}
 			BacktoryClient.StopRealtimeService();
 		}
 
@@ -96,7 +98,7 @@ namespace BacktoryAPIConnector {
 			#region Challenges 
 			BacktoryChallenge.SetOnChallengeInvitationListener((BacktoryChallenge challenge) => {
 				wrapCallBack(() => {
-					MatchInvitation inv = new MatchInvitation();
+					MatchInvitation inv = new BacktoryMatchInvitation();
 					inv.Init(challenge);
 					Utils.UpdateValue(invitationCache, challenge.ChallengeId, inv);
 					if(OnMatchInvitation != null){
@@ -1181,7 +1183,7 @@ namespace BacktoryAPIConnector {
 				wrapCallBack(() => {
 					if(obj.Successful){
 						obj.Body.ChallengerMetaData = meta;
-						MatchInvitation inv = new MatchInvitation();
+						MatchInvitation inv = new BacktoryMatchInvitation();
 						inv.Init(obj.Body, message);
 						Utils.UpdateValue(invitationCache, inv.invitationId, inv);
 						wrapCallBack<Error, MatchInvitation>(onResult, null, inv);
@@ -1212,7 +1214,7 @@ namespace BacktoryAPIConnector {
 						foreach(BacktoryChallenge challenge in resp.Body){
 							bool invalid = false;
 							if(!invitationCache.ContainsKey(challenge.ChallengeId)){
-								MatchInvitation inv = new MatchInvitation();
+								MatchInvitation inv = new BacktoryMatchInvitation();
 								inv.Init(challenge);
 								invitationCache.Add(challenge.ChallengeId, (BacktoryMatchInvitation) inv);
 								if(!inv.sender.isCurrentProfile() && !invalid){
@@ -1751,7 +1753,7 @@ namespace BacktoryAPIConnector {
 							if(op.result.ContainsKey("changedFields")){
 								JsonConvert.PopulateObject(op.result["changedFields"].ToString(), UserProfile.instance);
 							}
-							if(Utils.Get(op.result, "end", false).ToString() == "false"){
+							if(Utils.Get(op.result, "end", false).ToString().ToLower() == "false"){
 								resolveTransactions();
 							}
 						}

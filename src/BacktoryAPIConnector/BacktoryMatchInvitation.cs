@@ -171,9 +171,9 @@ namespace BacktoryAPIConnector
 				relatedUser.userId,
 				accept ? Status.Accepted : Status.Rejected
 			);
+			_invokeParticipantsStatusChanged();
 			if (OnUserResponse != null)
 			{
-				_invokeParticipantsStatusChanged();
 				BacktoryApiConnector.wrapCallBack(OnUserResponse, accept, relatedUser);
 			}
 		}

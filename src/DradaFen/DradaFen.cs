@@ -154,6 +154,9 @@ namespace DradaFen
         public override void Logout(Action onResult)
         {
             IgcAuthentication.Logout();
+            inboxMessages = null;
+            localInboxMessages.Clear();
+            invitationMap.Clear();
             if (client != null)
             {
                 client.Dispose();
@@ -912,6 +915,7 @@ namespace DradaFen
                     if (err != null)
                     {
                         Debug.LogWarningFormat("Problem in fetching remote settings, retrying in 30 seconds: {0}", err);
+                        refreshingRemoteSettings = false;
                         StartCoroutine(Utils.DoDelayed(30, refreshRemoteSettings));
                     }
                     else
@@ -1325,7 +1329,7 @@ namespace DradaFen
         {
             var body = new JObject();
             body.Add("matchId", JToken.FromObject(MatchId.friendly));
-            string[] parts = new string[users.Max(x => x.teamIndex) + 1];
+            string[] parts = new string[users.Max(x => x == null ? 0 : x.teamIndex) + 1];
             foreach (var up in users)
             {
                 if (up == null)
@@ -1372,9 +1376,9 @@ namespace DradaFen
                             var oldInv = this.invitationMap[inv.invitationId];
                             foreach (var p in oldInv.participantsStatus)
                             {
-                                if (p.Value == MatchInvitation.Status.NotResponded)
+                                if (p.Value == MatchInvitation.Status.Pending && inv.participantsStatus[p.Key] != MatchInvitation.Status.Pending)
                                 {
-                                    oldInv._handleParticipantResponse(p.Key, p.Value);
+                                    oldInv._handleParticipantResponse(p.Key, inv.participantsStatus[p.Key]);
                                 }
                             }
                         }
