@@ -543,7 +543,7 @@ public class Initializer : MonoBehaviour
 				var myUsers = recUser.FindAll(x => x.options.Any(y => y.method == method));
 
 				user = myUsers.Find(x => x.options.Any(y => y.matched && y.method == method)) ??
-					myUsers.SingleOrDefault();
+					(myUsers.Count == 1 ? myUsers[0] : null);
 
 				if (user == null)
 				{

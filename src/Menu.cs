@@ -722,6 +722,7 @@ public class Menu : MonoBehaviour
                     if (er2 != null)
                     {
                         Dialog.OpenDefault(er2.Message);
+                        return;
                     }
                     if (res2.cLeague != null)
                     {
@@ -1009,13 +1010,13 @@ public class Menu : MonoBehaviour
 
     /// <summary>
     /// Returns true after starting a reload in either of two cases. The first is that
-    /// Application.version sorts before the minAllowedVersion remote setting in a string
-    /// comparison.
+    /// Application.version is lower than the minAllowedVersion remote setting, part by part as
+    /// numbers (1.0.10 is above 1.0.9).
     /// </summary>
     public bool CheckForceReload()
     {
         string version = (string)APIConnector.ApiConnector.Instance.GetRemoteSettings("minAllowedVersion", "0.0.0");
-        if (Application.version.CompareTo(version) < 0)
+        if (new System.Version(Application.version).CompareTo(new System.Version(version)) < 0)
         {
             Initializer.Reload();
             return true;

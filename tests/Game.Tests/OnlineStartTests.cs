@@ -217,6 +217,19 @@ public class OnlineStartTests
                 Assert.True(phone.WaitFor("Hello"));
             }
         }
+
+        // versions compare part by part as numbers: 1.0.10 is not older than 1.0.9
+        server.State.RemoteSettings["default"]["minAllowedVersion"] = "1.0.9";
+        using (var phone = new Phone(dataDir))
+        {
+            phone.Type("UnityEngine.ProjectSettings").GetField("Version", System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Static).SetValue(null, "1.0.10");
+            Assert.True(phone.WaitFor("Hello"));
+            Assert.True(phone.Until(() => (string)RemoteSettings(phone)?["minAllowedVersion"] == "1.0.9"));
+            Click(phone, "Close");
+            Assert.True(phone.WaitFor("Menu/Main/TopBar"));
+            phone.Wait(2);
+            Assert.Contains("Menu/Main/TopBar", phone.Screen());
+        }
     }
 
     static JObject RemoteSettings(Phone phone) =>
