@@ -287,7 +287,8 @@ public class ProfileMenu : MonoBehaviour
             if (sec < 1)
             {
                 Config.SetPref("pendingEmail", "");
-                closeEmailInput();
+                if (editEmailContainer.activeSelf)
+                    closeEmailInput();
                 break;
             }
 
@@ -316,6 +317,9 @@ public class ProfileMenu : MonoBehaviour
                     if (success2)
                     {
                         print("verification done. account is linked");
+                        Config.SetPref("pendingEmail", "");
+                        if (resendLimitTimerRoutine != null)
+                            StopCoroutine(resendLimitTimerRoutine);
                         closeEmailInput();
                         updateTicks();
                         ApiConnector.Instance.CheckProPrize();

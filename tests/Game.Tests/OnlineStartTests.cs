@@ -464,9 +464,27 @@ public class OnlineStartTests
         Assert.Equal("bob@example.com", account.Igc.email);
         Assert.False(account.Igc.guest);
 
-        // until the wait is over, the email input shows the code page
+        // the linked email is no longer pending: the editor asks for an email again
         phone.Do("call ProfileMenu.openEmailInput");
-        Assert.Contains("Menu/Profile/EditEmail/Page2/Code", phone.Screen());
+        Assert.Contains("Menu/Profile/EditEmail/Page1/Input", phone.Screen());
+    }
+
+    [Fact]
+    public void AnEmailEditorClosedWhileItsCodeIsAwaitedLeavesBackFreeAfterTheWait()
+    {
+        using var server = new TestServer();
+        server.State.EmailResendWait = TimeSpan.FromSeconds(3);
+        using var phone = Start();
+        OpenLinks(phone);
+        phone.Do("call ProfileMenu.openEmailInput");
+        phone.Do("type Menu/Profile/EditEmail/Page1/Input bob@example.com");
+        phone.Do("call AccountVerification.InputField1OnEdit");
+        phone.Do("click Menu/Profile/EditEmail/Page1/Confirm");
+        Assert.True(phone.WaitFor("Menu/Profile/EditEmail/Page2/Code"));
+        phone.Do("call ProfileMenu.closeEmailInput");
+        System.Threading.Thread.Sleep(3500);
+        phone.Wait(2);
+        Assert.Equal(0, phone.Get("Menu", "_instance", "LockBack"));
     }
 
     [Fact]
