@@ -35,6 +35,7 @@ public class TaplighVideoAdHandler : BaseVideoAdHandler
         }
 
         onResult(false);
+        return;
 
         float expire = Time.unscaledTime + timeout;
         StartCoroutine(Utils.DoAfterCondition(() =>

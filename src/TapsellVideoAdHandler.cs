@@ -46,20 +46,21 @@ public class TapsellVideoAdHandler : BaseVideoAdHandler
 			return;
         }
 
+		bool failed = false;
 		TapsellPlus.RequestRewardedVideoAd(zoneId, ad =>
 		{
 			_ad = ad;
 		},
 		error =>
 		{
-			onResult(false);
+			failed = true;
 		});
 		
 		float expire = Time.unscaledTime + timeout;
 		StartCoroutine(Utils.DoAfterCondition(() =>
 		{
 			onResult(_ad != null);
-		}, () => Time.unscaledTime > expire || _ad != null));
+		}, () => Time.unscaledTime > expire || _ad != null || failed));
 	}
     public override void Play(Action<bool, string> onResult)
     {
@@ -83,5 +84,6 @@ public class TapsellVideoAdHandler : BaseVideoAdHandler
         {
             invokeCallback(false, Localize.Get(EvvodexUnity.Models.ApiException.UnknownError.Message));
         });
+        _ad = null;
     }
 }

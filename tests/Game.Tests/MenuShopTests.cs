@@ -359,6 +359,10 @@ public class MenuShopTests
         Assert.Equal(525, profile.coins);
         Assert.Equal(525, MenuPhone.Coins(phone));
         Assert.True(phone.WaitFor("Menu/FreeCoins/currency/coinText: \"525\""));
+        // the video shown is spent: the next one is asked for anew
+        var tapsell = ((System.Collections.IList)phone.Get("VideoAdWrapper", "handlers"))[0];
+        tapsell = Phone.Member(tapsell.GetType(), "Value", tapsell);
+        Assert.Null(Phone.Member(tapsell.GetType(), "_ad", tapsell));
 
         // the phone counts one video; the server counts the fifth of the day
         phone.Do("call FreeCoinMenu.PlayVideo");
