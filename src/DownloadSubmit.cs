@@ -99,6 +99,7 @@ public class DownloadSubmit : MonoBehaviour
             FirstRun = false;
             Destroy(this.gameObject);
         }
+        www.Dispose();
     }
 
     /// <summary>

@@ -78,7 +78,7 @@ public class EventButton : MonoBehaviour {
                     toDisplay = timeUntilStart.Minutes.ToString() + " " + Localize.Get("minutes");
                 }
                 else {
-                    toDisplay = timeUntilStart.Seconds.ToString() + " " + Localize.Get("second");
+                    toDisplay = ((int)timeUntilStart.TotalSeconds).ToString() + " " + Localize.Get("second");
                 }
                 TimerText.text = Localize.Get("Event starts in {0}", toDisplay);
             }
@@ -95,7 +95,7 @@ public class EventButton : MonoBehaviour {
                     toDisplay = timeUntilEnd.Minutes.ToString() + " " + Localize.Get("minutes");
                 }
                 else {
-                    toDisplay = timeUntilEnd.Seconds.ToString() + " " + Localize.Get("second");
+                    toDisplay = ((int)timeUntilEnd.TotalSeconds).ToString() + " " + Localize.Get("second");
                 }
                 TimerText.text = Localize.Get("Event ends in {0}", toDisplay);
             }
