@@ -13,7 +13,7 @@ public class MessageBox : MonoBehaviour
     {
         if (ignoreOld && isShowing && routine != null)
         {
-            StopCoroutine(routine);
+            GameController.Instance.StopCoroutine(routine);
             isShowing = false;
         }
         routine = GameController.Instance.StartCoroutine(showMessageBox(message, duration));

@@ -29,7 +29,7 @@ public class SelectorScroll : MonoBehaviour
 
     void OnEnable()
     {
-        if (!isReady) return;
+        if (!isReady && allItems.Count == 0) return;
         StartCoroutine(Start());
     }
 

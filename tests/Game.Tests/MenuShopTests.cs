@@ -151,6 +151,9 @@ public class MenuShopTests
         using var phone = MenuPhone.Start();
         phone.Do("call Menu.openShop");
         phone.Do("call ShopManager.initTab 0");
+        // the dice tab touched while the parts load, then the pieces again
+        phone.Do("call ShopManager.initTab 1");
+        phone.Do("call ShopManager.initTab 0");
         MenuPhone.PiecesReady(phone);
         phone.Do("call Menu/Shop/Pieces/Sigils/SelectorScroll.ScrollRight");
         Assert.Contains("Menu/Shop/Pieces/Accept [button] \"Buy with 100\"", phone.Screen());

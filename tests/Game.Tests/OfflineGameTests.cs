@@ -153,5 +153,11 @@ public class OfflineGameTests
 
         phone.Do("call InGameTipToggle.Toggle");
         Assert.Contains("\"Tips on\"", phone.Screen());
+
+        // a tip shown over another keeps its whole second: the one it replaced hides nothing
+        phone.Wait(0.5f);
+        phone.Do("call InGameTipToggle.Toggle");
+        phone.Wait(0.7f);
+        Assert.Contains("\"Tips off\"", phone.Screen());
     }
 }
