@@ -24,15 +24,21 @@ public class Itween : MonoBehaviour
         {
             yield return new WaitForEndOfFrame();
         }
+        work = false;
         if (deactive)
         {
             gameObject.SetActive(false);
         }
         if (selectedAction != null)
         {
-            selectedAction();
+            Action action = selectedAction;
             selectedAction = null;
+            action();
         }
+    }
+
+    void OnDisable()
+    {
         work = false;
     }
 
