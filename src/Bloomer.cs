@@ -3,6 +3,8 @@ using System.Collections.Generic;
 using UnityEngine;
 
 public class Bloomer : MonoBehaviour {
+    bool keepAlive;
+
     [ContextMenu("1")]
     public void test(){
         bloom();
@@ -13,6 +15,7 @@ public class Bloomer : MonoBehaviour {
             parent = this.gameObject.transform.parent.gameObject;
         }
 
+        keepAlive = !destroyAfter;
         this.gameObject.SetActive(true);
         StartCoroutine(bloomEffect(parent.transform as RectTransform, time, destroyAfter));
     }
@@ -43,6 +46,8 @@ public class Bloomer : MonoBehaviour {
     }
 
     void OnDisable(){
-        Destroy(this.gameObject);
+        if (!keepAlive){
+            Destroy(this.gameObject);
+        }
     }
 }

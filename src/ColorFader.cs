@@ -42,6 +42,9 @@ public class ColorFader : MonoBehaviour
             return;
         }
 
+        defaultColor = target.color;
+        fading = true;
+
         StartCoroutine(Utils.DoOverTime(duration,
         (float dt) =>
         {

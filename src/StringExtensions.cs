@@ -34,7 +34,7 @@ public static class StringExtensions
     /// <returns> reversed lines. </returns>
     public static string ReverseLines(this string str)
     {
-        string[] lstr = str.Split('\r', '\n');
+        string[] lstr = str.Replace("\r\n", "\n").Split('\r', '\n');
 
         string[] rlstr = new string[lstr.Length];
 
@@ -55,7 +55,7 @@ public static class StringExtensions
     /// <returns> reversed each line. </returns>
     public static string ReverseEachLine(this string str)
     {
-        string[] lstr = str.Split('\r', '\n');
+        string[] lstr = str.Replace("\r\n", "\n").Split('\r', '\n');
 
         string[] rlstr = new string[lstr.Length];
 

@@ -25,7 +25,7 @@ public class TextInput
                         category == System.Globalization.UnicodeCategory.Surrogate ||
                         category == System.Globalization.UnicodeCategory.ModifierSymbol ||
                         category == System.Globalization.UnicodeCategory.OtherSymbol)
-                        tk.text = tk.text.Replace(arr[i], '\x0');
+                        tk.text = tk.text.Replace(arr[i].ToString(), "");
                 }
             }
             yield return null;
