@@ -45,7 +45,10 @@ public class CurrencyItem : MonoBehaviour
     {
         if (changeAnim != null)
         {
-            StopCoroutine(changeAnim);
+            StopAllCoroutines();
+            var emission = coinParticles.emission;
+            emission.enabled = false;
+            coinParticles.transform.SetParent(transform);
         }
         changeAnim = StartCoroutine(changeAnimation(fromVal, toVal, action));
     }
@@ -55,6 +58,8 @@ public class CurrencyItem : MonoBehaviour
         if (changeAnim != null)
         {
             StopCoroutine(changeAnim);
+            var emission = coinParticles.emission;
+            emission.enabled = false;
         }
     }
 
@@ -65,7 +70,7 @@ public class CurrencyItem : MonoBehaviour
         if(fromVal < toVal)
         {
             // The particles move to the parent so the label's scaling does not scale them, and
-            // they are put back once emission stops.
+            // they are put back once emission stops (disabling only stops their emission).
             coinParticles.transform.SetParent(transform.parent);
             coinParticles.transform.localScale = Vector3.one;
             tmp.enabled = true;

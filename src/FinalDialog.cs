@@ -92,11 +92,11 @@ public class FinalDialog : MonoBehaviour
         {
             elapsed += Time.deltaTime;
             float offsetX = UnityEngine.Random.value * magnitude - magnitude / 2;
-            container.transform.position = new Vector3(container.transform.position.x + offsetX, originalPos.y + offsetX, container.transform.position.z);
+            container.transform.position = new Vector3(originalPos.x + offsetX, originalPos.y + offsetX, container.transform.position.z);
 
             yield return new WaitForEndOfFrame();
         }
-        container.transform.position = new Vector3(container.transform.position.x, originalPos.y, container.transform.position.z);
+        container.transform.position = originalPos;
         yield return new WaitForSecondsRealtime(0.2f);
         normalScale = PrizeText.transform.localScale;
         zoomedScale = new Vector3(5, 5, 1);
@@ -111,7 +111,7 @@ public class FinalDialog : MonoBehaviour
         {
             elapsed += Time.deltaTime;
             float offsetX = UnityEngine.Random.value * magnitude - magnitude / 2;
-            container.transform.position = new Vector3(container.transform.position.x + offsetX, originalPos.y + offsetX, container.transform.position.z);
+            container.transform.position = new Vector3(originalPos.x + offsetX, originalPos.y + offsetX, container.transform.position.z);
 
             yield return new WaitForEndOfFrame();
         }

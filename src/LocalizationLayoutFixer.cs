@@ -46,8 +46,11 @@ public class LocalizationLayoutFixer : MonoBehaviour
             switch (fixMode)
             {
                 case FixMode.fixFontSize:
-                    Target.resizeTextMaxSize = rtlBestFitMaxSize;
-                    Target.fontSize = rtlBestFitMaxSize;
+                    if (Target != null)
+                    {
+                        Target.resizeTextMaxSize = rtlBestFitMaxSize;
+                        Target.fontSize = rtlBestFitMaxSize;
+                    }
                     break;
                 case FixMode.fixAlignment:
                     if (Target != null)

@@ -91,7 +91,7 @@ public class Localize
     {
         init();
         LanguageProperties languageProperties = new LanguageProperties();
-        if (language == Language.persian)
+        if (language == Language.persian || language == Language.Arabic)
         {
             languageProperties.rtl = true;
         }

@@ -23,6 +23,7 @@ public class OverlayCanvas : MonoBehaviour
     private bool showConnectionState;
     private bool firstTimeConnecting = true;
     private Coroutine dialogueCoroutine;
+    private Coroutine messageBoxCoroutine;
     private bool canDiscard;
 
     void Awake()
@@ -126,14 +127,19 @@ public class OverlayCanvas : MonoBehaviour
         }
 
         instance.canDiscard = false;
+        if (instance.messageBoxCoroutine != null)
+        {
+            instance.StopCoroutine(instance.messageBoxCoroutine);
+        }
 
+        instance.messageDialogue.buttons[0].onClick.RemoveListener(instance.discardMessageBox);
         instance.messageDialogue.buttons[0].onClick.AddListener(instance.discardMessageBox);
         instance.messageDialogueTransitor.transit(true, null, () =>
         {
             instance.canDiscard = true;
             if (timeOut > 0)
             {
-                instance.StartCoroutine(Utils.DoDelayed(timeOut, () => { instance.discardMessageBox(); }));
+                instance.messageBoxCoroutine = instance.StartCoroutine(Utils.DoDelayed(timeOut, () => { instance.discardMessageBox(); }));
             }
         });
     }

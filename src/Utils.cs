@@ -171,7 +171,7 @@ public static class Utils
         if (smooth)
             while (t < duration)
             {
-                onChange?.Invoke(t / duration);
+                onChange?.Invoke(Mathf.Sqrt(t / duration));
 
                 yield return new WaitForEndOfFrame();
                 t = Time.time - time;
@@ -195,7 +195,7 @@ public static class Utils
         if (smooth)
             while (t < duration)
             {
-                onChange?.Invoke(t / duration);
+                onChange?.Invoke(Mathf.Sqrt(t / duration));
 
                 yield return new WaitForEndOfFrame();
                 t = Time.unscaledTime - time;
