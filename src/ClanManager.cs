@@ -3,7 +3,7 @@
  * into a callback that receives either the ApiException or the decoded result. Most methods are
  * async void, so callers learn the outcome only through onResult, while BuyClanItem returns a
  * Task. Some calls also update the locally held profile: GetClanFull stores the fetched clan,
- * LeaveClan resets the clan id, and BuyClanItem and RemoveClan read the stored clan. Matchmaking
+ * LeaveClan resets the clan id, and BuyClanItem reads the stored clan. Matchmaking
  * calls share one tracker id, which cancelling relies on.
  */
 using System;
@@ -204,8 +204,7 @@ class ClanManager
         try
         {
             var result = await Client.ApiPostAsync<Clan>("/clan/get-full-clan", JToken.FromObject(clanId));
-            // Stores the full clan on the shared profile, where BuyClanItem records purchases and
-            // RemoveClan reads the id.
+            // Stores the full clan on the shared profile, where BuyClanItem records purchases.
             APIConnector.UserProfile.instance.clan = result;
             
             onResult(null, result);
@@ -336,11 +335,9 @@ class ClanManager
     {
         try
         {
-            // The id is read from the clan stored on the profile, so that clan must be loaded
-            // first, for example by GetClanFull.
             var request = new Dictionary<string, long>
             {
-                {"clanId", APIConnector.UserProfile.instance.clan.id},
+                {"clanId", clanId},
             };
             var result = await Client.ApiPostAsync<bool>("/clan/remove-clan", JToken.FromObject(request));
             onResult(null, result);

@@ -115,7 +115,7 @@ public class ClanTutorial : MonoBehaviour
 
         DateTime next = DateTime.Now.AddHours(8);
 
-        Coroutine cor = StartCoroutine(Utils.DoOverUnscaledTime(next.Second,
+        Coroutine cor = StartCoroutine(Utils.DoOverUnscaledTime((float)(next - DateTime.Now).TotalSeconds,
             f =>
             {
                 Page2TimerText.text = Localize.Get("Clan Game - Next Ticket {0}",
@@ -132,6 +132,8 @@ public class ClanTutorial : MonoBehaviour
     IEnumerator Page3Animation()
     {
         PageThreecancelMMButton.gameObject.SetActive(true);
+        PageThreeEmptyLogo.gameObject.SetActive(true);
+        PageThreeTeammatePiece.gameObject.SetActive(false);
         PageThreeEmptyLogo.transform.DORotate(new Vector3(0, 0, 360), 5, RotateMode.FastBeyond360).SetRelative(true).SetEase(Ease.Linear)
             .SetLoops(-1);
         

@@ -83,18 +83,18 @@ public class TeamFinderPopupController : MonoBehaviour
         Player2Name.transform.parent.gameObject.SetActive(false);
         TopText.text = "";
         var timeSpan = timerEnd - EvvodexUnity.EvvodexClient.Utc;
-        topTextEnumerator = StartCoroutine(Utils.DoOverTime(timeSpan.Seconds, f =>
+        topTextEnumerator = StartCoroutine(Utils.DoOverTime((float)timeSpan.TotalSeconds, f =>
         {
-            TopText.text = Localize.Get("Looking for opponents {0}", Mathf.FloorToInt(60 - (f * 60)));
+            TopText.text = Localize.Get("Looking for opponents {0}", Mathf.FloorToInt((float)timeSpan.TotalSeconds * (1 - f)));
         }, null, false));
     }
 
     public void GotTrackerTimer(DateTime timerEnd)
     {
         var timeSpan = timerEnd - EvvodexUnity.EvvodexClient.Utc;
-        bottomTextEnumerator = StartCoroutine(Utils.DoOverTime(timeSpan.Seconds, f =>
+        bottomTextEnumerator = StartCoroutine(Utils.DoOverTime((float)timeSpan.TotalSeconds, f =>
         {
-            BottomText.text = Localize.Get("Looking for opponents {0}", Mathf.FloorToInt(60 - (f * 60)));
+            BottomText.text = Localize.Get("Looking for opponents {0}", Mathf.FloorToInt((float)timeSpan.TotalSeconds * (1 - f)));
         }, null, false));
     }
 

@@ -44,8 +44,9 @@ public class ClanTests
 
     /// <summary>
     /// The create page filled and confirmed, the rules accepted; ends on My Clan, its tutorial closed
+    /// unless told to leave it open
     /// </summary>
-    static void CreateClan(Phone phone, string name, bool isPrivate = false)
+    static void CreateClan(Phone phone, string name, bool isPrivate = false, bool endTutorial = true)
     {
         Open(phone, "Create");
         phone.Do("call ClanUIController.initTab 1");
@@ -57,7 +58,8 @@ public class ClanTests
         phone.Do("call ClanUIController.RulesAccepted");
         Answer(phone, "Clan was Created Successfully");
         Assert.True(phone.WaitFor("Clan members play the clan game"));
-        phone.Do("call ClanTutorial.EndTutorial");
+        if (endTutorial)
+            phone.Do("call ClanTutorial.EndTutorial");
     }
 
     /// <summary>
@@ -160,7 +162,15 @@ public class ClanTests
         Assert.Contains("Menu/Clan/Tabs/Search/Label: \"Search\"", screen);
         Assert.DoesNotContain("My Clan", screen);
 
-        CreateClan(a, "Alphas", isPrivate: true);
+        CreateClan(a, "Alphas", isPrivate: true, endTutorial: false);
+        // the matchmaking page's demo searches again each time it starts over
+        a.Do("call ClanTutorial.NextPage");
+        a.Do("call ClanTutorial.NextPage");
+        a.Wait(9);
+        dynamic tutorial = a.Type("UnityEngine.Object").GetMethod("FindObjectOfType", new[] { typeof(Type) }).Invoke(null, new object[] { a.Type("ClanTutorial") });
+        Assert.True((bool)tutorial.PageThreeEmptyLogo.activeSelf);
+        Assert.False((bool)tutorial.PageThreeTeammatePiece.gameObject.activeSelf);
+        a.Do("call ClanTutorial.EndTutorial");
         screen = a.Screen();
         Assert.Contains("Menu/Clan/MyClan/Name: \"Alphas\"", screen);
         Assert.Contains("Menu/Clan/Tabs/Requests/Label", screen);
@@ -528,6 +538,20 @@ public class ClanTests
     }
 
     [Fact]
+    public void AClanIsRemovedByTheIdGivenBeforeTheClanScreenLoadsIt()
+    {
+        using var server = new TestServer();
+        var a = Member(server, "alice");
+        CreateClan(a, "Alphas");
+        var id = ClanOf(server, a).id;
+        a.Dispose();
+        using var again = new Phone(a.DataDir);
+        Assert.True(again.Until(() => again.Screen().Contains("Menu/Main/Clan [button]")));
+        Assert.Null(Call(again, "RemoveClan", id)[0]);
+        Assert.Empty(server.State.Clans);
+    }
+
+    [Fact]
     public void TicketsComeOneAClaimAndWithoutOneThereIsNoMatch()
     {
         using var server = new TestServer();
@@ -565,6 +589,7 @@ public class ClanTests
     public void TwoTeamsOfTwoClansPlayACoOpRoomAndTheWinnersEarnTheirClanATrophyEach()
     {
         using var server = new TestServer();
+        server.State.ClanRules.opponentWaitSeconds = 90;
         using var a = Member(server, "alice");
         using var b = Member(server, "bobby");
         using var c = Member(server, "carol");
@@ -580,6 +605,7 @@ public class ClanTests
         b.Do("call ClanUIController.PlayClanGame");
         Assert.True(All(all, () => a.Screen().Contains("Canvas/TeamFinder/Container/Player2/Name: \"bobby\"") && b.Screen().Contains("Teammate found")));
         Assert.True(a.WaitFor("Looking for opponents"));
+        Assert.Matches("Canvas/TeamFinder/Container/Bottom: \"Looking for opponents [89]\\d\"", a.Screen());
         c.Do("call ClanUIController.PlayClanGame");
         d.Do("call ClanUIController.PlayClanGame");
         Assert.True(All(all, () => all.All(Started)));
@@ -611,6 +637,7 @@ public class ClanTests
     public void AMemberWithNoTeammateGoesSoloAgainstAnotherClansSoloPlayer()
     {
         using var server = new TestServer();
+        server.State.ClanRules.opponentWaitSeconds = 90;
         using var a = Member(server, "alice");
         using var b = Member(server, "bobby");
         CreateClan(a, "Alphas");
@@ -622,6 +649,11 @@ public class ClanTests
             Assert.DoesNotContain("Canvas/TeamFinder/Container/Solo", phone.Screen());
             phone.Wait(31);
             phone.Do("click Canvas/TeamFinder/Container/Solo");
+            if (phone == a)
+            {
+                Assert.True(a.WaitFor("Looking for opponents"));
+                Assert.Matches("Canvas/TeamFinder/Container/Top: \"Looking for opponents [89]\\d\"", a.Screen());
+            }
         }
         Assert.True(All(new[] { a, b }, () => Started(a) && Started(b)));
         var screen = a.Screen();
