@@ -407,8 +407,8 @@ public class ClanUIController : MonoBehaviour
 				badge_items = badges
 	    };
 	    clanToCreate = localClan;
-            // The raised LockBack is lowered in RulesAccepted. The rules text takes the remote
-            // setting clanRequestMinPlayTime, defaulting to 0, as its {0} argument.
+            // The raised LockBack is lowered in RulesAccepted or RulesDenied. The rules text takes
+            // the remote setting clanRequestMinPlayTime, defaulting to 0, as its {0} argument.
             Menu.Instance.LockBack++;
             RulesText.text = Localize.Get(
                 "1- Clan name can not be changed. Please choose your clan name carefully.\nIn case " +
@@ -424,11 +424,12 @@ public class ClanUIController : MonoBehaviour
 
     /// <summary>
     /// Drops the staged group so a later RulesAccepted call logs an error instead of sending stale
-    /// data.
+    /// data, and lowers the LockBack raised in CreateClan.
     /// </summary>
     public void RulesDenied() {
 
         clanToCreate = null;
+        Menu.Instance.LockBack--;
         RulesPopup.SetActive(false);
     }
 
@@ -528,6 +529,7 @@ public class ClanUIController : MonoBehaviour
 		    // A failed request fetch shows a dialog but still goes on to fetch the list.
 		    if (joinRequestsException != null) {
 			    Dialog.OpenDefault(Localize.Get("Something went wrong while getting pending join requests"), null, null);
+			    joinRequests = new List<Clan.SentJoinRequest>();
 		    }
                 ClanManager.Instance.GetClanList((clanListException, clanList) =>
                 {
@@ -737,6 +739,7 @@ public class ClanUIController : MonoBehaviour
             if (isCoLeader)
             {
                 LeaveClan();
+                Menu.Instance.LockBack--;
                 ClanEditPopup.SetActive(false);
                 isEditMode = false;
                 return;
@@ -825,6 +828,7 @@ public class ClanUIController : MonoBehaviour
 							    APIConnector.UserProfile.instance.coins - boughtItems.Sum());
 						    APIConnector.UserProfile.instance.coins -= boughtItems.Sum();
 						    APIConnector.UserProfile.instance.Save();
+						    boughtItems.Clear();
 					    }
 				    });
 
@@ -832,7 +836,8 @@ public class ClanUIController : MonoBehaviour
 			    }
 			    
 			    // A successful purchase marks the part unlocked and records its price. The running
-			    // total in boughtItems is what later gets subtracted from the local coin count.
+			    // total in boughtItems is what later gets subtracted from the local coin count, once:
+			    // the first dialog closed subtracts it and empties the list.
 			    item.Unlocked = true;
 			    boughtItems.Add(item.price);
 			    // The purchase callback switches on a PiecePartType, and each case writes into the
@@ -853,7 +858,7 @@ public class ClanUIController : MonoBehaviour
 	    }
 	    
 	    // Whether the update succeeds or fails, coins for parts already bought are subtracted
-	    // locally when the player closes the dialog. LockBack is lowered only on success.
+	    // locally when the player closes the dialog, and the popup closes with LockBack lowered.
 	    ClanManager.Instance.UpdateClan(editedClan, (exception, clan) => {
 		    Menu.Instance.setLoading(false);
 		    if (exception == null) {
@@ -867,12 +872,14 @@ public class ClanUIController : MonoBehaviour
 							    APIConnector.UserProfile.instance.coins - boughtItems.Sum());
 						    APIConnector.UserProfile.instance.coins -= boughtItems.Sum();
 						    APIConnector.UserProfile.instance.Save();
+						    boughtItems.Clear();
 					    }
 				    });
 
 			    ClanEditPopup.gameObject.SetActive(false);
 		    } else {
 			   
+			    Menu.Instance.LockBack--;
 			    Dialog.OpenDefault(exception.Message, Localize.Get("Ok"),
 				    () => {
 
@@ -882,6 +889,7 @@ public class ClanUIController : MonoBehaviour
 							    APIConnector.UserProfile.instance.coins - boughtItems.Sum());
 						    APIConnector.UserProfile.instance.coins -= boughtItems.Sum();
 						    APIConnector.UserProfile.instance.Save();
+						    boughtItems.Clear();
 					    }
 				    });
 
@@ -895,8 +903,9 @@ public class ClanUIController : MonoBehaviour
     }
 
     /// <summary>
-    /// After confirmation and a successful delete, the profile is reset to no group and LockBack is
-    /// lowered to match OpenClanEdit. OnEnable then redraws the screen as groupless.
+    /// After confirmation and a successful delete, the profile is reset to no group and OnEnable
+    /// redraws the screen as groupless. LockBack is lowered to match OpenClanEdit whether the
+    /// player confirms or not and whether the delete succeeds or fails.
     /// </summary>
     public void RemoveClan()
     {
@@ -917,11 +926,12 @@ public class ClanUIController : MonoBehaviour
                 }
                 else
                 {
+                    Menu.Instance.LockBack--;
                     Dialog.OpenDefault(exception.Message, null, null);
                     Menu.Instance.setLoading(false);
                 }
             });
-        });
+        }, () => Menu.Instance.LockBack--);
     }
 
     /// <summary>
@@ -1006,9 +1016,10 @@ public class ClanUIController : MonoBehaviour
 							    break;
 						    case Clan.ClanMessageTypeEnum.JoinRequest:
 							    Debug.Log("Request Event");
-							    // Join requests build a row directly, and CreateRequestItem skips
-							    // users who already have one.
+							    // Join requests are added to the profile's requests and build a row
+							    // directly, and CreateRequestItem skips users who already have one.
 							    var request = JsonConvert.DeserializeObject<Clan.ClanMemberJoinRequest>(clanMessage.Data.ToString());
+							    APIConnector.UserProfile.instance.clan.joinRequests.Add(request);
 							    CreateRequestItem(request);
 							    break;
 						    case Clan.ClanMessageTypeEnum.Server:

@@ -151,6 +151,11 @@ public class ClanTests
 
     static Server.Account Account(TestServer server, Phone phone) => server.State.Find((string)phone.Get("APIConnector.UserProfile", "instance", "userId"));
 
+    /// <summary>
+    /// How many open popups and loads keep the phone's Back from leaving the page
+    /// </summary>
+    static int LockBack(Phone phone) => (int)phone.Get("Menu", "_instance", "LockBack");
+
     [Fact]
     public void TheScreenShowsTheListTabsOrMyClanWithItsTutorialOnce()
     {
@@ -224,6 +229,7 @@ public class ClanTests
         Assert.Contains("Menu/Clan/Rules/Text", a.Screen());
         a.Do("call ClanUIController.RulesDenied");
         Assert.DoesNotContain("Menu/Clan/Rules/Text", a.Screen());
+        Assert.Equal(0, LockBack(a));
         Assert.Empty(server.State.Clans);
 
         a.Do("call ClanUIController.CreateClan");
@@ -506,6 +512,20 @@ public class ClanTests
         Assert.Contains(1, ClanOf(server, a).ownedClanGems);
         Assert.Equal(1000L, Account(server, a).Profile.coins);
         Assert.True(a.Until(() => (long)a.Get("APIConnector.UserProfile", "instance", "coins") == 1000));
+
+        // a shape bought and a gem refused, the coins spent elsewhere: the update fails, the shape
+        // is paid once and the popup lets Back go
+        Account(server, a).Profile.coins = 500;
+        a.Do("call Menu/Clan/Edit/Shapes/Scroll/SelectorScroll.ScrollRight");
+        a.Do("call Menu/Clan/Edit/Gems/Scroll/SelectorScroll.ScrollRight");
+        a.Do("call Menu/Clan/Edit/Gems/Scroll/SelectorScroll.ScrollRight");
+        Assert.Contains("Menu/Clan/Edit/Confirm [button] \"Buy with 1000 coins\"", a.Screen());
+        a.Do("call ClanUIController.ClanEditDone");
+        Answer(a, "This badge part has to be bought first");
+        Answer(a, "Not enough coins");
+        Assert.Equal(600L, (long)a.Get("APIConnector.UserProfile", "instance", "coins"));
+        Assert.Equal(100L, Account(server, a).Profile.coins);
+        Assert.Equal(0, LockBack(a));
     }
 
     [Fact]
@@ -528,6 +548,10 @@ public class ClanTests
 
         AskToJoin(b, "Alphas");
         Assert.True(b.WaitFor("Menu/Clan/MyClan/Name"));
+        a.Do("click Menu/Clan/MyClan/EditButton");
+        a.Do("click Menu/Clan/Edit/Remove");
+        Answer(a, "Are you sure you want to delete your clan ?", "No");
+        Assert.Equal(0, LockBack(a));
         a.Do("click Menu/Clan/MyClan/EditButton");
         a.Do("click Menu/Clan/Edit/Remove");
         Answer(a, "Are you sure you want to delete your clan ?", "Yes");
