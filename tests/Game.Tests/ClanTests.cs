@@ -44,8 +44,9 @@ public class ClanTests
 
     /// <summary>
     /// The create page filled and confirmed, the rules accepted; ends on My Clan, its tutorial closed
+    /// unless told to leave it open
     /// </summary>
-    static void CreateClan(Phone phone, string name, bool isPrivate = false)
+    static void CreateClan(Phone phone, string name, bool isPrivate = false, bool endTutorial = true)
     {
         Open(phone, "Create");
         phone.Do("call ClanUIController.initTab 1");
@@ -57,7 +58,8 @@ public class ClanTests
         phone.Do("call ClanUIController.RulesAccepted");
         Answer(phone, "Clan was Created Successfully");
         Assert.True(phone.WaitFor("Clan members play the clan game"));
-        phone.Do("call ClanTutorial.EndTutorial");
+        if (endTutorial)
+            phone.Do("call ClanTutorial.EndTutorial");
     }
 
     /// <summary>
@@ -149,6 +151,11 @@ public class ClanTests
 
     static Server.Account Account(TestServer server, Phone phone) => server.State.Find((string)phone.Get("APIConnector.UserProfile", "instance", "userId"));
 
+    /// <summary>
+    /// How many open popups and loads keep the phone's Back from leaving the page
+    /// </summary>
+    static int LockBack(Phone phone) => (int)phone.Get("Menu", "_instance", "LockBack");
+
     [Fact]
     public void TheScreenShowsTheListTabsOrMyClanWithItsTutorialOnce()
     {
@@ -160,7 +167,15 @@ public class ClanTests
         Assert.Contains("Menu/Clan/Tabs/Search/Label: \"Search\"", screen);
         Assert.DoesNotContain("My Clan", screen);
 
-        CreateClan(a, "Alphas", isPrivate: true);
+        CreateClan(a, "Alphas", isPrivate: true, endTutorial: false);
+        // the matchmaking page's demo searches again each time it starts over
+        a.Do("call ClanTutorial.NextPage");
+        a.Do("call ClanTutorial.NextPage");
+        a.Wait(9);
+        dynamic tutorial = a.Type("UnityEngine.Object").GetMethod("FindObjectOfType", new[] { typeof(Type) }).Invoke(null, new object[] { a.Type("ClanTutorial") });
+        Assert.True((bool)tutorial.PageThreeEmptyLogo.activeSelf);
+        Assert.False((bool)tutorial.PageThreeTeammatePiece.gameObject.activeSelf);
+        a.Do("call ClanTutorial.EndTutorial");
         screen = a.Screen();
         Assert.Contains("Menu/Clan/MyClan/Name: \"Alphas\"", screen);
         Assert.Contains("Menu/Clan/Tabs/Requests/Label", screen);
@@ -214,6 +229,7 @@ public class ClanTests
         Assert.Contains("Menu/Clan/Rules/Text", a.Screen());
         a.Do("call ClanUIController.RulesDenied");
         Assert.DoesNotContain("Menu/Clan/Rules/Text", a.Screen());
+        Assert.Equal(0, LockBack(a));
         Assert.Empty(server.State.Clans);
 
         a.Do("call ClanUIController.CreateClan");
@@ -506,6 +522,20 @@ public class ClanTests
         Assert.Contains(1, ClanOf(server, a).ownedClanGems);
         Assert.Equal(1000L, Account(server, a).Profile.coins);
         Assert.True(a.Until(() => (long)a.Get("APIConnector.UserProfile", "instance", "coins") == 1000));
+
+        // a shape bought and a gem refused, the coins spent elsewhere: the update fails, the shape
+        // is paid once and the popup lets Back go
+        Account(server, a).Profile.coins = 500;
+        a.Do("call Menu/Clan/Edit/Shapes/Scroll/SelectorScroll.ScrollRight");
+        a.Do("call Menu/Clan/Edit/Gems/Scroll/SelectorScroll.ScrollRight");
+        a.Do("call Menu/Clan/Edit/Gems/Scroll/SelectorScroll.ScrollRight");
+        Assert.Contains("Menu/Clan/Edit/Confirm [button] \"Buy with 1000 coins\"", a.Screen());
+        a.Do("call ClanUIController.ClanEditDone");
+        Answer(a, "This badge part has to be bought first");
+        Answer(a, "Not enough coins");
+        Assert.Equal(600L, (long)a.Get("APIConnector.UserProfile", "instance", "coins"));
+        Assert.Equal(100L, Account(server, a).Profile.coins);
+        Assert.Equal(0, LockBack(a));
     }
 
     [Fact]
@@ -530,10 +560,28 @@ public class ClanTests
         Assert.True(b.WaitFor("Menu/Clan/MyClan/Name"));
         a.Do("click Menu/Clan/MyClan/EditButton");
         a.Do("click Menu/Clan/Edit/Remove");
+        Answer(a, "Are you sure you want to delete your clan ?", "No");
+        Assert.Equal(0, LockBack(a));
+        a.Do("click Menu/Clan/MyClan/EditButton");
+        a.Do("click Menu/Clan/Edit/Remove");
         Answer(a, "Are you sure you want to delete your clan ?", "Yes");
         Answer(a, "Clan Removed Successfully");
         Answer(b, "Alphas has been deleted by its owner");
         Assert.True(b.WaitFor("Menu/Clan/Tabs/Create"));
+        Assert.Empty(server.State.Clans);
+    }
+
+    [Fact]
+    public void AClanIsRemovedByTheIdGivenBeforeTheClanScreenLoadsIt()
+    {
+        using var server = new TestServer();
+        var a = Member(server, "alice");
+        CreateClan(a, "Alphas");
+        var id = ClanOf(server, a).id;
+        a.Dispose();
+        using var again = new Phone(a.DataDir);
+        Assert.True(again.Until(() => again.Screen().Contains("Menu/Main/Clan [button]")));
+        Assert.Null(Call(again, "RemoveClan", id)[0]);
         Assert.Empty(server.State.Clans);
     }
 
@@ -575,6 +623,7 @@ public class ClanTests
     public void TwoTeamsOfTwoClansPlayACoOpRoomAndTheWinnersEarnTheirClanATrophyEach()
     {
         using var server = new TestServer();
+        server.State.ClanRules.opponentWaitSeconds = 90;
         using var a = Member(server, "alice");
         using var b = Member(server, "bobby");
         using var c = Member(server, "carol");
@@ -590,6 +639,7 @@ public class ClanTests
         b.Do("call ClanUIController.PlayClanGame");
         Assert.True(All(all, () => a.Screen().Contains("Canvas/TeamFinder/Container/Player2/Name: \"bobby\"") && b.Screen().Contains("Teammate found")));
         Assert.True(a.WaitFor("Looking for opponents"));
+        Assert.Matches("Canvas/TeamFinder/Container/Bottom: \"Looking for opponents [89]\\d\"", a.Screen());
         c.Do("call ClanUIController.PlayClanGame");
         d.Do("call ClanUIController.PlayClanGame");
         Assert.True(All(all, () => all.All(Started)));
@@ -621,6 +671,7 @@ public class ClanTests
     public void AMemberWithNoTeammateGoesSoloAgainstAnotherClansSoloPlayer()
     {
         using var server = new TestServer();
+        server.State.ClanRules.opponentWaitSeconds = 90;
         using var a = Member(server, "alice");
         using var b = Member(server, "bobby");
         CreateClan(a, "Alphas");
@@ -632,6 +683,11 @@ public class ClanTests
             Assert.DoesNotContain("Canvas/TeamFinder/Container/Solo", phone.Screen());
             phone.Wait(31);
             phone.Do("click Canvas/TeamFinder/Container/Solo");
+            if (phone == a)
+            {
+                Assert.True(a.WaitFor("Looking for opponents"));
+                Assert.Matches("Canvas/TeamFinder/Container/Top: \"Looking for opponents [89]\\d\"", a.Screen());
+            }
         }
         Assert.True(All(new[] { a, b }, () => Started(a) && Started(b)));
         var screen = a.Screen();
