@@ -48,7 +48,7 @@ public class GameLogic
 
         public void setCell(Cell cell)
         {
-            if (currentCell != null)
+            if (currentCell != null && currentCell.currentPiece == this)
             {
                 currentCell.currentPiece = null;
             }
@@ -327,7 +327,7 @@ public class GameLogic
 
     public int getRemainingTimeMs()
     {
-        int num = (int)(teams[currentTurn].timeoutTs - getTime());
+        int num = (int)System.Math.Min(teams[currentTurn].timeoutTs - getTime(), int.MaxValue);
         if (num < 0)
         {
             num = 0;
@@ -536,7 +536,7 @@ public class GameLogic
             die = currentDieNumber,
             tries = turnTryCount,
             state = (currentIsDieRoll ? 0 : 1),
-            timeout = (int)(teams[currentTurn].timeoutTs - getTime()),
+            timeout = (int)System.Math.Min(teams[currentTurn].timeoutTs - getTime(), int.MaxValue),
             warnings = new List<int>()
         };
         gameSync.pieces = new List<List<int>>();

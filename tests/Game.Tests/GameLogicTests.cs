@@ -175,4 +175,27 @@ public class GameLogicTests
         Assert.True(copy.teams[0].pieces.Where((p, i) => i != 1).All(p => p.currentCell.baseCell));
         Assert.False(copy.sync(sync));
     }
+
+    [Fact]
+    public void WhileAPieceMovesTheTurnDoesNotRunOut()
+    {
+        var logic = NewGame();
+        Roll(logic, 6);
+        logic.movePiece(0, 0, out _, out _);
+        Assert.Equal(int.MaxValue, logic.getRemainingTimeMs());
+        Assert.Equal(int.MaxValue, logic.GetSync().timeout);
+    }
+
+    [Fact]
+    public void ASyncThatCapturesKeepsTheCapturerOnItsCell()
+    {
+        var logic = NewGame();
+        Place(logic, 1, 3, 1);
+        var sync = logic.GetSync();
+        // team 0's piece comes to team 1's index 1 (its own 11), listed before team 1's piece goes home
+        sync.pieces[0][0] = 11;
+        sync.pieces[1][3] = -1;
+        Assert.True(logic.sync(sync));
+        Assert.Same(logic.teams[0].pieces[0], logic.teams[0].pathCells[11].currentPiece);
+    }
 }
