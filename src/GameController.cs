@@ -109,7 +109,7 @@ public class GameController : MonoBehaviour
 		get
 		{
 			if(_instance == null)
-				FindObjectOfType<GameController>();
+				_instance = FindObjectOfType<GameController>();
 			return _instance;
 		}
 	}
@@ -1275,7 +1275,6 @@ public class GameController : MonoBehaviour
 			{
 				currentDelayedSync = StartCoroutine(Utils.DoDelayed(waitBeforeSync, () =>
 				{
-					stopMoveRoutines();
 					boardManager.Sync(gameLogic, false);
 					currentDelayedSync = null;
 				}));
@@ -1866,17 +1865,19 @@ public class GameController : MonoBehaviour
 	}
 
 	Coroutine shake;
+	List<Coroutine> moveRoutines = new List<Coroutine>();
 
 	void stopMoveRoutines()
 	{
-		StopCoroutine("movePiece");
-		StopCoroutine("movePieceToBase");
+		foreach (var routine in moveRoutines)
+			StopCoroutine(routine);
+		moveRoutines.Clear();
 	}
 
 	public void MovePiece(Piece piece, List<GameLogic.Cell> movePath, Piece hit, bool syncOnly, bool sendToNetwork)
 	{
 		lastMovingPiece = piece;
-		StartCoroutine(movePiece(piece, movePath, hit, syncOnly, sendToNetwork));
+		moveRoutines.Add(StartCoroutine(movePiece(piece, movePath, hit, syncOnly, sendToNetwork)));
 	}
 
 	Piece lastMovingPiece;
@@ -1884,7 +1885,7 @@ public class GameController : MonoBehaviour
 	IEnumerator movePiece(Piece piece, List<GameLogic.Cell> movePath, Piece hit, bool syncOnly, bool sendToNetwork)
 	{
 		pieceMoveState = PieceMoveState.Moving;
-		yield return StartCoroutine(piece.Move(movePath, hit));
+		yield return piece.Move(movePath, hit);
 		pieceMoveState = PieceMoveState.Moved;
 		
 		if (syncOnly)
@@ -1923,7 +1924,7 @@ public class GameController : MonoBehaviour
 
 	IEnumerator movePieceToBase(Piece piece)
 	{
-		yield return StartCoroutine(piece.MoveToBase());
+		yield return piece.MoveToBase();
 	}
 
 	public void ShowTipBox(string msg, float duration, bool showIfDisabled = false, bool up = true)
@@ -1948,7 +1949,7 @@ public class GameController : MonoBehaviour
 		if (!visualOnly)
 			gameLogic.kickTeam(teamIndex);
 		foreach (var piece in boardManager.teams[teamIndex].pieces)
-			StartCoroutine(movePieceToBase(piece));
+			moveRoutines.Add(StartCoroutine(movePieceToBase(piece)));
 	}
 
 	public IEnumerator jollyEffect(GameObject go, float offset, Action action = null, int frames = 3)

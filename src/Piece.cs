@@ -81,7 +81,7 @@ public class Piece : MonoBehaviour
             foreach (GameLogic.Cell cell in path)
             {
                 Vector2 cell2 = GameController.Instance.cellManager.GetCellPosition(TeamIndex, cell);
-                yield return StartCoroutine(moveToCell(cell2));
+                yield return moveToCell(cell2);
                 GameController.Instance.highlightCell(cell2, TeamIndex);
             }
             if (hit != null)
@@ -89,7 +89,7 @@ public class Piece : MonoBehaviour
                 AudioManager.PlayHit();
                 hit.hitJuice();
                 GameController.Instance.shakeBoard();
-                yield return StartCoroutine(hit.MoveToBase());
+                yield return hit.MoveToBase();
             }
             setSortingLayer("Piece");
         }
@@ -128,7 +128,7 @@ public class Piece : MonoBehaviour
         {
             base.transform.SetParent(null, true);
         }
-        yield return StartCoroutine(Utils.MoveItem(base.transform, pos, 0.3f, null, true));
+        yield return Utils.MoveItem(base.transform, pos, 0.3f, null, true);
         AudioManager.PlayPieceMove();
     }
 
@@ -136,7 +136,7 @@ public class Piece : MonoBehaviour
     {
         setSortingLayer("PieceOver");
         Vector3 position = GameController.Instance.cellManager.teamPoints[TeamIndex].BasePoints[PieceIndex].position;
-        yield return StartCoroutine(Utils.MoveItem(base.transform, position, 0.3f, null, false));
+        yield return Utils.MoveItem(base.transform, position, 0.3f, null, false);
         setSortingLayer("Piece");
         AudioManager.PlayPieceMove();
         if (base.transform.parent == null)

@@ -127,6 +127,36 @@ public class OfflineGameTests
     }
 
     [Fact]
+    public void ASyncThatMovesThePieceElsewhereStopsTheRunningMove()
+    {
+        using var phone = Phone.Offline();
+        phone.Do("call Menu.playOffline 2 false");
+        int captures = 0;
+        PlayUntil(phone, "Move your token", ref captures);
+        var logic = Logic(phone);
+        int team = logic.currentTurn;
+        // the cell the piece leaves its base for has a place of its own on the board
+        dynamic start = ((dynamic)phone.Get("GameController", "_instance", "cellManager", "MainPoints"))[team * 10];
+        start.position = Activator.CreateInstance(start.position.GetType(), 3f, 0f, 0f);
+        OnlinePlayTests.TouchMovablePiece(phone);
+
+        // a sync from the server while the piece moves puts it five cells on: the move stops there, unfinished
+        dynamic sync = logic.GetSync();
+        sync.pieces[team][0] = 5;
+        dynamic param = Activator.CreateInstance(phone.Type("APIConnector.NetworkHandler+SyncParams"));
+        param.sync = sync;
+        var controller = phone.Get("GameController", "_instance");
+        controller.GetType().GetMethod("OnNetworkEvent").Invoke(controller,
+            new object[] { Enum.Parse(phone.Type("APIConnector.NetworkHandler+GameEvent"), "Sync"), param });
+        phone.Wait(3);
+        Assert.False((bool)logic.currentIsDieRoll);
+        Assert.Equal(team, (int)logic.currentTurn);
+        Assert.Contains("[touch]", phone.Screen());
+        dynamic piece = ((dynamic)phone.Get("GameController", "_instance", "boardManager", "teams"))[team].pieces[0];
+        Assert.Equal(0f, (float)piece.transform.position.x);
+    }
+
+    [Fact]
     public void LeavingAGameGoesBackBeforeTheEnd()
     {
         using var phone = Phone.Offline();
