@@ -185,9 +185,20 @@ public class DieController : MonoBehaviour
 
         if (type == Type.changeColor)
         {
-            if (changeColorRoutine == null)
+            if (status && changeColorRoutine == null)
                 changeColorRoutine = Menu.Instance.StartCoroutine(changeColor(0.5f));
+            else if (!status && changeColorRoutine != null)
+            {
+                Menu.Instance.StopCoroutine(changeColorRoutine);
+                changeColorRoutine = null;
+            }
         }
+    }
+
+    private void OnDestroy()
+    {
+        if (changeColorRoutine != null && Menu.Instance != null)
+            Menu.Instance.StopCoroutine(changeColorRoutine);
     }
 
     IEnumerator changeColor(float timeOut)
