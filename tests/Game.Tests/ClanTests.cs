@@ -288,6 +288,7 @@ public class ClanTests
         a.Do("call ClanUIController.CreateClan");
         a.Do("call ClanUIController.RulesAccepted");
         Answer(a, "Clan was Created Successfully");
+        Assert.True(a.WaitFor("Clan members play the clan game"));
         a.Do("call ClanTutorial.EndTutorial");
         a.Do("call ClanUIController.initTab 4");
         a.Do("type Menu/Clan/Chat/Message x");
