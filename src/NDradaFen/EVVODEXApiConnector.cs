@@ -191,19 +191,37 @@ namespace NDradaFen
         public override async void CheckRecovery (string userId, string email, string telegramUsername,
             Action<ApiException, List<RecoveryUser>> onResult)
         {
-            var result = await Client.Authentication.CheckRecovery (userId, telegramUsername, email);
-            onResult (
-                null,
-                result);
+            try
+            {
+                var result = await Client.Authentication.CheckRecovery (userId, telegramUsername, email);
+                onResult (
+                    null,
+                    result);
+            }
+            catch (ApiException e)
+            {
+                onResult (
+                    e,
+                    null);
+            }
         }
 
         public override async void RequestRecovery (RecoveryMethod method, RecoveryUser user,
             Action<ApiException, RecoveryResponse> onResult)
         {
-            var result = await Client.Authentication.RequestRecovery (user.userId, method);
-            onResult (
-                null,
-                result);
+            try
+            {
+                var result = await Client.Authentication.RequestRecovery (user.userId, method);
+                onResult (
+                    null,
+                    result);
+            }
+            catch (ApiException e)
+            {
+                onResult (
+                    e,
+                    null);
+            }
         }
 
         public override bool IsSsoSupported (EvvodexUnity.Internal.PrivelixGameCenter.RecoveryMethod method)

@@ -370,6 +370,20 @@ public class OnlineStartTests
         Assert.Equal(mine, phone.Get("APIConnector.UserProfile", "instance", "userId"));
     }
 
+    [Fact]
+    public void ARecoveryWithoutTheServerShowsTheError()
+    {
+        var server = new TestServer();
+        using var phone = Start();
+        OpenRecovery(phone);
+        server.Dispose();
+        phone.Do("click " + emailOption);
+        phone.Do("type Canvas/InputPage/Input alice@example.com");
+        phone.Do("click Canvas/InputPage/buttons[0]");
+        Assert.True(phone.WaitFor("Connection refused"));
+        Assert.Contains("[button] \"Try again\"", phone.Screen());
+    }
+
     static void TypeName(Phone phone, string name)
     {
         phone.Do("type Menu/Profile/Registration/Name/Input " + name);

@@ -31,7 +31,14 @@ namespace EvvodexUnity.Internal
                     requestMessage.Content = new StringContent(bodyStr, Encoding.UTF8,
                         "application/json");
 
-                response = await httpClient.SendAsync(requestMessage);
+                try
+                {
+                    response = await httpClient.SendAsync(requestMessage);
+                }
+                catch (HttpRequestException e)
+                {
+                    throw new ApiException(-1, "connection-error", e.Message);
+                }
             }
 
             string text = await response.Content.ReadAsStringAsync();
