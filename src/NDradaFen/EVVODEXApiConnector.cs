@@ -421,14 +421,24 @@ namespace NDradaFen
 
         public async void GetCLeagueDetail (string cleagueId, Action<ApiException, CLeagueDetailResult> onResult)
         {
-            CLeagueDetailRequest request = new CLeagueDetailRequest ();
+            try
+            {
+                CLeagueDetailRequest request = new CLeagueDetailRequest ();
+                request.cLeagueId = cleagueId;
 
-            var result = await Client.ApiPostAsync<CLeagueDetailResult> ("/leaderboard/cLeagueDetailRequest",
-                JToken.FromObject (request));
+                var result = await Client.ApiPostAsync<CLeagueDetailResult> ("/leaderboard/cLeagueDetailRequest",
+                    JToken.FromObject (request));
 
-            onResult (
-                null,
-                result);
+                onResult (
+                    null,
+                    result);
+            }
+            catch (EvvodexUnity.Models.ApiException e)
+            {
+                onResult (
+                    e,
+                    null);
+            }
         }
 
         public async void claimCLeagueData (string cLeagueId, Action<ApiException, CLeaguePrizeClaimResult> onResult)
@@ -1555,15 +1565,15 @@ namespace NDradaFen
             }
         }
 
-        public override void AddFriend (BasicUserProfile user, Action<ApiException, bool> onResult)
+        public override async void AddFriend (BasicUserProfile user, Action<ApiException, bool> onResult)
         {
-            UserProfile.instance.friends.Add (user);
-            UserProfile.instance.Save ();
             try
             {
-                Client.ApiPostAsync<string> ("/friendList/editFriends", new JObject () {
+                await Client.ApiPostAsync<string> ("/friendList/editFriends", new JObject () {
                     { "add", true }, { "friendId", user.userId }
                 });
+                UserProfile.instance.friends.Add (user);
+                UserProfile.instance.Save ();
                 onResult (null, true);
             }
             catch (ApiException ex)
@@ -1572,16 +1582,15 @@ namespace NDradaFen
             }
         }
 
-        public override void RemoveFriend (string userId, Action<ApiException, bool> onResult)
+        public override async void RemoveFriend (string userId, Action<ApiException, bool> onResult)
         {
-            UserProfile.instance.friends.RemoveAll (x => x.userId == userId);
-            UserProfile.instance.Save ();
-
             try
             {
-                Client.ApiPostAsync<string> ("/friendList/editFriends", new JObject () {
+                await Client.ApiPostAsync<string> ("/friendList/editFriends", new JObject () {
                     { "add", false }, { "friendId", userId }
                 });
+                UserProfile.instance.friends.RemoveAll (x => x.userId == userId);
+                UserProfile.instance.Save ();
                 onResult (null, true);
             }
             catch (ApiException ex)

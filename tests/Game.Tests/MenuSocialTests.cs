@@ -222,6 +222,37 @@ public class MenuSocialTests
     }
 
     [Fact]
+    public void WithoutTheServerFriendsAreNeitherAddedNorRemovedAndTheLeagueShowsTheError()
+    {
+        var server = new TestServer();
+        Player(server, "Bob");
+        Player(server, "Ann");
+        using var phone = MenuPhone.Start();
+        phone.Do("call Menu.pushMenu Menu/PlayWithFriends");
+        MenuPhone.Idle(phone);
+        Search(phone, "bob", "Search/Results/Bob/Add [button]");
+        phone.Do("call Menu/PlayWithFriends/Search/Results/Bob/UserItem.add");
+        Assert.True(phone.WaitFor("Menu/PlayWithFriends/Friends/Friend(Clone) [button] \"Bob\""));
+        Search(phone, "ann", "Search/Results/Ann/Add [button]");
+
+        server.Dispose();
+        phone.Do("call Menu/PlayWithFriends/Search/Results/Ann/UserItem.add");
+        MenuPhone.Answer(phone, "Connection refused", "OK");
+        phone.Do("call Menu/PlayWithFriends/Friends/Friend(Clone)/UserItem.switchToEditMode true");
+        phone.Do("call Menu/PlayWithFriends/Friends/Friend(Clone)/UserItem.selectForGame");
+        MenuPhone.Answer(phone, "Are you sure you want to unfriend?", "Yes");
+        MenuPhone.Answer(phone, "Connection refused", "OK");
+        var friends = (IEnumerable)phone.Get("APIConnector.UserProfile", "instance", "friends");
+        Assert.Equal(new[] { "Bob" }, friends.Cast<dynamic>().Select(x => (string)x.username));
+        Assert.Contains("Menu/PlayWithFriends/Friends/Friend(Clone) [button] \"Bob\"", phone.Screen());
+
+        phone.Do("key Escape");
+        MenuPhone.Idle(phone);
+        phone.Do("click Menu/Main/League/Button");
+        MenuPhone.Answer(phone, "Connection refused", "OK");
+    }
+
+    [Fact]
     public void AFullFriendsListAddsNoMore()
     {
         using var server = new TestServer();
