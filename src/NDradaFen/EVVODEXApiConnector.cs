@@ -844,6 +844,8 @@ namespace NDradaFen
                 await BuyPiecePart (PiecePartType.Sigil, sigil);
             if (!prof.ownedGems.Contains (gem))
                 await BuyPiecePart (PiecePartType.Gem, gem);
+            if (!prof.ownedShapes.Contains (shape) || !prof.ownedSigils.Contains (sigil) || !prof.ownedGems.Contains (gem))
+                return;
 
             if (prof.shape != shape)
                 equipItem (APIConnector.BuyableItem.BuyableItemType.Shape, shape);
@@ -866,6 +868,8 @@ namespace NDradaFen
         {
             if (!UserProfile.instance.ownedDice.Contains (id))
                 await BuyDie (id);
+            if (!UserProfile.instance.ownedDice.Contains (id))
+                return;
 
             equipItem (APIConnector.BuyableItem.BuyableItemType.Die, id);
 

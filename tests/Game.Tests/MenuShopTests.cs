@@ -196,6 +196,7 @@ public class MenuShopTests
         Assert.Equal(50, account.Profile.coins);
         Assert.DoesNotContain(5, account.Profile.ownedShapes);
         Assert.Equal(0, account.Profile.shape);
+        Assert.Equal(0, (int)phone.Get("APIConnector.UserProfile", "instance", "shape"));
 
         // more than the player's coins: the shop's coins tab instead
         phone.Do("call SelectorScroll.ScrollRight");
@@ -204,6 +205,14 @@ public class MenuShopTests
         MenuPhone.Answer(phone, "Not enough coins", "Shop");
         Assert.True(phone.WaitFor("Menu/Shop/Coins/List/Package(Clone)#2/Price"));
         Assert.DoesNotContain("Menu/Shop/Pieces/", phone.Screen());
+
+        // a die the server's coins do not cover is neither bought nor equipped
+        phone.Do("call ShopManager.initTab 1");
+        phone.Do("call Menu/Shop/Dice/List/Die(Clone)#2/DiceShopItem.buy");
+        MenuPhone.Answer(phone, "Do you want to buy this dice?", "Yes");
+        MenuPhone.Answer(phone, "Not enough coins", "OK");
+        Assert.False(phone.Until(() => (int)phone.Get("APIConnector.UserProfile", "instance", "die") != 0, 3));
+        Assert.Equal(0, account.Profile.die);
     }
 
     [Fact]
