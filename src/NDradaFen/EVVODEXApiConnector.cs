@@ -1368,10 +1368,12 @@ namespace NDradaFen
 
             try
             {
+                // the handler of an earlier request is replaced
+                Client.EventPush.OnEventReceived -= requestHandler;
                 requestHandler = m => HandleMatchRequestEvent(m);
 
                 //register listener
-                if (Client.EventPush.OnEventReceived.GetInvocationList ().All (x => x.Method.Name != "requestHandler"))
+                if (Client.EventPush.OnEventReceived.GetInvocationList ().All (x => !x.Equals (requestHandler)))
                 {
                     Client.EventPush.OnEventReceived += requestHandler;
                 }
@@ -1386,7 +1388,7 @@ namespace NDradaFen
                 if (!tracker_updated)
                 {
                     onUpdate?.Invoke (
-                        (tracker.expiry - CurrentUtc).Seconds,
+                        (int) (tracker.expiry - CurrentUtc).TotalSeconds,
                         tracker.participants.Select (s => s.metaData).ToList ());
                 }
             }
@@ -1414,7 +1416,7 @@ namespace NDradaFen
 
                         // Unregister the event handler if it's registered
                         if (Client.EventPush.OnEventReceived.GetInvocationList ()
-                            .Any (x => x.Method.Name == "requestHandler"))
+                            .Any (x => x.Equals (requestHandler)))
                         {
                             Client.EventPush.OnEventReceived -= requestHandler;
                         }
@@ -1438,7 +1440,7 @@ namespace NDradaFen
                         Debug.Log ("#$#$# Tracker Participant Update : \n" + msg.body);
 
                         // Invoke onUpdate with expiry and participants
-                        onUpdate?.Invoke ((tracker.expiry - CurrentUtc).Seconds, participants);
+                        onUpdate?.Invoke ((int) (tracker.expiry - CurrentUtc).TotalSeconds, participants);
                     }
 
                     // If message type is RequestMatchAbort
@@ -1446,7 +1448,7 @@ namespace NDradaFen
                     {
                         // Unregister the event handler if it's registered
                         if (Client.EventPush.OnEventReceived.GetInvocationList ()
-                            .Any (x => x.Method.Name == "requestHandler"))
+                            .Any (x => x.Equals (requestHandler)))
                         {
                             Client.EventPush.OnEventReceived -= requestHandler;
                         }

@@ -215,6 +215,9 @@ public class OnlinePlayTests
         Play(a, "Quick");
         Play(b, "Quick");
         Assert.True(Both(a, b, () => Shows(a, "Game starts in")));
+        // the handler of the left request and that of the matched one are gone
+        Delegate handlers = (Delegate)a.Get("EvvodexUnity.EvvodexClient", "instance", "EventPush", "OnEventReceived");
+        Assert.DoesNotContain(handlers.GetInvocationList(), x => x.Method.Name.Contains("RequestMatch"));
         a.Do("call GameController.GoToMainMenu");
         Assert.True(a.WaitFor("you will lose your coins"), a.Screen());
         a.Do("click " + DialogButton(a, "Yes"));
