@@ -275,6 +275,13 @@ public class OnlineStartTests
         again.State.Accounts[account.UserId] = account;
         tokens.ForEach(x => again.State.Tokens[x.Key] = x.Value);
         Assert.True(phone.WaitFor("OverlayCanvas/ConnectionDialogue/Text: \"Connected\""));
+
+        // the socket stopped and started again at once, as a logout and a login do: one socket stays
+        dynamic push = phone.Get("EvvodexUnity.EvvodexClient", "Instance", "EventPush");
+        push.StopSocket();
+        push.StartSocket();
+        Assert.False(phone.Until(() => again.State.PushConnections[account.UserId].Count > 1, 5));
+        Assert.True(Push.IsOnline(again.State, account.UserId));
     }
 
     /// <summary>

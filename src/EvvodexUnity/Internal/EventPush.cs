@@ -87,12 +87,14 @@ namespace EvvodexUnity.Internal
         {
             logger.Debug("Starting event push socket");
 
-            using (cancelSource = new CancellationTokenSource())
+            // the loop keeps its own source and socket, so a loop started after a stop does not share them
+            var cancel = cancelSource = new CancellationTokenSource();
+            using (cancel)
             {
                 // Continuously retry to open socket until stopped
                 int fails = 0;
 
-                while (!cancelSource.IsCancellationRequested)
+                while (!cancel.IsCancellationRequested)
                 {
                     try
                     {
@@ -100,19 +102,19 @@ namespace EvvodexUnity.Internal
                         var url = getWebSocketUri(Config.Instance.GetApiUrl() + "/core/ws/event");
                         logger.Debug("EventPush: Connecting to {0}", url);
 
-                        using (socketAdapter = new WebSocketAdapter())
+                        using (var socket = socketAdapter = new WebSocketAdapter())
                         {
-                            socketAdapter.headers.Add("Authorization", $"Bearer {await evvodexClient.Authentication.GetTokenAsync()}");
-                            socketAdapter.headers.Add("X-Language", "english");
-                            socketAdapter.headers.Add("ClientVersion", Application.version);
-                            socketAdapter.readTimeout = pingTimeout;
+                            socket.headers.Add("Authorization", $"Bearer {await evvodexClient.Authentication.GetTokenAsync()}");
+                            socket.headers.Add("X-Language", "english");
+                            socket.headers.Add("ClientVersion", Application.version);
+                            socket.readTimeout = pingTimeout;
 
-                            await socketAdapter.ConnectAsync(new Uri(url));
+                            await socket.ConnectAsync(new Uri(url));
 
                             // Closes the socket connection when cancelled (since socket.Process() doesn't respect cancellation)
-                            cancelSource.Token.Register(() =>
+                            cancel.Token.Register(() =>
                             {
-                                socketAdapter.Dispose();
+                                socket.Dispose();
                             });
 
                             fails = 0;
@@ -120,8 +122,8 @@ namespace EvvodexUnity.Internal
                             invokeConnect();
 
                             // Run process function
-                            socketAdapter.OnMessage = handleMessage;
-                            var closeReason = await socketAdapter.Process();
+                            socket.OnMessage = handleMessage;
+                            var closeReason = await socket.Process();
                             if (closeReason == "FORCE-CLOSE")
                                 invokeDisconnect();
                             if (closeReason == "MOVE")
