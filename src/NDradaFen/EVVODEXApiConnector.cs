@@ -250,7 +250,7 @@ namespace NDradaFen
                 onResult ();
         }
 
-        async void initClient ()
+        async Task initClient ()
         {
             JsonConvert.DefaultSettings = () => new JsonSerializerSettings
                 {
@@ -276,6 +276,8 @@ namespace NDradaFen
                 }
             };
 
+            // once, though the init data is fetched again after a reload
+            Client.EventPush.OnEventReceived -= GeneralEventHandler;
             Client.EventPush.OnEventReceived += GeneralEventHandler;
 
             Client.EventPush.StartSocket ();
@@ -317,7 +319,7 @@ namespace NDradaFen
 
         public override async void GetInitData (Action<ApiException, List<Notice>> onResult)
         {
-            initClient ();
+            await initClient ();
 
             InitDataRequest request = new InitDataRequest ();
             request.platform = Platform + "-myket";

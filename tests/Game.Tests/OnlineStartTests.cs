@@ -252,6 +252,12 @@ public class OnlineStartTests
         phone.Do("pause");
         phone.Do("resume");
         Assert.True(phone.Until(() => phone.Get("Menu", "_instance") != menu && (bool)phone.Get("Menu", "_instance", "main", "activeSelf")));
+
+        // after the reload a message the server sends is in the inbox once
+        Push.Send(server.State, Only(server).UserId, "NewInboxMessage", new InboxMessage { id = "m1", title = "Hello there", body = "News", createdAt = DateTime.UtcNow });
+        phone.Do("call Menu.pushMenu Menu/NewsLetter");
+        Assert.True(phone.WaitFor("Hello there"));
+        Assert.DoesNotContain("Message(Clone)#2/Title: \"Hello there\"", phone.Screen());
     }
 
     [Fact]
