@@ -70,9 +70,12 @@ public class OnlineStartTests
         account.Profile.coins = 750;
         account.Profile.ownedDice.Add(2);
 
-        // a restart keeps the saved login
+        // a restart keeps the saved login, and the same version is no update
         using (var phone = Start(dataDir))
+        {
             Assert.Contains("coinText: \"750\"", phone.Screen());
+            Assert.False((bool)phone.Get("EvvodexUnity.Internal.EvvodexData", "Instance", "firstOpenAfterUpdate"));
+        }
 
         // without the saved login (the app reinstalled) the device logs in again by its uuid
         File.Delete(Path.Combine(dataDir, ".evvodex"));

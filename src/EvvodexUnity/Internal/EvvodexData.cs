@@ -83,6 +83,7 @@ namespace EvvodexUnity.Internal
             }
             else
             {
+                Instance.clientVersion = Application.version;
                 Save();
             }
         }
@@ -140,7 +141,7 @@ namespace EvvodexUnity.Internal
 
         public static void Clear()
         {
-            Instance = new EvvodexData();
+            Instance = new EvvodexData { clientVersion = Application.version };
             Save();
         }
     }

@@ -24,7 +24,7 @@ namespace EvvodexUnity.Internal
 
         public Task<List<News>> GetNewsAsync()
         {
-            var url = $"/general/notices/news?clientVersion={Application.version}&platform={RuntimePlatform.Android}";
+            var url = $"/general/notices/news?clientVersion={Application.version}&platform={EvvodexClient.Platform}";
             return client.ApiGetAsync<List<News>>(url);
         }
     }

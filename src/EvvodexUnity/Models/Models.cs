@@ -119,7 +119,7 @@ namespace EvvodexUnity.Models
         {
             if (!NoticeButton.typeMap.TryGetValue(this.behaviour, out var type)) type = typeof(NoticeBehaviourData.None);
 
-            return this.data.ToObject(type) as NoticeBehaviourData;
+            return (this.data ?? new JObject()).ToObject(type) as NoticeBehaviourData;
         }
         public void SetBehaviourData(NoticeBehaviourData behaviourData)
         {
