@@ -189,13 +189,14 @@ public class MenuSocialTests
         Assert.DoesNotContain("Alice", screen);
         phone.Do("call Menu/PlayWithFriends/Search/Results/Bob/UserItem.add");
         Assert.True(phone.Until(() => me.Friends.Contains(bob.UserId)));
-        Assert.Contains("Menu/PlayWithFriends/Friends/Friend(Clone) [button] \"Bob\"", phone.Screen());
+        Assert.True(phone.WaitFor("Menu/PlayWithFriends/Friends/Friend(Clone) [button] \"Bob\""));
         Assert.DoesNotContain("Search/Results", phone.Screen());
 
         // by the referral code too
         Search(phone, MenuPhone.Account(server, ann).Profile.referralCode, $"Search/Results/{annName}/Add");
         phone.Do($"call Menu/PlayWithFriends/Search/Results/{annName}/UserItem.add");
         Assert.True(phone.Until(() => me.Friends.Count == 2));
+        Assert.True(phone.WaitFor($"Menu/PlayWithFriends/Friends/Friend(Clone)#2 [button] \"{annName}\""));
 
         // the list again: who is online, and a friend is ticked in the search
         phone.Do("key Escape");
@@ -211,7 +212,7 @@ public class MenuSocialTests
         phone.Do("call Menu/PlayWithFriends/Friends/Bob/UserItem.selectForGame");
         MenuPhone.Answer(phone, "Are you sure you want to unfriend?", "Yes");
         Assert.True(phone.Until(() => !me.Friends.Contains(bob.UserId)));
-        Assert.DoesNotContain("Friends/Bob", phone.Screen());
+        Assert.True(phone.Until(() => !phone.Screen().Contains("Friends/Bob")));
 
         // the friend's card: removed from there as well
         phone.Do($"call Menu/PlayWithFriends/Friends/{annName}/UserItem.openInfoDialog");
@@ -266,6 +267,7 @@ public class MenuSocialTests
         Search(phone, "bob", "Search/Results/Bob/Add [button]");
         phone.Do("call Menu/PlayWithFriends/Search/Results/Bob/UserItem.add");
         Assert.True(phone.Until(() => me.Friends.Count == 1));
+        Assert.True(phone.WaitFor("Menu/PlayWithFriends/Friends/Friend(Clone) [button] \"Bob\""));
 
         Search(phone, "bob", "Menu/PlayWithFriends/Search/Results/Bobby/Add [button disabled]");
         var (status, answer) = MenuPhone.Post(server, me, "/friendList/editFriends", new { add = true, friendId = server.State.Accounts.Values.Single(x => x.Profile.username == "Bobby").UserId });
