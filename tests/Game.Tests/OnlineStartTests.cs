@@ -90,6 +90,14 @@ public class OnlineStartTests
     [Fact]
     public void ARefusedLoginOffersRetryAndPlayOfflineAndRetryStartsOver()
     {
+        // no server to reach at the first start
+        using (var phone = new Phone())
+        {
+            Assert.True(phone.WaitFor("Connection refused"));
+            Click(phone, "Play Offline");
+            Assert.True(phone.WaitFor("Menu/Offline/Back"));
+        }
+
         string dataDir;
         using (var server = new TestServer())
         {
