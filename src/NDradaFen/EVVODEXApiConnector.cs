@@ -191,19 +191,37 @@ namespace NDradaFen
         public override async void CheckRecovery (string userId, string email, string telegramUsername,
             Action<ApiException, List<RecoveryUser>> onResult)
         {
-            var result = await Client.Authentication.CheckRecovery (userId, telegramUsername, email);
-            onResult (
-                null,
-                result);
+            try
+            {
+                var result = await Client.Authentication.CheckRecovery (userId, telegramUsername, email);
+                onResult (
+                    null,
+                    result);
+            }
+            catch (ApiException e)
+            {
+                onResult (
+                    e,
+                    null);
+            }
         }
 
         public override async void RequestRecovery (RecoveryMethod method, RecoveryUser user,
             Action<ApiException, RecoveryResponse> onResult)
         {
-            var result = await Client.Authentication.RequestRecovery (user.userId, method);
-            onResult (
-                null,
-                result);
+            try
+            {
+                var result = await Client.Authentication.RequestRecovery (user.userId, method);
+                onResult (
+                    null,
+                    result);
+            }
+            catch (ApiException e)
+            {
+                onResult (
+                    e,
+                    null);
+            }
         }
 
         public override bool IsSsoSupported (EvvodexUnity.Internal.PrivelixGameCenter.RecoveryMethod method)
@@ -232,7 +250,7 @@ namespace NDradaFen
                 onResult ();
         }
 
-        async void initClient ()
+        async Task initClient ()
         {
             JsonConvert.DefaultSettings = () => new JsonSerializerSettings
                 {
@@ -258,6 +276,8 @@ namespace NDradaFen
                 }
             };
 
+            // once, though the init data is fetched again after a reload
+            Client.EventPush.OnEventReceived -= GeneralEventHandler;
             Client.EventPush.OnEventReceived += GeneralEventHandler;
 
             Client.EventPush.StartSocket ();
@@ -299,7 +319,7 @@ namespace NDradaFen
 
         public override async void GetInitData (Action<ApiException, List<Notice>> onResult)
         {
-            initClient ();
+            await initClient ();
 
             InitDataRequest request = new InitDataRequest ();
             request.platform = Platform + "-myket";
@@ -403,14 +423,24 @@ namespace NDradaFen
 
         public async void GetCLeagueDetail (string cleagueId, Action<ApiException, CLeagueDetailResult> onResult)
         {
-            CLeagueDetailRequest request = new CLeagueDetailRequest ();
+            try
+            {
+                CLeagueDetailRequest request = new CLeagueDetailRequest ();
+                request.cLeagueId = cleagueId;
 
-            var result = await Client.ApiPostAsync<CLeagueDetailResult> ("/leaderboard/cLeagueDetailRequest",
-                JToken.FromObject (request));
+                var result = await Client.ApiPostAsync<CLeagueDetailResult> ("/leaderboard/cLeagueDetailRequest",
+                    JToken.FromObject (request));
 
-            onResult (
-                null,
-                result);
+                onResult (
+                    null,
+                    result);
+            }
+            catch (EvvodexUnity.Models.ApiException e)
+            {
+                onResult (
+                    e,
+                    null);
+            }
         }
 
         public async void claimCLeagueData (string cLeagueId, Action<ApiException, CLeaguePrizeClaimResult> onResult)
@@ -816,6 +846,8 @@ namespace NDradaFen
                 await BuyPiecePart (PiecePartType.Sigil, sigil);
             if (!prof.ownedGems.Contains (gem))
                 await BuyPiecePart (PiecePartType.Gem, gem);
+            if (!prof.ownedShapes.Contains (shape) || !prof.ownedSigils.Contains (sigil) || !prof.ownedGems.Contains (gem))
+                return;
 
             if (prof.shape != shape)
                 equipItem (APIConnector.BuyableItem.BuyableItemType.Shape, shape);
@@ -838,6 +870,8 @@ namespace NDradaFen
         {
             if (!UserProfile.instance.ownedDice.Contains (id))
                 await BuyDie (id);
+            if (!UserProfile.instance.ownedDice.Contains (id))
+                return;
 
             equipItem (APIConnector.BuyableItem.BuyableItemType.Die, id);
 
@@ -1336,10 +1370,12 @@ namespace NDradaFen
 
             try
             {
+                // the handler of an earlier request is replaced
+                Client.EventPush.OnEventReceived -= requestHandler;
                 requestHandler = m => HandleMatchRequestEvent(m);
 
                 //register listener
-                if (Client.EventPush.OnEventReceived.GetInvocationList ().All (x => x.Method.Name != "requestHandler"))
+                if (Client.EventPush.OnEventReceived.GetInvocationList ().All (x => !x.Equals (requestHandler)))
                 {
                     Client.EventPush.OnEventReceived += requestHandler;
                 }
@@ -1354,7 +1390,7 @@ namespace NDradaFen
                 if (!tracker_updated)
                 {
                     onUpdate?.Invoke (
-                        (tracker.expiry - CurrentUtc).Seconds,
+                        (int) (tracker.expiry - CurrentUtc).TotalSeconds,
                         tracker.participants.Select (s => s.metaData).ToList ());
                 }
             }
@@ -1382,7 +1418,7 @@ namespace NDradaFen
 
                         // Unregister the event handler if it's registered
                         if (Client.EventPush.OnEventReceived.GetInvocationList ()
-                            .Any (x => x.Method.Name == "requestHandler"))
+                            .Any (x => x.Equals (requestHandler)))
                         {
                             Client.EventPush.OnEventReceived -= requestHandler;
                         }
@@ -1406,7 +1442,7 @@ namespace NDradaFen
                         Debug.Log ("#$#$# Tracker Participant Update : \n" + msg.body);
 
                         // Invoke onUpdate with expiry and participants
-                        onUpdate?.Invoke ((tracker.expiry - CurrentUtc).Seconds, participants);
+                        onUpdate?.Invoke ((int) (tracker.expiry - CurrentUtc).TotalSeconds, participants);
                     }
 
                     // If message type is RequestMatchAbort
@@ -1414,7 +1450,7 @@ namespace NDradaFen
                     {
                         // Unregister the event handler if it's registered
                         if (Client.EventPush.OnEventReceived.GetInvocationList ()
-                            .Any (x => x.Method.Name == "requestHandler"))
+                            .Any (x => x.Equals (requestHandler)))
                         {
                             Client.EventPush.OnEventReceived -= requestHandler;
                         }
@@ -1537,15 +1573,15 @@ namespace NDradaFen
             }
         }
 
-        public override void AddFriend (BasicUserProfile user, Action<ApiException, bool> onResult)
+        public override async void AddFriend (BasicUserProfile user, Action<ApiException, bool> onResult)
         {
-            UserProfile.instance.friends.Add (user);
-            UserProfile.instance.Save ();
             try
             {
-                Client.ApiPostAsync<string> ("/friendList/editFriends", new JObject () {
+                await Client.ApiPostAsync<string> ("/friendList/editFriends", new JObject () {
                     { "add", true }, { "friendId", user.userId }
                 });
+                UserProfile.instance.friends.Add (user);
+                UserProfile.instance.Save ();
                 onResult (null, true);
             }
             catch (ApiException ex)
@@ -1554,16 +1590,15 @@ namespace NDradaFen
             }
         }
 
-        public override void RemoveFriend (string userId, Action<ApiException, bool> onResult)
+        public override async void RemoveFriend (string userId, Action<ApiException, bool> onResult)
         {
-            UserProfile.instance.friends.RemoveAll (x => x.userId == userId);
-            UserProfile.instance.Save ();
-
             try
             {
-                Client.ApiPostAsync<string> ("/friendList/editFriends", new JObject () {
+                await Client.ApiPostAsync<string> ("/friendList/editFriends", new JObject () {
                     { "add", false }, { "friendId", userId }
                 });
+                UserProfile.instance.friends.RemoveAll (x => x.userId == userId);
+                UserProfile.instance.Save ();
                 onResult (null, true);
             }
             catch (ApiException ex)

@@ -70,9 +70,12 @@ public class OnlineStartTests
         account.Profile.coins = 750;
         account.Profile.ownedDice.Add(2);
 
-        // a restart keeps the saved login
+        // a restart keeps the saved login, and the same version is no update
         using (var phone = Start(dataDir))
+        {
             Assert.Contains("coinText: \"750\"", phone.Screen());
+            Assert.False((bool)phone.Get("EvvodexUnity.Internal.EvvodexData", "Instance", "firstOpenAfterUpdate"));
+        }
 
         // without the saved login (the app reinstalled) the device logs in again by its uuid
         File.Delete(Path.Combine(dataDir, ".evvodex"));
@@ -87,6 +90,14 @@ public class OnlineStartTests
     [Fact]
     public void ARefusedLoginOffersRetryAndPlayOfflineAndRetryStartsOver()
     {
+        // no server to reach at the first start
+        using (var phone = new Phone())
+        {
+            Assert.True(phone.WaitFor("Connection refused"));
+            Click(phone, "Play Offline");
+            Assert.True(phone.WaitFor("Menu/Offline/Back"));
+        }
+
         string dataDir;
         using (var server = new TestServer())
         {
@@ -265,6 +276,12 @@ public class OnlineStartTests
         phone.Do("pause");
         phone.Do("resume");
         Assert.True(phone.Until(() => phone.Get("Menu", "_instance") != menu && (bool)phone.Get("Menu", "_instance", "main", "activeSelf")));
+
+        // after the reload a message the server sends is in the inbox once
+        Push.Send(server.State, Only(server).UserId, "NewInboxMessage", new InboxMessage { id = "m1", title = "Hello there", body = "News", createdAt = DateTime.UtcNow });
+        phone.Do("call Menu.pushMenu Menu/NewsLetter");
+        Assert.True(phone.WaitFor("Hello there"));
+        Assert.DoesNotContain("Message(Clone)#2/Title: \"Hello there\"", phone.Screen());
     }
 
     [Fact]
@@ -288,6 +305,13 @@ public class OnlineStartTests
         again.State.Accounts[account.UserId] = account;
         tokens.ForEach(x => again.State.Tokens[x.Key] = x.Value);
         Assert.True(phone.WaitFor("OverlayCanvas/ConnectionDialogue/Text: \"Connected\""));
+
+        // the socket stopped and started again at once, as a logout and a login do: one socket stays
+        dynamic push = phone.Get("EvvodexUnity.EvvodexClient", "Instance", "EventPush");
+        push.StopSocket();
+        push.StartSocket();
+        Assert.False(phone.Until(() => again.State.PushConnections[account.UserId].Count > 1, 5));
+        Assert.True(Push.IsOnline(again.State, account.UserId));
     }
 
     /// <summary>
@@ -381,6 +405,20 @@ public class OnlineStartTests
         Click(phone, "yes");
         Assert.True(phone.WaitFor("Menu/Main/TopBar"));
         Assert.Equal(mine, phone.Get("APIConnector.UserProfile", "instance", "userId"));
+    }
+
+    [Fact]
+    public void ARecoveryWithoutTheServerShowsTheError()
+    {
+        var server = new TestServer();
+        using var phone = Start();
+        OpenRecovery(phone);
+        server.Dispose();
+        phone.Do("click " + emailOption);
+        phone.Do("type Canvas/InputPage/Input alice@example.com");
+        phone.Do("click Canvas/InputPage/buttons[0]");
+        Assert.True(phone.WaitFor("Connection refused"));
+        Assert.Contains("[button] \"Try again\"", phone.Screen());
     }
 
     static void TypeName(Phone phone, string name)
