@@ -1666,7 +1666,7 @@ namespace NDradaFen
             JObject request = new () {
                 { "matchId", JToken.FromObject (MatchId.friendly) }
             };
-            string[] ar = new string[users.Max (x => x.teamIndex) + 1];
+            string[] ar = new string[users.Max (x => x == null ? 0 : x.teamIndex) + 1];
             foreach (var user in users)
             {
                 if (user != null)
@@ -1725,9 +1725,9 @@ namespace NDradaFen
                         var gInv = InvitationManager.InvitationMap[inv.invitationId];
                         foreach (var status in gInv.participantsStatus)
                         {
-                            if (status.Value == MatchInvitation.Status.Pending)
+                            if (status.Value == MatchInvitation.Status.Pending && inv.participantsStatus[status.Key] != MatchInvitation.Status.Pending)
                             {
-                                gInv._handleParticipantResponse (status.Key, status.Value);
+                                gInv._handleParticipantResponse (status.Key, inv.participantsStatus[status.Key]);
                             }
                         }
                     }

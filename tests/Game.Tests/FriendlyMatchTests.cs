@@ -130,6 +130,10 @@ public class FriendlyMatchTests
         // b accepts and waits at the table, c has not answered, a leaves
         Invite(a, b, c);
         Assert.True(c.Until(() => Invitations(c) == 1));
+        // news of an invitation makes the sender fetch its own again, whose seats are still awaited
+        Server.Push.Send(server.State, UserId(a), "matchInvitationNew", "");
+        a.Wait(1);
+        Assert.DoesNotContain("Rejected", a.Screen());
         b.Do("call Menu.openPWF");
         Assert.True(b.WaitFor("invites you"));
         b.Do("click Menu/PlayWithFriends/Invitations/Invitation(Clone)/Accept");
