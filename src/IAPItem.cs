@@ -38,7 +38,7 @@ public class IAPItem : MonoBehaviour {
 	public Text targetSKUPrice;
 	public Text dieNameText;
 
-	GameObject tmp;
+	GameObject dieModelObject;
 	Coroutine so;
 
     void updatePriceTag() {
@@ -139,14 +139,14 @@ public class IAPItem : MonoBehaviour {
 						this.backRight.SetActive(true);
 						this.specialOfferRightPlusIcon.SetActive(true);
 
-						if (this.tmp != null) {
-							Destroy(tmp);
+						if (this.dieModelObject != null) {
+							Destroy(dieModelObject);
 						}
-						tmp = Instantiate(ResourceManager.LoadDie(item.bitem.id));
-						tmp.transform.SetParent(dieModelContainer, true);
-						tmp.transform.localPosition = new Vector3(0, 0, 0);
-						tmp.transform.localScale = tmp.transform.localScale * 10;
-						this.dieModel = tmp.GetComponent<DieController>();
+						dieModelObject = Instantiate(ResourceManager.LoadDie(item.bitem.id));
+						dieModelObject.transform.SetParent(dieModelContainer, true);
+						dieModelObject.transform.localPosition = new Vector3(0, 0, 0);
+						dieModelObject.transform.localScale = dieModelObject.transform.localScale * 10;
+						this.dieModel = dieModelObject.GetComponent<DieController>();
 						dieModel.ignoreTargetScale = true;
 						dieModel.showCaseRoll(true);
 
