@@ -39,7 +39,7 @@ public class IAPItem : MonoBehaviour {
 	public Text dieNameText;
 
 	GameObject dieModelObject;
-	Coroutine so;
+	Coroutine timerRoutine;
 
     void updatePriceTag() {
 		string priceTag = "?";
@@ -218,10 +218,10 @@ public class IAPItem : MonoBehaviour {
 		});
 	}
 	void runTimer(DateTime expiration) {
-		if(so != null) {
-			shopManager.StopCoroutine(so);
+		if(timerRoutine != null) {
+			shopManager.StopCoroutine(timerRoutine);
         }
-		so = shopManager.StartCoroutine(startTimer(expiration));
+		timerRoutine = shopManager.StartCoroutine(startTimer(expiration));
 	}
 	IEnumerator startTimer(DateTime expiration) {
 		yield return null;
