@@ -33,7 +33,7 @@ public class IAPWrapper
     /// <summary>
     /// Market name written into both purchase and consume results.
     /// </summary>
-    protected string nd = "--";
+    protected string defaultMarket = "--";
     protected string currency = "USD";
     
     public virtual bool IsPriceTagReady { get { return false; } }
@@ -51,7 +51,7 @@ public class IAPWrapper
     {
         Debug.Log("Base IAPWrapper: PurchaseItem");
         var data = new Dictionary<string, object>();
-        data.Add("market", nd);
+        data.Add("market", defaultMarket);
         data.Add("sku", sku);
         // A fresh GUID, Base64-encoded (16 bytes become 24 characters), gives each test purchase a
         // unique token.
@@ -62,7 +62,7 @@ public class IAPWrapper
     {
         Debug.Log("Base IAPWrapper: ConsumeItem");
         // The caller's own meta dictionary, not a new one, is passed back in the callback.
-        Utils.UpdateValue(meta, "market", nd);
+        Utils.UpdateValue(meta, "market", defaultMarket);
         Utils.UpdateValue(meta, "sku", sku);
         onResult(true, meta, "خرید تستی موفقیت آمیز");
     }
