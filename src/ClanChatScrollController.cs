@@ -41,7 +41,7 @@ public class ClanChatScrollController : MonoBehaviour, IEnhancedScrollerDelegate
     /// <returns>The size of the cell</returns>
     public float GetCellViewSize(EnhancedScroller scroller, int dataIndex)
     {
-        if(_data[dataIndex].MessageType == 0)
+        if(_data[dataIndex].MessageType == Clan.ClanMessageTypeEnum.Text)
             return TextBubble.GetComponent<RectTransform>().rect.height;
         else
             return ServerBubble.GetComponent<RectTransform>().rect.height;
@@ -56,7 +56,7 @@ public class ClanChatScrollController : MonoBehaviour, IEnhancedScrollerDelegate
     /// <returns>The cell for the scroller to used</returns>
     public EnhancedScrollerCellView GetCellView(EnhancedScroller scroller, int dataIndex, int cellIndex)
     {
-        if (_data[dataIndex].MessageType == 0)
+        if (_data[dataIndex].MessageType == Clan.ClanMessageTypeEnum.Text)
         {
             // first, we get a cell from the scroller by passing a prefab.
             // if the scroller finds one it can recycled it will do so, otherwise
