@@ -219,8 +219,8 @@ public class ClanUIController : MonoBehaviour
 	    // stops repeated OnEnable calls from adding EventHandler a second time, which would
 	    // otherwise handle every push twice.
 	    if (EvvodexClient.Instance.EventPush != null && EvvodexClient.Instance.EventPush.OnEventReceived != null) {
-		    var invokationlist = EvvodexClient.Instance.EventPush.OnEventReceived.GetInvocationList();
-		    if (invokationlist.All(x => x.Method.Name != "EventHandler")) {
+		    var invocationList = EvvodexClient.Instance.EventPush.OnEventReceived.GetInvocationList();
+		    if (invocationList.All(x => x.Method.Name != "EventHandler")) {
 			    EvvodexClient.Instance.EventPush.OnEventReceived += EventHandler;
 		    }
 	    }
@@ -1785,8 +1785,8 @@ public class ClanUIController : MonoBehaviour
     {
 	    if (EvvodexClient.Instance != null) {
 		    if (EvvodexClient.Instance.EventPush != null && EvvodexClient.Instance.EventPush.OnEventReceived != null) {
-			    var invokationlist = EvvodexClient.Instance.EventPush.OnEventReceived.GetInvocationList();
-			    if (invokationlist.Any(x => x.Method.Name == "EventHandler")) {
+			    var invocationList = EvvodexClient.Instance.EventPush.OnEventReceived.GetInvocationList();
+			    if (invocationList.Any(x => x.Method.Name == "EventHandler")) {
 				    EvvodexClient.Instance.EventPush.OnEventReceived -= EventHandler;
 			    }
 		    }
