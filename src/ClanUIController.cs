@@ -1162,8 +1162,8 @@ public class ClanUIController : MonoBehaviour
 			    
 		    );
 		    if (( NextTicketDateTime - EvvodexClient.Utc ).TotalSeconds <= 0) {
-			    ClanManager.Instance.ClaimTicket((exception, b) => {
-				    if (exception == null & b) {
+			    ClanManager.Instance.ClaimTicket((exception, claimed) => {
+				    if (exception == null & claimed) {
 					    Debug.Log("successfully claimed tickets");
 					    APIConnector.UserProfile.instance.tickets++;
 					    SetTicketBar();
