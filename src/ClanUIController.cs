@@ -1073,7 +1073,7 @@ public class ClanUIController : MonoBehaviour
 			    }
 		    }
 	    } catch (Exception e) {
-            Debug.Log("ClanUUController : " + e.Message + "\n" + e.StackTrace + "###### Mesage Was : " + s);
+            Debug.Log("ClanUIController : " + e.Message + "\n" + e.StackTrace + "###### Message Was : " + s);
 	    }
     }
 
