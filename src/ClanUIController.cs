@@ -1712,9 +1712,9 @@ public class ClanUIController : MonoBehaviour
 
         Tabs[tabIndex].color = Color.white;
         Tabs[tabIndex].sprite = TabSprite[1];
-        var rectTransform1 = Tabs[tabIndex].rectTransform;
-        var size1 = rectTransform1.sizeDelta;
-        rectTransform1.sizeDelta = new Vector2(size1.x, 150);
+        var selectedRectTransform = Tabs[tabIndex].rectTransform;
+        var selectedSize = selectedRectTransform.sizeDelta;
+        selectedRectTransform.sizeDelta = new Vector2(selectedSize.x, 150);
         Containers[tabIndex].SetActive(true);
         
         Tabs[tabIndex].GetComponentInChildren<ColorSetter>().color = ColorPallete.UIText;
