@@ -26,8 +26,8 @@ public class TeamFinderPopupController : MonoBehaviour
     public PersianText BottomText;
 
     public Coroutine soloButtonTimer;
-    private Coroutine topTextEnumerator;
-    private Coroutine bottomTextEnumerator;
+    private Coroutine topTextCoroutine;
+    private Coroutine bottomTextCoroutine;
 
     [SerializeField] private Image touchBlocker;
 
@@ -48,7 +48,7 @@ public class TeamFinderPopupController : MonoBehaviour
         {
             SoloButton.gameObject.SetActive(true);
         }));
-        topTextEnumerator = StartCoroutine(Utils.DoOverTime(60, f =>
+        topTextCoroutine = StartCoroutine(Utils.DoOverTime(60, f =>
         {
             TopText.text = Localize.Get("Looking For Teammate {0}", Mathf.FloorToInt(60 - (f * 60)));
         }, null, false));
@@ -61,7 +61,7 @@ public class TeamFinderPopupController : MonoBehaviour
         Player2Piece.gameObject.SetActive(true);
         EmptyLogo.transform.DOKill();
         EmptyLogo.gameObject.SetActive(false);
-        StopSelfCoroutine(topTextEnumerator);
+        StopSelfCoroutine(topTextCoroutine);
         StopSelfCoroutine(soloButtonTimer);
         TopText.text = Localize.Get(@"Teammate found");
         CancelButton.gameObject.SetActive(false);
@@ -76,14 +76,14 @@ public class TeamFinderPopupController : MonoBehaviour
 
     public void SoloMode(DateTime timerEnd)
     {
-        StopSelfCoroutine(topTextEnumerator);
-        StopSelfCoroutine(bottomTextEnumerator);
+        StopSelfCoroutine(topTextCoroutine);
+        StopSelfCoroutine(bottomTextCoroutine);
         SoloButton.gameObject.SetActive(false);
         EmptyLogo.gameObject.SetActive(false);
         Player2Name.transform.parent.gameObject.SetActive(false);
         TopText.text = "";
         var timeSpan = timerEnd - EvvodexUnity.EvvodexClient.Utc;
-        topTextEnumerator = StartCoroutine(Utils.DoOverTime((float)timeSpan.TotalSeconds, f =>
+        topTextCoroutine = StartCoroutine(Utils.DoOverTime((float)timeSpan.TotalSeconds, f =>
         {
             TopText.text = Localize.Get("Looking for opponents {0}", Mathf.FloorToInt((float)timeSpan.TotalSeconds * (1 - f)));
         }, null, false));
@@ -92,7 +92,7 @@ public class TeamFinderPopupController : MonoBehaviour
     public void GotTrackerTimer(DateTime timerEnd)
     {
         var timeSpan = timerEnd - EvvodexUnity.EvvodexClient.Utc;
-        bottomTextEnumerator = StartCoroutine(Utils.DoOverTime((float)timeSpan.TotalSeconds, f =>
+        bottomTextCoroutine = StartCoroutine(Utils.DoOverTime((float)timeSpan.TotalSeconds, f =>
         {
             BottomText.text = Localize.Get("Looking for opponents {0}", Mathf.FloorToInt((float)timeSpan.TotalSeconds * (1 - f)));
         }, null, false));
