@@ -15,8 +15,8 @@ public class ClanSearchResultItem : MonoBehaviour
     public GameObject PrivateClanIcon;
     public ClanBadge Badge;
 
-    public void SetBadge(Dictionary<BuyableItem.BuyableItemType, int> badgeId)
+    public void SetBadge(Dictionary<BuyableItem.BuyableItemType, int> badgeItems)
     {
-        Badge.SetStyle(badgeId);
+        Badge.SetStyle(badgeItems);
     }
 }
