@@ -219,8 +219,8 @@ public class ClanUIController : MonoBehaviour
 	    // stops repeated OnEnable calls from adding EventHandler a second time, which would
 	    // otherwise handle every push twice.
 	    if (EvvodexClient.Instance.EventPush != null && EvvodexClient.Instance.EventPush.OnEventReceived != null) {
-		    var invokationlist = EvvodexClient.Instance.EventPush.OnEventReceived.GetInvocationList();
-		    if (invokationlist.All(x => x.Method.Name != "EventHandler")) {
+		    var invocationList = EvvodexClient.Instance.EventPush.OnEventReceived.GetInvocationList();
+		    if (invocationList.All(x => x.Method.Name != "EventHandler")) {
 			    EvvodexClient.Instance.EventPush.OnEventReceived += EventHandler;
 		    }
 	    }
@@ -1073,7 +1073,7 @@ public class ClanUIController : MonoBehaviour
 			    }
 		    }
 	    } catch (Exception e) {
-            Debug.Log("ClanUUController : " + e.Message + "\n" + e.StackTrace + "###### Mesage Was : " + s);
+            Debug.Log("ClanUIController : " + e.Message + "\n" + e.StackTrace + "###### Message Was : " + s);
 	    }
     }
 
@@ -1162,8 +1162,8 @@ public class ClanUIController : MonoBehaviour
 			    
 		    );
 		    if (( NextTicketDateTime - EvvodexClient.Utc ).TotalSeconds <= 0) {
-			    ClanManager.Instance.ClaimTicket((exception, b) => {
-				    if (exception == null & b) {
+			    ClanManager.Instance.ClaimTicket((exception, claimed) => {
+				    if (exception == null & claimed) {
 					    Debug.Log("successfully claimed tickets");
 					    APIConnector.UserProfile.instance.tickets++;
 					    SetTicketBar();
@@ -1712,9 +1712,9 @@ public class ClanUIController : MonoBehaviour
 
         Tabs[tabIndex].color = Color.white;
         Tabs[tabIndex].sprite = TabSprite[1];
-        var rectTransform1 = Tabs[tabIndex].rectTransform;
-        var size1 = rectTransform1.sizeDelta;
-        rectTransform1.sizeDelta = new Vector2(size1.x, 150);
+        var selectedRectTransform = Tabs[tabIndex].rectTransform;
+        var selectedSize = selectedRectTransform.sizeDelta;
+        selectedRectTransform.sizeDelta = new Vector2(selectedSize.x, 150);
         Containers[tabIndex].SetActive(true);
         
         Tabs[tabIndex].GetComponentInChildren<ColorSetter>().color = ColorPallete.UIText;
@@ -1785,8 +1785,8 @@ public class ClanUIController : MonoBehaviour
     {
 	    if (EvvodexClient.Instance != null) {
 		    if (EvvodexClient.Instance.EventPush != null && EvvodexClient.Instance.EventPush.OnEventReceived != null) {
-			    var invokationlist = EvvodexClient.Instance.EventPush.OnEventReceived.GetInvocationList();
-			    if (invokationlist.Any(x => x.Method.Name == "EventHandler")) {
+			    var invocationList = EvvodexClient.Instance.EventPush.OnEventReceived.GetInvocationList();
+			    if (invocationList.Any(x => x.Method.Name == "EventHandler")) {
 				    EvvodexClient.Instance.EventPush.OnEventReceived -= EventHandler;
 			    }
 		    }
