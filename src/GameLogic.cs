@@ -151,8 +151,7 @@ public class GameLogic
         public Piece[] getMovablePieces(int moveCount)
         {
             List<Piece> list = new List<Piece>();
-            Piece[] array = pieces;
-            foreach (Piece piece in array)
+            foreach (Piece piece in pieces)
             {
                 if (piece.isMoveAllowed(moveCount))
                 {
@@ -245,10 +244,9 @@ public class GameLogic
         this.turnTime = turnTime;
         this.isCoOp = isCoOp;
         this.pieceCount = pieceCount;
-        int[] array = teamIndexes;
-        foreach (int num in array)
+        foreach (int teamIndex in teamIndexes)
         {
-            teams[num] = new Team(num, pieceCount, this);
+            teams[teamIndex] = new Team(teamIndex, pieceCount, this);
         }
     }
 
@@ -309,8 +307,7 @@ public class GameLogic
         {
             return true;
         }
-        Piece[] array = teams[currentTurn].pieces;
-        foreach (Piece piece in array)
+        foreach (Piece piece in teams[currentTurn].pieces)
         {
             if (!piece.currentCell.endCell)
             {
@@ -451,8 +448,7 @@ public class GameLogic
         actionResult.teamKicked = teams[currentTurn].warnings >= 3;
         if (actionResult.teamKicked)
         {
-            Piece[] array = teams[currentTurn].pieces;
-            foreach (Piece piece in array)
+            foreach (Piece piece in teams[currentTurn].pieces)
             {
                 piece.setCell(teams[currentTurn].baseCells[piece.pieceIndex]);
             }
@@ -468,8 +464,7 @@ public class GameLogic
     public ActionResult kickTeam(int teamIndex)
     {
         teams[teamIndex].warnings = 3;
-        Piece[] array = teams[teamIndex].pieces;
-        foreach (Piece piece in array)
+        foreach (Piece piece in teams[teamIndex].pieces)
         {
             piece.setCell(teams[teamIndex].baseCells[piece.pieceIndex]);
         }
@@ -543,7 +538,7 @@ public class GameLogic
         for (int i = 0; i < teams.Length; i++)
         {
             Team team = teams[i];
-            List<int> list = (new List<int>());
+            List<int> list = new List<int>();
             gameSync.pieces.Add(list);
             if (team != null)
             {
