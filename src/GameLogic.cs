@@ -173,7 +173,7 @@ public class GameLogic
 
         public bool isKicked()
         {
-            return warnings >= 3;
+            return warnings >= maxWarnings;
         }
     }
 
@@ -265,7 +265,7 @@ public class GameLogic
         for (int i = 0; i < 4; i++)
         {
             currentTurn = (currentTurn + 1) % teams.Length;
-            if (teams[currentTurn] != null && teams[currentTurn].warnings < 3)
+            if (teams[currentTurn] != null && teams[currentTurn].warnings < maxWarnings)
             {
                 break;
             }
@@ -298,7 +298,7 @@ public class GameLogic
         int num2 = (isCoOp ? getTeamMate(currentTurn) : currentTurn);
         for (int i = 0; i < teams.Length; i++)
         {
-            if (teams[i] != null && currentTurn != i && num2 != i && teams[i].warnings < 3)
+            if (teams[i] != null && currentTurn != i && num2 != i && teams[i].warnings < maxWarnings)
             {
                 num++;
             }
@@ -445,7 +445,7 @@ public class GameLogic
         teams[currentTurn].warnings++;
         ActionResult actionResult = new ActionResult();
         actionResult.illegal = false;
-        actionResult.teamKicked = teams[currentTurn].warnings >= 3;
+        actionResult.teamKicked = teams[currentTurn].warnings >= maxWarnings;
         if (actionResult.teamKicked)
         {
             foreach (Piece piece in teams[currentTurn].pieces)
@@ -463,7 +463,7 @@ public class GameLogic
 
     public ActionResult kickTeam(int teamIndex)
     {
-        teams[teamIndex].warnings = 3;
+        teams[teamIndex].warnings = maxWarnings;
         foreach (Piece piece in teams[teamIndex].pieces)
         {
             piece.setCell(teams[teamIndex].baseCells[piece.pieceIndex]);
@@ -546,7 +546,7 @@ public class GameLogic
             }
             else
             {
-                gameSync.warnings.Add(3);
+                gameSync.warnings.Add(maxWarnings);
             }
             for (int j = 0; j < pieceCount; j++)
             {
