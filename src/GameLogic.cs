@@ -83,16 +83,16 @@ public class GameLogic
 
         public Cell getTargetCell(int moveCount)
         {
-            int num = currentCell.indexes[team.teamIndex] + moveCount;
-            if (num > team.pathCells.Length - 1)
+            int pathIndex = currentCell.indexes[team.teamIndex] + moveCount;
+            if (pathIndex > team.pathCells.Length - 1)
             {
                 return null;
             }
-            if (currentCell.baseCell || num < 0)
+            if (currentCell.baseCell || pathIndex < 0)
             {
-                num = 0;
+                pathIndex = 0;
             }
-            return team.pathCells[num];
+            return team.pathCells[pathIndex];
         }
 
         public void goToBase()
@@ -121,7 +121,7 @@ public class GameLogic
         {
             this.teamIndex = teamIndex;
             this.parent = parent;
-            int num = teamIndex * 10;
+            int startCell = teamIndex * 10;
             pieces = new Piece[pieceCount];
             baseCells = new Cell[pieceCount];
             pathCells = new Cell[40 + pieceCount];
@@ -139,7 +139,7 @@ public class GameLogic
             {
                 if (k < parent.board.mainCells.Length)
                 {
-                    pathCells[k] = parent.board.mainCells[(k + num) % parent.board.mainCells.Length];
+                    pathCells[k] = parent.board.mainCells[(k + startCell) % parent.board.mainCells.Length];
                     continue;
                 }
                 Cell cell = new Cell(k, false, true);
@@ -294,16 +294,16 @@ public class GameLogic
 
     public bool checkWin()
     {
-        int num = 0;
-        int num2 = (isCoOp ? getTeamMate(currentTurn) : currentTurn);
+        int opponents = 0;
+        int teamMate = isCoOp ? getTeamMate(currentTurn) : currentTurn;
         for (int i = 0; i < teams.Length; i++)
         {
-            if (teams[i] != null && currentTurn != i && num2 != i && teams[i].warnings < maxWarnings)
+            if (teams[i] != null && currentTurn != i && teamMate != i && teams[i].warnings < maxWarnings)
             {
-                num++;
+                opponents++;
             }
         }
-        if (num == 0)
+        if (opponents == 0)
         {
             return true;
         }
@@ -324,12 +324,12 @@ public class GameLogic
 
     public int getRemainingTimeMs()
     {
-        int num = (int)System.Math.Min(teams[currentTurn].timeoutTs - getTime(), int.MaxValue);
-        if (num < 0)
+        int remainingMs = (int)System.Math.Min(teams[currentTurn].timeoutTs - getTime(), int.MaxValue);
+        if (remainingMs < 0)
         {
-            num = 0;
+            remainingMs = 0;
         }
-        return num;
+        return remainingMs;
     }
 
     public ActionResult getFirstTurn()
@@ -365,10 +365,10 @@ public class GameLogic
             {
                 for (int i = 1; i <= currentDieNumber; i++)
                 {
-                    Cell targetCell2 = piece.getTargetCell(i);
-                    if (targetCell2.currentPiece == null)
+                    Cell pathCell = piece.getTargetCell(i);
+                    if (pathCell.currentPiece == null)
                     {
-                        movePath.Add(targetCell2);
+                        movePath.Add(pathCell);
                     }
                 }
             }
@@ -507,12 +507,12 @@ public class GameLogic
             for (int j = 0; j < list.Count && j < teams[i].pieces.Length; j++)
             {
                 Piece piece = teams[i].pieces[j];
-                int num = list[j];
-                if (num != -1 && (num < 0 || num >= teams[i].pathCells.Length))
+                int pathIndex = list[j];
+                if (pathIndex != -1 && (pathIndex < 0 || pathIndex >= teams[i].pathCells.Length))
                 {
                     continue;
                 }
-                Cell cell = ((num != -1) ? teams[i].pathCells[num] : teams[i].baseCells[j]);
+                Cell cell = pathIndex != -1 ? teams[i].pathCells[pathIndex] : teams[i].baseCells[j];
                 if (piece.currentCell != cell)
                 {
                     result = true;
