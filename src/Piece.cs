@@ -31,8 +31,7 @@ public class Piece : MonoBehaviour
         {
             sprens = GetComponentsInChildren<SpriteRenderer>(true);
         }
-        SpriteRenderer[] array = sprens;
-        foreach (SpriteRenderer spriteRenderer in array)
+        foreach (SpriteRenderer spriteRenderer in sprens)
         {
             spriteRenderer.sortingLayerName = layer;
         }
@@ -40,7 +39,7 @@ public class Piece : MonoBehaviour
 
     public void Init(int teamIndex, int pieceIndex)
     {
-        baseParent = base.transform.parent;
+        baseParent = transform.parent;
         TeamIndex = teamIndex;
         PieceIndex = pieceIndex;
         styler.setStyle(TeamIndex);
@@ -66,7 +65,7 @@ public class Piece : MonoBehaviour
 
     public IEnumerator Move(List<GameLogic.Cell> path, Piece hit)
     {
-        if (!base.gameObject.activeInHierarchy)
+        if (!gameObject.activeInHierarchy)
         {
             yield return null;
         }
@@ -77,7 +76,7 @@ public class Piece : MonoBehaviour
             {
                 yield break;
             }
-            GameController.Instance.highlightCell(base.transform.position, TeamIndex);
+            GameController.Instance.highlightCell(transform.position, TeamIndex);
             foreach (GameLogic.Cell cell in path)
             {
                 Vector2 cell2 = GameController.Instance.cellManager.GetCellPosition(TeamIndex, cell);
@@ -98,7 +97,7 @@ public class Piece : MonoBehaviour
     public void hitJuice()
     {
         hitJuiceImage.gameObject.SetActive(true);
-        hitJuiceImage.transform.position = base.transform.position;
+        hitJuiceImage.transform.position = transform.position;
         hitJuiceImage.transform.SetParent(null, true);
         Color colorA = Color.white;
         colorA.a = 0f;
@@ -124,11 +123,11 @@ public class Piece : MonoBehaviour
 
     private IEnumerator moveToCell(Vector2 pos)
     {
-        if (base.transform.parent != null)
+        if (transform.parent != null)
         {
-            base.transform.SetParent(null, true);
+            transform.SetParent(null, true);
         }
-        yield return Utils.MoveItem(base.transform, pos, 0.3f, null, true);
+        yield return Utils.MoveItem(transform, pos, 0.3f, null, true);
         AudioManager.PlayPieceMove();
     }
 
@@ -136,12 +135,12 @@ public class Piece : MonoBehaviour
     {
         setSortingLayer("PieceOver");
         Vector3 position = GameController.Instance.cellManager.teamPoints[TeamIndex].BasePoints[PieceIndex].position;
-        yield return Utils.MoveItem(base.transform, position, 0.3f, null, false);
+        yield return Utils.MoveItem(transform, position, 0.3f, null, false);
         setSortingLayer("Piece");
         AudioManager.PlayPieceMove();
-        if (base.transform.parent == null)
+        if (transform.parent == null)
         {
-            base.transform.SetParent(baseParent, true);
+            transform.SetParent(baseParent, true);
         }
     }
 
