@@ -69,7 +69,7 @@ public class Piece : MonoBehaviour
         {
             yield return null;
         }
-        setSortingLayer("PieceOver");
+        setSortingLayer(piece_over_layer);
         if (path != null)
         {
             if (path.Count == 0)
@@ -90,7 +90,7 @@ public class Piece : MonoBehaviour
                 GameController.Instance.shakeBoard();
                 yield return hit.MoveToBase();
             }
-            setSortingLayer("Piece");
+            setSortingLayer(piece_layer);
         }
     }
 
@@ -133,10 +133,10 @@ public class Piece : MonoBehaviour
 
     public IEnumerator MoveToBase()
     {
-        setSortingLayer("PieceOver");
+        setSortingLayer(piece_over_layer);
         Vector3 position = GameController.Instance.cellManager.teamPoints[TeamIndex].BasePoints[PieceIndex].position;
         yield return Utils.MoveItem(transform, position, 0.3f, null, false);
-        setSortingLayer("Piece");
+        setSortingLayer(piece_layer);
         AudioManager.PlayPieceMove();
         if (transform.parent == null)
         {
