@@ -43,11 +43,11 @@ public class Piece : MonoBehaviour
         TeamIndex = teamIndex;
         PieceIndex = pieceIndex;
         styler.setStyle(TeamIndex);
-        TeamColorSetter componentInChildren = GetComponentInChildren<TeamColorSetter>(true);
-        if (componentInChildren != null)
+        TeamColorSetter teamColorSetter = GetComponentInChildren<TeamColorSetter>(true);
+        if (teamColorSetter != null)
         {
-            componentInChildren.teamIndex = teamIndex;
-            componentInChildren.UpdateColor();
+            teamColorSetter.teamIndex = teamIndex;
+            teamColorSetter.UpdateColor();
         }
     }
 
@@ -79,9 +79,9 @@ public class Piece : MonoBehaviour
             GameController.Instance.highlightCell(transform.position, TeamIndex);
             foreach (GameLogic.Cell cell in path)
             {
-                Vector2 cell2 = GameController.Instance.cellManager.GetCellPosition(TeamIndex, cell);
-                yield return moveToCell(cell2);
-                GameController.Instance.highlightCell(cell2, TeamIndex);
+                Vector2 cellPosition = GameController.Instance.cellManager.GetCellPosition(TeamIndex, cell);
+                yield return moveToCell(cellPosition);
+                GameController.Instance.highlightCell(cellPosition, TeamIndex);
             }
             if (hit != null)
             {
