@@ -1342,7 +1342,7 @@ public class GameController : MonoBehaviour
 			// Start ScoreModule if match is ScoreModule+
 			if (sceneSetup.networkMatch != null && sceneSetup.networkMatch.match.id == 1010)
 				ScoreGameController.StartTimer(sceneSetup.networkMatch.match.timerSeconds);
-			fuckingTestStart(sceneSetup.localTeamIndex, param.startDelayMs / 1000);
+			startGameCountDown(sceneSetup.localTeamIndex, param.startDelayMs / 1000);
 		}
 		else if (e == NetworkHandler.GameEvent.EndOfGame)
 		{
@@ -2146,7 +2146,7 @@ public class GameController : MonoBehaviour
 		}
 	}
 
-	private void fuckingTestStart(int teamIndex, int startDelay)
+	private void startGameCountDown(int teamIndex, int startDelay)
 	{
 		boardManager.teams[teamIndex].sign.gameObject.SetActive(false);
 
