@@ -196,7 +196,7 @@ public class GameController : MonoBehaviour
 		sceneSetup = new SceneSetup()
 		{
 			teams = new GamePlayUserProfile[4],
-			match = Catalog.instance.getMatch(-1)
+			match = Catalog.instance.getMatch((int)MatchId.offline)
 		};
 		foreach (var team in teamList)
 			sceneSetup.teams[team.teamIndex] = team;
@@ -348,7 +348,7 @@ public class GameController : MonoBehaviour
 			sceneSetup = new SceneSetup()
 			{
 				teams = new GamePlayUserProfile[4],
-				match = Catalog.instance.getMatch(-1)
+				match = Catalog.instance.getMatch((int)MatchId.offline)
 			};
 
 			Debug.LogError("offline test");
@@ -387,7 +387,7 @@ public class GameController : MonoBehaviour
 		if(sceneSetup.match.pieceCount!=4 && sceneSetup.match.pieceCount!=0)
 			setQuickModePieces();
 			
-		if (sceneSetup.match.id == 1010)
+		if (sceneSetup.match.id == (int)MatchId.scoreEvent)
 		{
 			ScoreGameController.Init();
 		}
@@ -1340,7 +1340,7 @@ public class GameController : MonoBehaviour
 				UserProfile.instance.tickets -= 1;
 
 			// Start ScoreModule if match is ScoreModule+
-			if (sceneSetup.networkMatch != null && sceneSetup.networkMatch.match.id == 1010)
+			if (sceneSetup.networkMatch != null && sceneSetup.networkMatch.match.id == (int)MatchId.scoreEvent)
 				ScoreGameController.StartTimer(sceneSetup.networkMatch.match.timerSeconds);
 			startGameCountDown(sceneSetup.localTeamIndex, param.startDelayMs / 1000);
 		}
@@ -2206,8 +2206,8 @@ public class GameController : MonoBehaviour
 		public GCSMatchInvitation friendlyInvitation;
 		public bool isClanMatch;
 		public bool isSoloClanMatch = false;
-		public bool isOffline => match.id == -1;
-		public bool isFriendly => match.id == 100;
+		public bool isOffline => match.id == (int)MatchId.offline;
+		public bool isFriendly => match.id == (int)MatchId.friendly;
 
 		public bool IsChatOpen
 		{
