@@ -59,12 +59,12 @@ public class AccountVerification : MonoBehaviour {
         }
     }
 
-    public void AskForVerificationnInput(Action action, string email, string btnText = ""){
+    public void AskForVerificationInput(Action action, string email, string btnText = ""){
         page2.SetActive(true);
         page1.SetActive(false);
 
-        string localized = "<color=\"#ffffff\">" + email + "</color>";
-        infoText2.text = Localize.Get("Please enter the code emailed to\n{0}", localized);
+        string coloredEmail = "<color=\"#ffffff\">" + email + "</color>";
+        infoText2.text = Localize.Get("Please enter the code emailed to\n{0}", coloredEmail);
 
         button2.onClick.RemoveAllListeners();
         button2.onClick.AddListener(() => action());

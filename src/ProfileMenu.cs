@@ -301,7 +301,7 @@ public class ProfileMenu : MonoBehaviour
 
     void emailVerification()
     {
-        accountLinking.AskForVerificationnInput(() =>
+        accountLinking.AskForVerificationInput(() =>
         {
             Menu.Instance.setLoading(true);
             ApiConnector.Instance.VerifyEmail(accountLinking.inputField2.text,
