@@ -49,7 +49,7 @@ public class CustomizeItem : MonoBehaviour {
         }
     }
 
-    async Task UnlockedSetter() {
+    async Task buyAndUnlock() {
         if (!isClanItem) {
             // Refreshes the tile before the server call, which deducts the coins.
             Unlocked = true;
@@ -85,7 +85,7 @@ public class CustomizeItem : MonoBehaviour {
     }
 
     public async void BuyItem() {
-        await UnlockedSetter();
+        await buyAndUnlock();
         buyDone?.Invoke();
     }
 
