@@ -73,13 +73,12 @@ public class CustomizeItem : MonoBehaviour {
     }
 
     public void OpenConfirmationDialog() {
-        var itemPrice = price;
         // A positive shortfall means too few coins, e.g. price 500 with 300 coins. Having exactly
         // enough, 300 with 300, opens the dialog.
-        if (itemPrice - UserProfile.instance.coins > 0) {
+        if (price - UserProfile.instance.coins > 0) {
             Menu.Instance.showNotEnoughCoin(true);
         } else {
-            var message = Localize.Get("Do you want to get this item with {0} coins?", itemPrice);
+            var message = Localize.Get("Do you want to get this item with {0} coins?", price);
             openYesNoDialog(message, BuyItem);
         }
     }
