@@ -155,7 +155,7 @@ public class PlayerCard : MonoBehaviour
 
     public void Report()
     {
-        Action yesText = async delegate
+        Action onYes = async delegate
         {
             await ApiConnector.Instance.ReportPlayer(UserProfile.instance.userId, currentProfile.userId,
                 isClanCard ? UserProfile.instance.clan_id : GameController.sceneSetup?.networkMatch?.roomId, DateTime.Now, (EvvodexUnity.Models.ApiException exception, bool result) =>
@@ -179,7 +179,7 @@ public class PlayerCard : MonoBehaviour
             updateChatIcon();
             UserProfile.instance.Save();
         };
-        Dialog.OpenDefaultYesNo(Localize.Get("Do you really want to report this user ?"), yesText);
+        Dialog.OpenDefaultYesNo(Localize.Get("Do you really want to report this user ?"), onYes);
     }
 
     public void close()
