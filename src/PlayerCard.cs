@@ -188,6 +188,6 @@ public class PlayerCard : MonoBehaviour
         {
             Menu.Instance.LockBack--;
         }
-        base.gameObject.SetActive(value: false);
+        gameObject.SetActive(false);
     }
 }
