@@ -1112,7 +1112,7 @@ public class Menu : MonoBehaviour
             {
                 // The Custom behaviour reads actionName from data; only claimProPrize is handled.
                 var actionName = (string)remoteButton.data["actionName"];
-                var actionData = (object)remoteButton.data["actionData"];
+                var actionData = remoteButton.data["actionData"];
                 if (actionName == "claimProPrize")
                 {
                     Instance.setLoading(true);
