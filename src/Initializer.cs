@@ -98,7 +98,7 @@ public class Initializer : MonoBehaviour
         initializing = true;
         Menu.offlineOnly = false;
 
-        if((float)Screen.width / (float)Screen.height < 0.5625f)
+        if((float)Screen.width / Screen.height < 0.5625f)
             Screen.fullScreen = false;
 
         OverlayCanvas.setLoading(false);
