@@ -202,7 +202,7 @@ public class RecoveryDialog : MonoBehaviour
         var tempPassword = PlayerPrefs.GetInt("recovery") == 3;
         if (useTelegram || tempPassword)
         {
-            var peristanTempPassCode = string.Empty;
+            var tempPassCode = string.Empty;
             foreach (var c in verificationCode.text)
             {
                 // Persian digits U+06F0 to U+06F9 are mapped to ASCII by offset; for example, '۵'
@@ -210,15 +210,15 @@ public class RecoveryDialog : MonoBehaviour
                 // through unchanged.
                 if (c >= '۰' && c <= '۹')
                 {
-                    peristanTempPassCode += (char) (c - 1776 + 48);
+                    tempPassCode += (char) (c - 1776 + 48);
                 }
                 else
                 {
-                    peristanTempPassCode += c;
+                    tempPassCode += c;
                 }
             }
 
-            verificationCode.text = peristanTempPassCode;
+            verificationCode.text = tempPassCode;
 
             ApiConnector.Instance.LoginWithTempPassword(verificationCode.text, (success, err) =>
             {
