@@ -140,13 +140,13 @@ public class LeagueController : MonoBehaviour
             DateTime now = ApiConnector.CurrentUtc;
             if (league.config.endDate > now)
             {
-                TimeSpan endDate = league.config.endDate - now;
-                string endDateString = (endDate.Days > 0) ?
-                    (endDate.Days + " " + ((endDate.Days > 1) ? Localize.Get("days") : Localize.Get("day"))) :
-                    endDate.ToString(Localize.Get(@"hh\:mm\:ss"));
+                TimeSpan timeLeft = league.config.endDate - now;
+                string timeLeftString = (timeLeft.Days > 0) ?
+                    (timeLeft.Days + " " + ((timeLeft.Days > 1) ? Localize.Get("days") : Localize.Get("day"))) :
+                    timeLeft.ToString(Localize.Get(@"hh\:mm\:ss"));
 
-                menuLeagueTimerText.text = Localize.Get("League ends in {0}", endDateString);
-                leagueTimerTet.text = Localize.Get("League ends in {0}", endDateString);
+                menuLeagueTimerText.text = Localize.Get("League ends in {0}", timeLeftString);
+                leagueTimerTet.text = Localize.Get("League ends in {0}", timeLeftString);
             }
             else
             {
