@@ -883,9 +883,9 @@ public class GameController : MonoBehaviour
 
 	public void highlightCell(Vector2 loc, int forTeamIndex)
 	{
-		var go = getFromPool();
-		go.transform.position = loc;
-		go.highlight(forTeamIndex, 30);
+		var highlighter = getFromPool();
+		highlighter.transform.position = loc;
+		highlighter.highlight(forTeamIndex, 30);
 	}
 
 	private CellHighlighter getFromPool()
