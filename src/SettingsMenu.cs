@@ -58,9 +58,9 @@ public class SettingsMenu : MonoBehaviour
 
     private void liveTranslationAttempt()
     {
-        foreach (var code in FindObjectsOfType<LocalizationTextSetter>())
+        foreach (var textSetter in FindObjectsOfType<LocalizationTextSetter>())
         {
-            code.Translate();
+            textSetter.Translate();
         }
 
         Menu.Instance.initTopBar();
