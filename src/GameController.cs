@@ -1534,8 +1534,7 @@ public class GameController : MonoBehaviour
 			var type = message.Type;
 			if (type == "ScoreModule")
 			{
-				var messageFormatted = (p as NetworkHandler.GameScoreModuleMessage);
-				ScoreModuleMessage(messageFormatted);
+				ScoreModuleMessage(p as NetworkHandler.GameScoreModuleMessage);
 				
 			}
 		}
