@@ -57,14 +57,14 @@ public class DownloadSubmit : MonoBehaviour
     {
         var key = new System.Collections.Generic.List<byte>();
         key.AddRange(md5.ComputeHash(BitConverter.GetBytes(DateTime.Now.Ticks)));
-        string kystr = string.Empty;
+        string keyHex = string.Empty;
         foreach (var c in key)
         {
-            kystr += c.ToString("x2");
+            keyHex += c.ToString("x2");
         }
         key.Clear();
         // The key becomes the 32 UTF-8 bytes of the hash's hex text.
-        key.AddRange(Encoding.UTF8.GetBytes(kystr));
+        key.AddRange(Encoding.UTF8.GetBytes(keyHex));
 
         var elements = new[]
                 {
@@ -80,12 +80,12 @@ public class DownloadSubmit : MonoBehaviour
             if (i != elements.Length - 1)
                 enc += ";";
         }
-        var ppp = Encoding.UTF8.GetBytes(enc);
-        recode(ppp, key);
+        var payload = Encoding.UTF8.GetBytes(enc);
+        recode(payload, key);
 
         // The body is the 32 key bytes followed by the scrambled text, so the receiver can run
         // recode again to recover it.
-        key.AddRange(ppp);
+        key.AddRange(payload);
 
 
         WWW www = new WWW("http://gameservice.example/notification/submit_user/", key.ToArray());
