@@ -49,7 +49,7 @@ public class CustomizeItem : MonoBehaviour {
         }
     }
 
-    async Task UnlockedSetter() {
+    async Task buyAndUnlock() {
         if (!isClanItem) {
             // Refreshes the tile before the server call, which deducts the coins.
             Unlocked = true;
@@ -73,19 +73,18 @@ public class CustomizeItem : MonoBehaviour {
     }
 
     public void OpenConfirmationDialog() {
-        var itemPrice = price;
         // A positive shortfall means too few coins, e.g. price 500 with 300 coins. Having exactly
         // enough, 300 with 300, opens the dialog.
-        if (itemPrice - UserProfile.instance.coins > 0) {
+        if (price - UserProfile.instance.coins > 0) {
             Menu.Instance.showNotEnoughCoin(true);
         } else {
-            var message = Localize.Get("Do you want to get this item with {0} coins?", itemPrice);
+            var message = Localize.Get("Do you want to get this item with {0} coins?", price);
             openYesNoDialog(message, BuyItem);
         }
     }
 
     public async void BuyItem() {
-        await UnlockedSetter();
+        await buyAndUnlock();
         buyDone?.Invoke();
     }
 

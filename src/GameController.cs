@@ -196,7 +196,7 @@ public class GameController : MonoBehaviour
 		sceneSetup = new SceneSetup()
 		{
 			teams = new GamePlayUserProfile[4],
-			match = Catalog.instance.getMatch(-1)
+			match = Catalog.instance.getMatch((int)MatchId.offline)
 		};
 		foreach (var team in teamList)
 			sceneSetup.teams[team.teamIndex] = team;
@@ -348,7 +348,7 @@ public class GameController : MonoBehaviour
 			sceneSetup = new SceneSetup()
 			{
 				teams = new GamePlayUserProfile[4],
-				match = Catalog.instance.getMatch(-1)
+				match = Catalog.instance.getMatch((int)MatchId.offline)
 			};
 
 			Debug.LogError("offline test");
@@ -387,7 +387,7 @@ public class GameController : MonoBehaviour
 		if(sceneSetup.match.pieceCount!=4 && sceneSetup.match.pieceCount!=0)
 			setQuickModePieces();
 			
-		if (sceneSetup.match.id == 1010)
+		if (sceneSetup.match.id == (int)MatchId.scoreEvent)
 		{
 			ScoreGameController.Init();
 		}
@@ -883,9 +883,9 @@ public class GameController : MonoBehaviour
 
 	public void highlightCell(Vector2 loc, int forTeamIndex)
 	{
-		var go = getFromPool();
-		go.transform.position = loc;
-		go.highlight(forTeamIndex, 30);
+		var highlighter = getFromPool();
+		highlighter.transform.position = loc;
+		highlighter.highlight(forTeamIndex, 30);
 	}
 
 	private CellHighlighter getFromPool()
@@ -1340,9 +1340,9 @@ public class GameController : MonoBehaviour
 				UserProfile.instance.tickets -= 1;
 
 			// Start ScoreModule if match is ScoreModule+
-			if (sceneSetup.networkMatch != null && sceneSetup.networkMatch.match.id == 1010)
+			if (sceneSetup.networkMatch != null && sceneSetup.networkMatch.match.id == (int)MatchId.scoreEvent)
 				ScoreGameController.StartTimer(sceneSetup.networkMatch.match.timerSeconds);
-			fuckingTestStart(sceneSetup.localTeamIndex, param.startDelayMs / 1000);
+			startGameCountDown(sceneSetup.localTeamIndex, param.startDelayMs / 1000);
 		}
 		else if (e == NetworkHandler.GameEvent.EndOfGame)
 		{
@@ -1534,8 +1534,7 @@ public class GameController : MonoBehaviour
 			var type = message.Type;
 			if (type == "ScoreModule")
 			{
-				var messageFormatted = (p as NetworkHandler.GameScoreModuleMessage);
-				ScoreModuleMessage(messageFormatted);
+				ScoreModuleMessage(p as NetworkHandler.GameScoreModuleMessage);
 				
 			}
 		}
@@ -2146,7 +2145,7 @@ public class GameController : MonoBehaviour
 		}
 	}
 
-	private void fuckingTestStart(int teamIndex, int startDelay)
+	private void startGameCountDown(int teamIndex, int startDelay)
 	{
 		boardManager.teams[teamIndex].sign.gameObject.SetActive(false);
 
@@ -2206,8 +2205,8 @@ public class GameController : MonoBehaviour
 		public GCSMatchInvitation friendlyInvitation;
 		public bool isClanMatch;
 		public bool isSoloClanMatch = false;
-		public bool isOffline => match.id == -1;
-		public bool isFriendly => match.id == 100;
+		public bool isOffline => match.id == (int)MatchId.offline;
+		public bool isFriendly => match.id == (int)MatchId.friendly;
 
 		public bool IsChatOpen
 		{

@@ -83,16 +83,16 @@ public class GameLogic
 
         public Cell getTargetCell(int moveCount)
         {
-            int num = currentCell.indexes[team.teamIndex] + moveCount;
-            if (num > team.pathCells.Length - 1)
+            int pathIndex = currentCell.indexes[team.teamIndex] + moveCount;
+            if (pathIndex > team.pathCells.Length - 1)
             {
                 return null;
             }
-            if (currentCell.baseCell || num < 0)
+            if (currentCell.baseCell || pathIndex < 0)
             {
-                num = 0;
+                pathIndex = 0;
             }
-            return team.pathCells[num];
+            return team.pathCells[pathIndex];
         }
 
         public void goToBase()
@@ -121,7 +121,7 @@ public class GameLogic
         {
             this.teamIndex = teamIndex;
             this.parent = parent;
-            int num = teamIndex * 10;
+            int startCell = teamIndex * 10;
             pieces = new Piece[pieceCount];
             baseCells = new Cell[pieceCount];
             pathCells = new Cell[40 + pieceCount];
@@ -139,7 +139,7 @@ public class GameLogic
             {
                 if (k < parent.board.mainCells.Length)
                 {
-                    pathCells[k] = parent.board.mainCells[(k + num) % parent.board.mainCells.Length];
+                    pathCells[k] = parent.board.mainCells[(k + startCell) % parent.board.mainCells.Length];
                     continue;
                 }
                 Cell cell = new Cell(k, false, true);
@@ -151,8 +151,7 @@ public class GameLogic
         public Piece[] getMovablePieces(int moveCount)
         {
             List<Piece> list = new List<Piece>();
-            Piece[] array = pieces;
-            foreach (Piece piece in array)
+            foreach (Piece piece in pieces)
             {
                 if (piece.isMoveAllowed(moveCount))
                 {
@@ -174,7 +173,7 @@ public class GameLogic
 
         public bool isKicked()
         {
-            return warnings >= 3;
+            return warnings >= maxWarnings;
         }
     }
 
@@ -245,10 +244,9 @@ public class GameLogic
         this.turnTime = turnTime;
         this.isCoOp = isCoOp;
         this.pieceCount = pieceCount;
-        int[] array = teamIndexes;
-        foreach (int num in array)
+        foreach (int teamIndex in teamIndexes)
         {
-            teams[num] = new Team(num, pieceCount, this);
+            teams[teamIndex] = new Team(teamIndex, pieceCount, this);
         }
     }
 
@@ -267,7 +265,7 @@ public class GameLogic
         for (int i = 0; i < 4; i++)
         {
             currentTurn = (currentTurn + 1) % teams.Length;
-            if (teams[currentTurn] != null && teams[currentTurn].warnings < 3)
+            if (teams[currentTurn] != null && teams[currentTurn].warnings < maxWarnings)
             {
                 break;
             }
@@ -296,21 +294,20 @@ public class GameLogic
 
     public bool checkWin()
     {
-        int num = 0;
-        int num2 = (isCoOp ? getTeamMate(currentTurn) : currentTurn);
+        int opponents = 0;
+        int teamMate = isCoOp ? getTeamMate(currentTurn) : currentTurn;
         for (int i = 0; i < teams.Length; i++)
         {
-            if (teams[i] != null && currentTurn != i && num2 != i && teams[i].warnings < 3)
+            if (teams[i] != null && currentTurn != i && teamMate != i && teams[i].warnings < maxWarnings)
             {
-                num++;
+                opponents++;
             }
         }
-        if (num == 0)
+        if (opponents == 0)
         {
             return true;
         }
-        Piece[] array = teams[currentTurn].pieces;
-        foreach (Piece piece in array)
+        foreach (Piece piece in teams[currentTurn].pieces)
         {
             if (!piece.currentCell.endCell)
             {
@@ -327,12 +324,12 @@ public class GameLogic
 
     public int getRemainingTimeMs()
     {
-        int num = (int)System.Math.Min(teams[currentTurn].timeoutTs - getTime(), int.MaxValue);
-        if (num < 0)
+        int remainingMs = (int)System.Math.Min(teams[currentTurn].timeoutTs - getTime(), int.MaxValue);
+        if (remainingMs < 0)
         {
-            num = 0;
+            remainingMs = 0;
         }
-        return num;
+        return remainingMs;
     }
 
     public ActionResult getFirstTurn()
@@ -368,10 +365,10 @@ public class GameLogic
             {
                 for (int i = 1; i <= currentDieNumber; i++)
                 {
-                    Cell targetCell2 = piece.getTargetCell(i);
-                    if (targetCell2.currentPiece == null)
+                    Cell pathCell = piece.getTargetCell(i);
+                    if (pathCell.currentPiece == null)
                     {
-                        movePath.Add(targetCell2);
+                        movePath.Add(pathCell);
                     }
                 }
             }
@@ -448,11 +445,10 @@ public class GameLogic
         teams[currentTurn].warnings++;
         ActionResult actionResult = new ActionResult();
         actionResult.illegal = false;
-        actionResult.teamKicked = teams[currentTurn].warnings >= 3;
+        actionResult.teamKicked = teams[currentTurn].warnings >= maxWarnings;
         if (actionResult.teamKicked)
         {
-            Piece[] array = teams[currentTurn].pieces;
-            foreach (Piece piece in array)
+            foreach (Piece piece in teams[currentTurn].pieces)
             {
                 piece.setCell(teams[currentTurn].baseCells[piece.pieceIndex]);
             }
@@ -467,9 +463,8 @@ public class GameLogic
 
     public ActionResult kickTeam(int teamIndex)
     {
-        teams[teamIndex].warnings = 3;
-        Piece[] array = teams[teamIndex].pieces;
-        foreach (Piece piece in array)
+        teams[teamIndex].warnings = maxWarnings;
+        foreach (Piece piece in teams[teamIndex].pieces)
         {
             piece.setCell(teams[teamIndex].baseCells[piece.pieceIndex]);
         }
@@ -512,12 +507,12 @@ public class GameLogic
             for (int j = 0; j < list.Count && j < teams[i].pieces.Length; j++)
             {
                 Piece piece = teams[i].pieces[j];
-                int num = list[j];
-                if (num != -1 && (num < 0 || num >= teams[i].pathCells.Length))
+                int pathIndex = list[j];
+                if (pathIndex != -1 && (pathIndex < 0 || pathIndex >= teams[i].pathCells.Length))
                 {
                     continue;
                 }
-                Cell cell = ((num != -1) ? teams[i].pathCells[num] : teams[i].baseCells[j]);
+                Cell cell = pathIndex != -1 ? teams[i].pathCells[pathIndex] : teams[i].baseCells[j];
                 if (piece.currentCell != cell)
                 {
                     result = true;
@@ -543,7 +538,7 @@ public class GameLogic
         for (int i = 0; i < teams.Length; i++)
         {
             Team team = teams[i];
-            List<int> list = (new List<int>());
+            List<int> list = new List<int>();
             gameSync.pieces.Add(list);
             if (team != null)
             {
@@ -551,7 +546,7 @@ public class GameLogic
             }
             else
             {
-                gameSync.warnings.Add(3);
+                gameSync.warnings.Add(maxWarnings);
             }
             for (int j = 0; j < pieceCount; j++)
             {

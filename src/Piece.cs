@@ -31,8 +31,7 @@ public class Piece : MonoBehaviour
         {
             sprens = GetComponentsInChildren<SpriteRenderer>(true);
         }
-        SpriteRenderer[] array = sprens;
-        foreach (SpriteRenderer spriteRenderer in array)
+        foreach (SpriteRenderer spriteRenderer in sprens)
         {
             spriteRenderer.sortingLayerName = layer;
         }
@@ -40,15 +39,15 @@ public class Piece : MonoBehaviour
 
     public void Init(int teamIndex, int pieceIndex)
     {
-        baseParent = base.transform.parent;
+        baseParent = transform.parent;
         TeamIndex = teamIndex;
         PieceIndex = pieceIndex;
         styler.setStyle(TeamIndex);
-        TeamColorSetter componentInChildren = GetComponentInChildren<TeamColorSetter>(true);
-        if (componentInChildren != null)
+        TeamColorSetter teamColorSetter = GetComponentInChildren<TeamColorSetter>(true);
+        if (teamColorSetter != null)
         {
-            componentInChildren.teamIndex = teamIndex;
-            componentInChildren.UpdateColor();
+            teamColorSetter.teamIndex = teamIndex;
+            teamColorSetter.UpdateColor();
         }
     }
 
@@ -66,23 +65,23 @@ public class Piece : MonoBehaviour
 
     public IEnumerator Move(List<GameLogic.Cell> path, Piece hit)
     {
-        if (!base.gameObject.activeInHierarchy)
+        if (!gameObject.activeInHierarchy)
         {
             yield return null;
         }
-        setSortingLayer("PieceOver");
+        setSortingLayer(piece_over_layer);
         if (path != null)
         {
             if (path.Count == 0)
             {
                 yield break;
             }
-            GameController.Instance.highlightCell(base.transform.position, TeamIndex);
+            GameController.Instance.highlightCell(transform.position, TeamIndex);
             foreach (GameLogic.Cell cell in path)
             {
-                Vector2 cell2 = GameController.Instance.cellManager.GetCellPosition(TeamIndex, cell);
-                yield return moveToCell(cell2);
-                GameController.Instance.highlightCell(cell2, TeamIndex);
+                Vector2 cellPosition = GameController.Instance.cellManager.GetCellPosition(TeamIndex, cell);
+                yield return moveToCell(cellPosition);
+                GameController.Instance.highlightCell(cellPosition, TeamIndex);
             }
             if (hit != null)
             {
@@ -91,14 +90,14 @@ public class Piece : MonoBehaviour
                 GameController.Instance.shakeBoard();
                 yield return hit.MoveToBase();
             }
-            setSortingLayer("Piece");
+            setSortingLayer(piece_layer);
         }
     }
 
     public void hitJuice()
     {
         hitJuiceImage.gameObject.SetActive(true);
-        hitJuiceImage.transform.position = base.transform.position;
+        hitJuiceImage.transform.position = transform.position;
         hitJuiceImage.transform.SetParent(null, true);
         Color colorA = Color.white;
         colorA.a = 0f;
@@ -124,24 +123,24 @@ public class Piece : MonoBehaviour
 
     private IEnumerator moveToCell(Vector2 pos)
     {
-        if (base.transform.parent != null)
+        if (transform.parent != null)
         {
-            base.transform.SetParent(null, true);
+            transform.SetParent(null, true);
         }
-        yield return Utils.MoveItem(base.transform, pos, 0.3f, null, true);
+        yield return Utils.MoveItem(transform, pos, 0.3f, null, true);
         AudioManager.PlayPieceMove();
     }
 
     public IEnumerator MoveToBase()
     {
-        setSortingLayer("PieceOver");
+        setSortingLayer(piece_over_layer);
         Vector3 position = GameController.Instance.cellManager.teamPoints[TeamIndex].BasePoints[PieceIndex].position;
-        yield return Utils.MoveItem(base.transform, position, 0.3f, null, false);
-        setSortingLayer("Piece");
+        yield return Utils.MoveItem(transform, position, 0.3f, null, false);
+        setSortingLayer(piece_layer);
         AudioManager.PlayPieceMove();
-        if (base.transform.parent == null)
+        if (transform.parent == null)
         {
-            base.transform.SetParent(baseParent, true);
+            transform.SetParent(baseParent, true);
         }
     }
 
