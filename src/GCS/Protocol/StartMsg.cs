@@ -8,6 +8,6 @@ namespace GCS.Protocol
 		public string jwt;
 		public string sessionId;
 		public ulong token;
-		public int __type = 4;
+		new public int __type = (int)MsgType.StartMsg;
 	}
 }
