@@ -30,12 +30,12 @@ namespace DradaFen
         public void OnRoomMessage(string senderId, NetworkMessage packet)
         {
             int senderTeamIndex = networkMatch.GetTeamIndex(senderId);
-            GameEvent cmd = (GameEvent)packet.cmd;
+            GameEvent cmd = packet.cmd;
             if (cmd == GameEvent.Chat)
             {
                 invokeListener(cmd, new ChatReceivedParams()
                 {
-                    teamIndex = (int)senderTeamIndex,
+                    teamIndex = senderTeamIndex,
                     message = (string)packet.meta
                 });
             }
@@ -63,14 +63,14 @@ namespace DradaFen
                     invokeListener(cmd, new TeamLeftParams()
                     {
                         sync = sync,
-                        teamIndex = (int)senderTeamIndex,
+                        teamIndex = senderTeamIndex,
                     });
                 }
                 else if (cmd == GameEvent.DieRoll)
                 {
                     invokeListener(cmd, new DieRollParams()
                     {
-                        teamIndex = (int)senderTeamIndex,
+                        teamIndex = senderTeamIndex,
                         sync = sync,
                         dieNumber = (int)packet.meta
                     });
@@ -79,7 +79,7 @@ namespace DradaFen
                 {
                     invokeListener(cmd, new MoveParams()
                     {
-                        teamIndex = (int)senderTeamIndex,
+                        teamIndex = senderTeamIndex,
                         sync = sync,
                         pieceIndex = (int)packet.meta
                     });
@@ -123,7 +123,7 @@ namespace DradaFen
                 {
                     invokeListener(cmd, new TeamBasedParams()
                     {
-                        teamIndex = (int)senderTeamIndex
+                        teamIndex = senderTeamIndex
                     });
                 }
                 else if (cmd == GameEvent.TurnChanged)
