@@ -654,7 +654,7 @@ namespace APIConnector
             {
                 AnalyticsHandler.WinGame($"{id}", Mathf.CeilToInt((float)duration.TotalMinutes));
             }
-            UserProfile.instance.isPro = (UserProfile.instance.GetOnlineMatchCount(false) >= 3);
+            UserProfile.instance.isPro = (UserProfile.instance.GetOnlineMatchCount(false) >= ProPrizeMinThreshold);
             UserProfile.instance.Save();
         }
 
@@ -679,7 +679,7 @@ namespace APIConnector
                     UserProfile.instance.friendlyLoses++;
                 }
             }
-            UserProfile.instance.isPro = (UserProfile.instance.GetOnlineMatchCount(false) >= 3);
+            UserProfile.instance.isPro = (UserProfile.instance.GetOnlineMatchCount(false) >= ProPrizeMinThreshold);
             UserProfile.instance.Save();
             AnalyticsHandler.LeaveGame($"{matchId}", Mathf.RoundToInt((float)duration.TotalMinutes), piecesInDestination);
         }
