@@ -122,10 +122,10 @@ namespace APIConnector
 
         protected virtual void Start()
         {
-            StartCoroutine(IWaitForLoginForFirebse());
+            StartCoroutine(IWaitForLoginForFirebase());
         }
 
-        private IEnumerator IWaitForLoginForFirebse()
+        private IEnumerator IWaitForLoginForFirebase()
         {
             while (!EvvodexClient.Instance.Authentication.IsLoggedIn)
             {
