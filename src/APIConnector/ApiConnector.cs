@@ -621,12 +621,12 @@ namespace APIConnector
         public void EndMatchEconomy(Match match, int prize, bool didWin, bool clanMatch, TimeSpan duration)
         {
             int id = match.id;
-            if (id != -1 && !clanMatch)
+            if (id != (int)MatchId.offline && !clanMatch)
             {
                 if (didWin)
                 {
                     UserProfile.instance.coins += prize;
-                    if (id != 100)
+                    if (id != (int)MatchId.friendly)
                     {
                         UserProfile.instance.wins++;
                     }
@@ -638,7 +638,7 @@ namespace APIConnector
                 }
                 else
                 {
-                    if (id != 100)
+                    if (id != (int)MatchId.friendly)
                     {
                         UserProfile.instance.loses++;
                     }
@@ -650,7 +650,7 @@ namespace APIConnector
             }
             UserProfile.instance.totalPlayMinutes += Mathf.RoundToInt((float)duration.TotalMinutes);
             UserProfile.instance.Save();
-            if (id == -1 || (didWin && !clanMatch))
+            if (id == (int)MatchId.offline || (didWin && !clanMatch))
             {
                 AnalyticsHandler.WinGame($"{id}", Mathf.CeilToInt((float)duration.TotalMinutes));
             }
@@ -667,9 +667,9 @@ namespace APIConnector
             UserProfile.instance.leaveCount++;
             if (!isClanMatch)
             {
-                if (matchId != 100)
+                if (matchId != (int)MatchId.friendly)
                 {
-                    if (matchId != -1)
+                    if (matchId != (int)MatchId.offline)
                     {
                         UserProfile.instance.loses++;
                     }
