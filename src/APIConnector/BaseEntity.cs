@@ -26,7 +26,7 @@ public class BaseEntity
                 DbName.DbType? dbType = atrb[0].dbType;
                 if (name==null)
                 {
-                    name=fieldInfo.Name.ToTitleCase();
+                    name=fieldInfo.Name.ToSnakeCase();
                 }
                 if (val!=null)
                 {
@@ -61,7 +61,7 @@ public class BaseEntity
                 {
                     if (name == null)
                     {
-                        name = fieldInfo.Name.ToTitleCase();
+                        name = fieldInfo.Name.ToSnakeCase();
                     }
                     if (val != null)
                     {

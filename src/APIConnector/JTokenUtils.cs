@@ -15,7 +15,7 @@ public static class JTokenUtils
         }
     }
 
-    public static string ToTitleCase(this string thiz)
+    public static string ToSnakeCase(this string thiz)
     {
         string ret = "";
         foreach (char c in thiz)
