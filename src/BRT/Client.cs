@@ -349,7 +349,7 @@ namespace BRT
             shouldReconnect = false;
             if (socket != null)
             {
-                sendRaw("E");
+                sendRaw(Commands.endSession);
                 socket.Dispose();
                 socket = null;
             }
