@@ -109,7 +109,7 @@ namespace APIConnector
                         var teamIndices = new List<int>();
                         foreach (var c in data)
                         {
-                            teamIndices.Add(c - 48);
+                            teamIndices.Add(c - '0');
                         }
                         foreach (var index in teamIndices)
                         {
@@ -180,7 +180,7 @@ namespace APIConnector
                             {
                                 sync = sync,
                                 teamIndex = teamIndex,
-                                pieceIndex = data[0] - 48
+                                pieceIndex = data[0] - '0'
                             });
                         }
                     }
@@ -206,7 +206,7 @@ namespace APIConnector
                     }
                     else if (eventCode == GameEvent.Timeout)
                     {
-                        var timedOutTeam = data[0] - 48;
+                        var timedOutTeam = data[0] - '0';
                         invokeTurnChanged(sync, timedOutTeam, false);
                     }
                     else if (eventCode == GameEvent.GameCancelled)
@@ -218,7 +218,7 @@ namespace APIConnector
                         gameEnded = true;
                         invokeListener(eventCode, new EndOfGameParams
                         {
-                            teamIndex = pkt.data[0] - 48,
+                            teamIndex = pkt.data[0] - '0',
                             duration = ApiConnector.CurrentUtc - gameStartTime,
                             prize = int.Parse(pkt.meta ?? "0")
                         });
