@@ -82,7 +82,7 @@ namespace BacktoryAPIConnector
 		public static BacktoryNetworkMatch FromGcsNetworkMatch(NetworkMatch nm)
 		{
 			var json = JToken.FromObject(nm);
-			var bm = (BacktoryNetworkMatch) json.ToObject<BacktoryNetworkMatch>();
+			var bm = json.ToObject<BacktoryNetworkMatch>();
 			bm.connectionMode = ConnectionMode.BRT;
 			bm.botTeams = new List<int>();
 			bm.brtMode = true;

@@ -343,7 +343,7 @@ namespace DradaFen
             {
                 client.SendRPC<int?>(
                     "editName",
-                    JToken.FromObject((object)newUsername),
+                    JToken.FromObject(newUsername),
                     (err, result) =>
                     {
                         if (err == null)
@@ -1114,7 +1114,7 @@ namespace DradaFen
             }
             client.SendRPC<List<BasicUserProfile>>(
                 "getFriends",
-                (Int32)0,
+                0,
                 (err, result) =>
                 {
                     if (err != null)
@@ -1136,7 +1136,7 @@ namespace DradaFen
         {
             client.SendRPC<List<string>>(
                 "checkFriendsOnline",
-                (Int32) 0,
+                0,
                 (err, result) =>
                 {
                     if(err != null)
