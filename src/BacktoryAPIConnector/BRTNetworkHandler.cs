@@ -38,12 +38,12 @@ namespace BacktoryAPIConnector
         private void initialize(NetworkMatch nmatch, Action<bool, BacktoryError> onResult)
         {
             match = nmatch;
-            var BacktoryMatch = nmatch as BacktoryNetworkMatch;
+            var bmatch = nmatch as BacktoryNetworkMatch;
 
             client = new BRT.Client(
-                BacktoryMatch.brtAccessToken,
-                BacktoryMatch._backtoryMatch.MatchId,
-                BacktoryMatch._backtoryMatch.Address,
+                bmatch.brtAccessToken,
+                bmatch._backtoryMatch.MatchId,
+                bmatch._backtoryMatch.Address,
                 (success) => {
                     if(success) {
                         BacktoryApiConnector.wrapCallBack(onResult, true, null);
