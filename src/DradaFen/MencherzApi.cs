@@ -13,8 +13,8 @@ namespace DradaFen
             {
                 if (_Instance == null)
                 {
-                    GameObject mainBackground = new GameObject("MencherzApi");
-                    _Instance = mainBackground.AddComponent<MencherzApi>();
+                    GameObject apiObject = new GameObject("MencherzApi");
+                    _Instance = apiObject.AddComponent<MencherzApi>();
 
                     DontDestroyOnLoad(_Instance.gameObject);
                     Debug.Log("-----------------------------------------------------------------------------------");
