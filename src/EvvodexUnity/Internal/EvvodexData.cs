@@ -93,22 +93,22 @@ namespace EvvodexUnity.Internal
             try
             {
                 var json = JsonConvert.SerializeObject(Instance);
-                using (FileStream whereYouWanttoSaveFile = File.OpenWrite(path))
+                using (FileStream file = File.OpenWrite(path))
                 {
                     byte[] bytes = new byte[32];
                     using (var rng = new RNGCryptoServiceProvider())
                         rng.GetBytes(bytes);
 
-                    var wtf = BitConverter.GetBytes(bytes.Length);
-                    whereYouWanttoSaveFile.Write(wtf, 0, wtf.Length);
-                    whereYouWanttoSaveFile.Write(bytes, 0, bytes.Length);
+                    var lengthBytes = BitConverter.GetBytes(bytes.Length);
+                    file.Write(lengthBytes, 0, lengthBytes.Length);
+                    file.Write(bytes, 0, bytes.Length);
 
                     var blowFish = new BlowFishCS.BlowFish(bytes);
                     var encrypted = blowFish.Encrypt_ECB(Encoding.UTF8.GetBytes(json));
 
-                    wtf = BitConverter.GetBytes(encrypted.Length);
-                    whereYouWanttoSaveFile.Write(wtf, 0, wtf.Length);
-                    whereYouWanttoSaveFile.Write(encrypted, 0, encrypted.Length);
+                    lengthBytes = BitConverter.GetBytes(encrypted.Length);
+                    file.Write(lengthBytes, 0, lengthBytes.Length);
+                    file.Write(encrypted, 0, encrypted.Length);
                 }
             }
             catch (Exception e)
