@@ -37,7 +37,7 @@ namespace EvvodexUnity.Internal
 
         public static void Load()
         {
-            path = Path.Combine(Application.persistentDataPath, Config.Instance.dataFileName + "" + Config.Instance.uuidPrefix).Replace("\\", "/");
+            path = Path.Combine(Application.persistentDataPath, Config.Instance.dataFileName + Config.Instance.uuidPrefix).Replace("\\", "/");
 
             logger.Trace("Loading data from: {0}", path);
 
