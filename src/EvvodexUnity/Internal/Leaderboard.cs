@@ -28,8 +28,8 @@ namespace EvvodexUnity.Internal
             if (cachedData == null)
             {
                 var url = $"/core/leaderboard/{leaderboardId}/range?offset={offset}&count={count}&ascending={ascending}";
-                var data = cachedData = await client.ApiGetAsync<LeaderboardResult>(url);
-                cache.Set(cacheKey, data, cacheTtl);
+                cachedData = await client.ApiGetAsync<LeaderboardResult>(url);
+                cache.Set(cacheKey, cachedData, cacheTtl);
                 cache.Dump();
             }
 
@@ -45,8 +45,8 @@ namespace EvvodexUnity.Internal
             if (cachedData == null)
             {
                 var url = $"/core/leaderboard/{leaderboardId}/around?userId={userId}&sideCount={sideCount}&ascending={ascending}";
-                var data = cachedData = await client.ApiGetAsync<LeaderboardResult>(url);
-                cache.Set(cacheKey, data, cacheTtl);
+                cachedData = await client.ApiGetAsync<LeaderboardResult>(url);
+                cache.Set(cacheKey, cachedData, cacheTtl);
                 cache.Dump();
             }
 
@@ -60,8 +60,8 @@ namespace EvvodexUnity.Internal
             if (cachedData == null)
             {
                 var url = $"/core/leaderboard/{leaderboardId}/position?userId={userId}&ascending={ascending}";
-                var data = cachedData = await client.ApiGetAsync<LeaderboardItem>(url);
-                cache.Set(cacheKey, data, cacheTtl);
+                cachedData = await client.ApiGetAsync<LeaderboardItem>(url);
+                cache.Set(cacheKey, cachedData, cacheTtl);
                 cache.Dump();
             }
 
@@ -75,12 +75,12 @@ namespace EvvodexUnity.Internal
             if (cachedData == null)
             {
                 var url = $"/core/leaderboard/{leaderboardId}/count?minScore={minScore}&maxScore={maxScore}";
-                var data = cachedData = await client.ApiGetAsync<long>(url);
-                cache.Set(cacheKey, data, cacheTtl);
+                cachedData = await client.ApiGetAsync<long>(url);
+                cache.Set(cacheKey, cachedData, cacheTtl);
                 cache.Dump();
             }
 
-            return (long)(cachedData);
+            return (long)cachedData;
         }
     }
 }
