@@ -21,7 +21,7 @@ namespace NDradaFen
 
         public new static EVVODEXApiConnector Instance => (EVVODEXApiConnector) ApiConnector.Instance;
 
-        CLeagueData ll;
+        CLeagueData currentLeagueData;
 
         public override async Task SignUp () => await Client.Authentication.SignUpAsync ();
 
@@ -406,7 +406,7 @@ namespace NDradaFen
                     JToken.FromObject (request));
                 if (result != null && result.cLeagues != null && result.cLeagues.Count > 0)
                 {
-                    ll = result.cLeagues[0];
+                    currentLeagueData = result.cLeagues[0];
                 }
 
                 onResult (
