@@ -917,7 +917,7 @@ namespace NDradaFen
                     await Client.ApiPostAsync<JToken> ("/general/claimFreePackage", JToken.FromObject (pack));
                     UserProfile.instance.usedFreePackages.Add (pack);
 
-                    var prize = (int) Catalog.instance.GetFreePackagePrize (pack);
+                    var prize = Catalog.instance.GetFreePackagePrize (pack);
                     UserProfile.instance.coins += prize;
 
                     var channel = AnalyticsHandler.CoinEarnChannel.instagram;
@@ -949,7 +949,7 @@ namespace NDradaFen
                 await Client.ApiPostAsync<JToken> ("/general/claimProPrize", "");
                 UserProfile.instance.proPrizeState = ProPrizeState.Claimed;
 
-                var prize = (int) Catalog.instance.GetFreePackagePrize (Catalog.FreePackage.BecomePro);
+                var prize = Catalog.instance.GetFreePackagePrize (Catalog.FreePackage.BecomePro);
                 UserProfile.instance.coins += prize;
             }
             catch (EvvodexUnity.Models.ApiException e)
