@@ -468,7 +468,6 @@ namespace NDradaFen
 
         public void GetCLeagueDataStub (Action<ApiException, CLeagueResult> onResult)
         {
-            CLeagueRequest request = new CLeagueRequest ();
             CLeagueResult result = new CLeagueResult () {
                 cLeagues = new List<CLeagueData> () {
                     new CLeagueData ()
@@ -703,7 +702,7 @@ namespace NDradaFen
 
             try
             {
-                var result = await Client.ApiPostAsync<JToken> ("general/updateTutorialStep",
+                await Client.ApiPostAsync<JToken> ("general/updateTutorialStep",
                     request);
                 UserProfile.instance.Save ();
             }
@@ -1473,7 +1472,6 @@ namespace NDradaFen
         public override void RequestEventMatch (int eventId, Action<ApiException, NetworkMatch> onResult,
             Action<int, List<GamePlayUserProfile>> onUpdate)
         {
-            var roomName = System.Guid.NewGuid ().ToString ("N");
         }
 
         public override async void JoinMatch (NetworkMatch nmatch, Action<ApiException, string> onResult)
