@@ -1701,7 +1701,7 @@ namespace NDradaFen
         public override async void GetInvitations (
             Action<ApiException, List<MatchInvitation>> onResult)
         {
-            IEnumerable<MatchInvitation>? response = null;
+            IEnumerable<MatchInvitation> response = null;
             try
             {
                 response = await Client.ApiPostAsync<IEnumerable<MatchInvitation>> (
