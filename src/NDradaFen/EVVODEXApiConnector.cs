@@ -1664,17 +1664,17 @@ namespace NDradaFen
             JObject request = new () {
                 { "matchId", JToken.FromObject (MatchId.friendly) }
             };
-            string[] ar = new string[users.Max (x => x == null ? 0 : x.teamIndex) + 1];
+            string[] participants = new string[users.Max (x => x == null ? 0 : x.teamIndex) + 1];
             foreach (var user in users)
             {
                 if (user != null)
                 {
-                    ar[user.teamIndex] = user.userId;
+                    participants[user.teamIndex] = user.userId;
                 }
             }
 
-            ar[0] = UserProfile.instance.userId;
-            request.Add ("participants", JToken.FromObject (ar));
+            participants[0] = UserProfile.instance.userId;
+            request.Add ("participants", JToken.FromObject (participants));
             try
             {
                 var res = await Client.ApiPostAsync<MatchInvitation> (
