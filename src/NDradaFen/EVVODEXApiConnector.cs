@@ -21,7 +21,7 @@ namespace NDradaFen
 
         public new static EVVODEXApiConnector Instance => (EVVODEXApiConnector) ApiConnector.Instance;
 
-        CLeagueData ll;
+        CLeagueData currentLeagueData;
 
         public override async Task SignUp () => await Client.Authentication.SignUpAsync ();
 
@@ -406,7 +406,7 @@ namespace NDradaFen
                     JToken.FromObject (request));
                 if (result != null && result.cLeagues != null && result.cLeagues.Count > 0)
                 {
-                    ll = result.cLeagues[0];
+                    currentLeagueData = result.cLeagues[0];
                 }
 
                 onResult (
@@ -468,7 +468,6 @@ namespace NDradaFen
 
         public void GetCLeagueDataStub (Action<ApiException, CLeagueResult> onResult)
         {
-            CLeagueRequest request = new CLeagueRequest ();
             CLeagueResult result = new CLeagueResult () {
                 cLeagues = new List<CLeagueData> () {
                     new CLeagueData ()
@@ -703,7 +702,7 @@ namespace NDradaFen
 
             try
             {
-                var result = await Client.ApiPostAsync<JToken> ("general/updateTutorialStep",
+                await Client.ApiPostAsync<JToken> ("general/updateTutorialStep",
                     request);
                 UserProfile.instance.Save ();
             }
@@ -917,7 +916,7 @@ namespace NDradaFen
                     await Client.ApiPostAsync<JToken> ("/general/claimFreePackage", JToken.FromObject (pack));
                     UserProfile.instance.usedFreePackages.Add (pack);
 
-                    var prize = (int) Catalog.instance.GetFreePackagePrize (pack);
+                    var prize = Catalog.instance.GetFreePackagePrize (pack);
                     UserProfile.instance.coins += prize;
 
                     var channel = AnalyticsHandler.CoinEarnChannel.instagram;
@@ -949,7 +948,7 @@ namespace NDradaFen
                 await Client.ApiPostAsync<JToken> ("/general/claimProPrize", "");
                 UserProfile.instance.proPrizeState = ProPrizeState.Claimed;
 
-                var prize = (int) Catalog.instance.GetFreePackagePrize (Catalog.FreePackage.BecomePro);
+                var prize = Catalog.instance.GetFreePackagePrize (Catalog.FreePackage.BecomePro);
                 UserProfile.instance.coins += prize;
             }
             catch (EvvodexUnity.Models.ApiException e)
@@ -1473,7 +1472,6 @@ namespace NDradaFen
         public override void RequestEventMatch (int eventId, Action<ApiException, NetworkMatch> onResult,
             Action<int, List<GamePlayUserProfile>> onUpdate)
         {
-            var roomName = System.Guid.NewGuid ().ToString ("N");
         }
 
         public override async void JoinMatch (NetworkMatch nmatch, Action<ApiException, string> onResult)
@@ -1666,17 +1664,17 @@ namespace NDradaFen
             JObject request = new () {
                 { "matchId", JToken.FromObject (MatchId.friendly) }
             };
-            string[] ar = new string[users.Max (x => x == null ? 0 : x.teamIndex) + 1];
+            string[] participants = new string[users.Max (x => x == null ? 0 : x.teamIndex) + 1];
             foreach (var user in users)
             {
                 if (user != null)
                 {
-                    ar[user.teamIndex] = user.userId;
+                    participants[user.teamIndex] = user.userId;
                 }
             }
 
-            ar[0] = UserProfile.instance.userId;
-            request.Add ("participants", JToken.FromObject (ar));
+            participants[0] = UserProfile.instance.userId;
+            request.Add ("participants", JToken.FromObject (participants));
             try
             {
                 var res = await Client.ApiPostAsync<MatchInvitation> (
@@ -1703,7 +1701,7 @@ namespace NDradaFen
         public override async void GetInvitations (
             Action<ApiException, List<MatchInvitation>> onResult)
         {
-            IEnumerable<MatchInvitation>? response = null;
+            IEnumerable<MatchInvitation> response = null;
             try
             {
                 response = await Client.ApiPostAsync<IEnumerable<MatchInvitation>> (
