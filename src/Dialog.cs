@@ -34,7 +34,7 @@ public class Dialog : MonoBehaviour
 
     public static Dialog Open(params DialogElement[] elements)
     {
-        Dialog diag = GameObject.Instantiate(DialogContainer.Instance.dialogPrefab, DialogContainer.Instance.transform, false) as Dialog;
+        Dialog diag = GameObject.Instantiate(DialogContainer.Instance.dialogPrefab, DialogContainer.Instance.transform, false);
         diag.Init(elements);
         StackCount ++;
         return diag;
@@ -75,11 +75,11 @@ public class Dialog : MonoBehaviour
                 if (button.autoClose) button.action += Close;
                 // Each clone is appended to the template's own parent, so elements stack in the
                 // order given.
-                beh = GameObject.Instantiate(dialogButtonPrefab, dialogButtonPrefab.transform.parent) as DialogButtonBehaviour;
+                beh = GameObject.Instantiate(dialogButtonPrefab, dialogButtonPrefab.transform.parent);
             }
             else if (elem is DialogText)
             {
-                beh = GameObject.Instantiate(dialogTextPrefab, dialogTextPrefab.transform.parent) as DialogTextBehaviour;
+                beh = GameObject.Instantiate(dialogTextPrefab, dialogTextPrefab.transform.parent);
             }
             if (beh != null)
             {
