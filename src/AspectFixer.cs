@@ -7,7 +7,7 @@ public class AspectFixer : MonoBehaviour
 	void Start()
 	{
 		float screenAspectRatio = (float)Screen.width/Screen.height;
-		float myAspectRatio = (float) ReferenceRatio.x/ReferenceRatio.y;
+		float myAspectRatio = ReferenceRatio.x/ReferenceRatio.y;
 		if(screenAspectRatio < myAspectRatio) {
 			float scale = myAspectRatio/screenAspectRatio;
 			

@@ -16,8 +16,8 @@ public class LiningScaler : MonoBehaviour
 
     private void Start()
     {
-        float num = (float)Screen.width / (float)Screen.height;
-        float t = Mathf.InverseLerp(MaxRatio, MinRatio, num);
+        float screenRatio = (float)Screen.width / Screen.height;
+        float t = Mathf.InverseLerp(MaxRatio, MinRatio, screenRatio);
         base.transform.localPosition = Vector2.Lerp(MinPos, MaxPos, t);
         Vector3 localScale = base.transform.localScale;
         localScale.x = (localScale.y = Mathf.Lerp(MinScale, MaxScale, t));
