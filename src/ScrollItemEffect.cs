@@ -12,8 +12,8 @@ public class ScrollItemEffect : MonoBehaviour
     void Update()
     {
         var rt = transform as RectTransform;
-        var paraentrt = transform.parent as RectTransform;
-        var d = Mathf.InverseLerp(MaxDeltaX, 0, Mathf.Abs(rt.anchoredPosition.x + paraentrt.anchoredPosition.x));
+        var parentRt = transform.parent as RectTransform;
+        var d = Mathf.InverseLerp(MaxDeltaX, 0, Mathf.Abs(rt.anchoredPosition.x + parentRt.anchoredPosition.x));
         var size = Mathf.Lerp(MinSize, MaxSize, d);
         layoutElement.preferredHeight = size;
         layoutElement.preferredWidth = size;
