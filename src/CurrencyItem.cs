@@ -66,14 +66,14 @@ public class CurrencyItem : MonoBehaviour
     IEnumerator changeAnimation(long fromVal, long toVal, Action action = null)
     {
         lockUpdate = true;
-        var tmp = coinParticles.emission;
+        var emission = coinParticles.emission;
         if(fromVal < toVal)
         {
             // The particles move to the parent so the label's scaling does not scale them, and
             // they are put back once emission stops (disabling only stops their emission).
             coinParticles.transform.SetParent(transform.parent);
             coinParticles.transform.localScale = Vector3.one;
-            tmp.enabled = true;
+            emission.enabled = true;
         }
         coinText.text = fromVal.ToString();
 
@@ -108,7 +108,7 @@ public class CurrencyItem : MonoBehaviour
         transform.localScale = startScale;
         if (fromVal < toVal)
         {
-            tmp.enabled = false;
+            emission.enabled = false;
             coinParticles.transform.SetParent(transform);
             yield return new WaitForSeconds(0.5f);
         }
