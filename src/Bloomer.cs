@@ -22,20 +22,20 @@ public class Bloomer : MonoBehaviour {
 
     IEnumerator bloomEffect(RectTransform parent, float time, bool destroyAfter){
         RectTransform rt = transform as RectTransform;
-        Vector2 sz = rt.anchoredPosition;
-        sz.x = parent.rect.xMax;
-        rt.anchoredPosition = sz;
+        Vector2 pos = rt.anchoredPosition;
+        pos.x = parent.rect.xMax;
+        rt.anchoredPosition = pos;
 
-        float startX = sz.x;
+        float startX = pos.x;
 
         yield return StartCoroutine(Utils.DoOverTime(time, delegate (float t)
         {
-            sz.x = Mathf.Lerp(startX, -startX, t);
-            rt.anchoredPosition = sz;
+            pos.x = Mathf.Lerp(startX, -startX, t);
+            rt.anchoredPosition = pos;
         }, delegate
         {
-            sz.x = -startX;
-            rt.anchoredPosition = sz;
+            pos.x = -startX;
+            rt.anchoredPosition = pos;
             if(destroyAfter){
                 Destroy(this.gameObject);
             }
