@@ -9,7 +9,7 @@ public class TransitionHelper : MonoBehaviour
 
     public bool alreadyOut;
 
-    List<Vector2> tmp = new List<Vector2>();
+    List<Vector2> openPositions = new List<Vector2>();
 
     public void transit(bool status = false, GameObject disableMenu = null, System.Action action = null)
     {
@@ -19,14 +19,14 @@ public class TransitionHelper : MonoBehaviour
 
             alreadyOut = true;
 
-            tmp.Clear();
+            openPositions.Clear();
 
             int endCount = 0;
             int transformCount = allTransforms.Length; //count transforms on transit close
 
             foreach (var t in allTransforms)
             {
-                tmp.Add(t.gameObject.transform.position);
+                openPositions.Add(t.gameObject.transform.position);
                 t.SetMovement(0, false, () =>
                 {
                     if (++endCount == transformCount && disableMenu != null)
@@ -42,16 +42,16 @@ public class TransitionHelper : MonoBehaviour
 
             AudioManager.PlayMenuTransition();
 
-            if (tmp.Count == 0)
+            if (openPositions.Count == 0)
             {
                 foreach (var t in allTransforms)
                 {
-                    tmp.Add(t.gameObject.transform.position);
+                    openPositions.Add(t.gameObject.transform.position);
                 }
             }
 
             int endCount = 0;
-            int transformCount = tmp.Count + secondStepTransforms.Length; //count transforms on transit open
+            int transformCount = openPositions.Count + secondStepTransforms.Length; //count transforms on transit open
 
             System.Action checkAndCall = () =>
             {
@@ -61,16 +61,16 @@ public class TransitionHelper : MonoBehaviour
                 }
             };
 
-            for (int i = 0; i < tmp.Count; i++)
+            for (int i = 0; i < openPositions.Count; i++)
             {
-                if(secondStepTransforms.Length != 0 && i == tmp.Count-1)
+                if(secondStepTransforms.Length != 0 && i == openPositions.Count-1)
                 {
                     foreach (var tr in secondStepTransforms)
                     {
                         tr.transform.position = tr.path[0].position;
                     }
 
-                    allTransforms[i].SetMovementFromToPosition(0, tmp[i], () => {
+                    allTransforms[i].SetMovementFromToPosition(0, openPositions[i], () => {
                         checkAndCall();
                         foreach (var tr in secondStepTransforms)
                         {
@@ -80,7 +80,7 @@ public class TransitionHelper : MonoBehaviour
                 }
                 else
                 {
-                    allTransforms[i].SetMovementFromToPosition(0, tmp[i], checkAndCall);
+                    allTransforms[i].SetMovementFromToPosition(0, openPositions[i], checkAndCall);
                 }
             }
 
