@@ -63,9 +63,9 @@ public class LocalizationLayoutFixer : MonoBehaviour
                     }
                     for (int j = 0; j < children.Length - j; j++)
                     {
-                        Transform transform = children[children.Length - j - 1];
+                        Transform swapped = children[children.Length - j - 1];
                         children[children.Length - j - 1] = children[j];
-                        children[j] = transform;
+                        children[j] = swapped;
                     }
                     {
                         foreach (Transform obj in children)
