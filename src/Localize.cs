@@ -110,20 +110,7 @@ public class Localize
         }
         catch (Exception ex)
         {
-            string text;
-            if (ex == null)
-            {
-                text = null;
-            }
-            else
-            {
-                text = ex.ToString();
-            }
-            if (text == null)
-            {
-                text = "";
-            }
-            Debug.LogWarning(text);
+            Debug.LogWarning(ex.ToString());
         }
         return Language.english;
     }
