@@ -84,15 +84,15 @@ public class ColorSetter : MonoBehaviour
     /// </summary>
     public static string ColorToCode(Color col, bool hasAlpha = true)
     {
-        string hexInput = "";
-        hexInput += Mathf.Clamp(Mathf.RoundToInt(col.r * 255), 0, 255).ToString("X2");
-        hexInput += Mathf.Clamp(Mathf.RoundToInt(col.g * 255), 0, 255).ToString("X2");
-        hexInput += Mathf.Clamp(Mathf.RoundToInt(col.b * 255), 0, 255).ToString("X2");
+        string hexCode = "";
+        hexCode += Mathf.Clamp(Mathf.RoundToInt(col.r * 255), 0, 255).ToString("X2");
+        hexCode += Mathf.Clamp(Mathf.RoundToInt(col.g * 255), 0, 255).ToString("X2");
+        hexCode += Mathf.Clamp(Mathf.RoundToInt(col.b * 255), 0, 255).ToString("X2");
         if (hasAlpha)
         {
-            hexInput += Mathf.Clamp(Mathf.RoundToInt(col.a * 255), 0, 255).ToString("X2");
+            hexCode += Mathf.Clamp(Mathf.RoundToInt(col.a * 255), 0, 255).ToString("X2");
         }
-        return hexInput;
+        return hexCode;
     }
 
     /// <summary>
