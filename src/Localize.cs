@@ -122,15 +122,15 @@ public class Localize
             return;
         }
         didInit = true;
-        Language[] array = (Language[])Enum.GetValues(typeof(Language));
+        Language[] languages = (Language[])Enum.GetValues(typeof(Language));
         phrasePacks.Clear();
-        foreach (Language language in array)
+        foreach (Language language in languages)
         {
             TextAsset textAsset = Resources.Load<TextAsset>(Path.Combine(languagesDir, "" + language).Replace("\\", "/"));
             if (textAsset != null)
             {
-                Dictionary<string, string> value = JsonConvert.DeserializeObject<Dictionary<string, string>>(textAsset.text);
-                phrasePacks.Add(language, value);
+                Dictionary<string, string> pack = JsonConvert.DeserializeObject<Dictionary<string, string>>(textAsset.text);
+                phrasePacks.Add(language, pack);
             }
         }
         setLanguage((Language)PlayerPrefs.GetInt("Localize.language"));
