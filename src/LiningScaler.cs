@@ -18,9 +18,9 @@ public class LiningScaler : MonoBehaviour
     {
         float screenRatio = (float)Screen.width / Screen.height;
         float t = Mathf.InverseLerp(MaxRatio, MinRatio, screenRatio);
-        base.transform.localPosition = Vector2.Lerp(MinPos, MaxPos, t);
-        Vector3 localScale = base.transform.localScale;
+        transform.localPosition = Vector2.Lerp(MinPos, MaxPos, t);
+        Vector3 localScale = transform.localScale;
         localScale.x = (localScale.y = Mathf.Lerp(MinScale, MaxScale, t));
-        base.transform.localScale = localScale;
+        transform.localScale = localScale;
     }
 }

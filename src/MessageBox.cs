@@ -25,21 +25,21 @@ public class MessageBox : MonoBehaviour
         {
             yield return null;
         }
-        base.gameObject.SetActive(true);
+        gameObject.SetActive(true);
         MessageText.text = message;
         if (duration > 0f)
         {
             isShowing = true;
             yield return new WaitForSecondsRealtime(duration);
             isShowing = false;
-            base.gameObject.SetActive(false);
+            gameObject.SetActive(false);
         }
         else
         {
             isShowing = false;
             if (message == "")
             {
-                base.gameObject.SetActive(false);
+                gameObject.SetActive(false);
             }
             yield return null;
         }
