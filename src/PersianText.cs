@@ -114,14 +114,14 @@ public class PersianText : Text
         }
 
         string s = "";
-        List<UILineInfo> g = predictGen.lines as List<UILineInfo>;
+        List<UILineInfo> lineInfos = predictGen.lines as List<UILineInfo>;
 
-        if (g == null)
+        if (lineInfos == null)
         {
             return null;
         }
 
-        if (g.Count <= 1)
+        if (lineInfos.Count <= 1)
         {
             return fixedTxtNotReverese;
         }
@@ -131,7 +131,7 @@ public class PersianText : Text
 
         for (int i = 0; i < fixedTxt.Length; i++)
         {
-            if (j < predictGen.lineCount && i == g[j].startCharIdx - 1)
+            if (j < predictGen.lineCount && i == lineInfos[j].startCharIdx - 1)
             {
                 j++;
                 s += "\n";
