@@ -16,11 +16,11 @@ public class LiningScaler : MonoBehaviour
 
     private void Start()
     {
-        float num = (float)Screen.width / (float)Screen.height;
-        float t = Mathf.InverseLerp(MaxRatio, MinRatio, num);
-        base.transform.localPosition = Vector2.Lerp(MinPos, MaxPos, t);
-        Vector3 localScale = base.transform.localScale;
+        float screenRatio = (float)Screen.width / Screen.height;
+        float t = Mathf.InverseLerp(MaxRatio, MinRatio, screenRatio);
+        transform.localPosition = Vector2.Lerp(MinPos, MaxPos, t);
+        Vector3 localScale = transform.localScale;
         localScale.x = (localScale.y = Mathf.Lerp(MinScale, MaxScale, t));
-        base.transform.localScale = localScale;
+        transform.localScale = localScale;
     }
 }
